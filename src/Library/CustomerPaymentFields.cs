@@ -1,0 +1,53 @@
+using System;
+using MYOB.AccountRight.SDK.Contracts.Version2.Contact;
+using MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger;
+using MYOB.AccountRight.SDK.Contracts.Version2.Sale;
+
+namespace PriraTor.Connectors.MyobAccountRight.Library
+{
+    public class CustomerPaymentFields
+    {
+        public DepositTo DepositTo { get; set; }
+        public Guid AccountUID { get; set; }
+        public Guid CustomerUID { get; set; }
+        public DateTime Date { get; set; }
+        public decimal Amount { get; set; }
+        public string PaymentMethod { get; set; }
+        public string Memo { get; set; }
+
+        /// <summary>
+        /// Builds a payment that settles one invoice; the whole Amount is applied to that invoice,
+        /// so AmountReceived and the line's AmountApplied always match.
+        /// </summary>
+        public CustomerPayment AsCustomerPayment(Guid invoice_uid)
+        {
+            var customerPayment = new CustomerPayment();
+            // A new UID is drawn on every call, so calling this twice for the same invoice yields
+            // two distinct payment records.
+            customerPayment.UID = Guid.NewGuid();
+            customerPayment.DepositTo = DepositTo;
+            customerPayment.Account = ApiClient.GuidToLink<AccountLink>(AccountUID);
+            customerPayment.Customer = ApiClient.GuidToLink<CustomerLink>(CustomerUID);
+            customerPayment.Date = Date;
+            customerPayment.AmountReceived = Amount;
+            customerPayment.PaymentMethod = PaymentMethod;
+            customerPayment.Invoices = new CustomerPaymentLine[] { GetCustomerPaymentLine(invoice_uid) };
+            customerPayment.Memo = Memo;
+            return customerPayment;
+        }
+
+        /// <summary>
+        /// The line's UID is set to the invoice UID, not a fresh one; this is what ties the payment
+        /// to the invoice.
+        /// </summary>
+        private CustomerPaymentLine GetCustomerPaymentLine(Guid invoice_uid)
+        {
+            return new CustomerPaymentLine
+            {
+                AmountApplied = Amount,
+                UID = invoice_uid,
+                Type = CustomerPaymentLineType.Invoice
+            };
+        }
+    }
+}

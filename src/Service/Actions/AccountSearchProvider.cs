@@ -1,0 +1,27 @@
+namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
+{
+	using System.Collections.Generic;
+	using PriraTor.Connectors.MyobAccountRight.Library;
+	using PriraTor.Connectors.MyobAccountRight.OData;
+	using PriraTor.Connectors.Sdk.Service;
+	using MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger;
+
+	/// <summary>
+	/// The first argument is the action id; the base receives the singular label "Account" and
+	/// reports the type as "Accounts".
+	/// </summary>
+	[ActionDescriptor("Account", "Search for Accounts", Description = "Search for accounts")]
+	internal class AccountSearchProvider : SearchProviderBase<Account>
+	{
+		public AccountSearchProvider(Connector connector)
+			: base(connector, "Account")
+		{
+		}
+
+		protected override IEnumerable<Account> SearchItems(ApiClient connection, ODataQueryBuilder odata_builder, bool fetch_all_pages)
+		{
+			// Rows and links are left out because search nodes need only the header fields.
+			return connection.GetAccounts(odata_builder.Text, includeRows: false, includeLink: false, fetchAllPages: fetch_all_pages);
+		}
+	}
+}
