@@ -74,5 +74,10 @@ namespace PriraTor.Connectors.MyobAccountRight.OData
 				return string.Join("&", ArrayUtil.RemoveEmptyValues(parts));
 			}
 		}
+
+		public override string ToString()
+		{
+			return Text;
+		}
 	}
 }
