@@ -27,10 +27,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 
 		/// <summary>
 		/// Loads the initial list with an empty filter, then opens the shared dialog with
-		/// SearchCompanyFiles as the callback for later searches. The DataType argument is not
-		/// used; the dialog is always typed to CompanyFile.
+		/// SearchCompanyFiles as the callback for later searches.
 		/// </summary>
-		public DialogResult ShowDialog<DataType>(IContext context, IWin32Window owner, ClientApiSession server, out CompanyFile selection) where DataType : class, new()
+		public DialogResult ShowDialog(IContext context, IWin32Window owner, ClientApiSession server, out CompanyFile selection)
 		{
 			_server = server;
 			_context = context;

@@ -123,10 +123,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         public List<Bill> GetPurchaseBills(string odata_query = null, bool use_cache = false, bool force_refresh = false, bool fetch_all_pages = false)
         {
             if (use_cache)
-                _context.LogDebugMessage(LogLevel.Debug, "GetPurchaseOrders: Ignoring request for caching. This would return too many results");
+                _context.LogDebugMessage(LogLevel.Debug, "GetPurchaseBills: Ignoring request for caching. This would return too many results");
 
             if (fetch_all_pages)
-                _context.LogDebugMessage(LogLevel.Debug, "GetPurchaseOrders: Ignoring request for fetching all pages. This would return too many results");
+                _context.LogDebugMessage(LogLevel.Debug, "GetPurchaseBills: Ignoring request for fetching all pages. This would return too many results");
 
             return FetchItems<BillService, Bill>(odata_query);
         }
@@ -134,10 +134,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         public List<Invoice> GetSaleInvoices(string odata_query = null, bool use_cache = false, bool force_refresh = false, bool fetch_all_pages = false)
         {
             if (use_cache)
-                _context.LogDebugMessage(LogLevel.Debug, "GetPurchaseOrders: Ignoring request for caching. This would return too many results");
+                _context.LogDebugMessage(LogLevel.Debug, "GetSaleInvoices: Ignoring request for caching. This would return too many results");
 
             if (fetch_all_pages)
-                _context.LogDebugMessage(LogLevel.Debug, "GetPurchaseOrders: Ignoring request for fetching all pages. This would return too many results");
+                _context.LogDebugMessage(LogLevel.Debug, "GetSaleInvoices: Ignoring request for fetching all pages. This would return too many results");
 
             return FetchItems<InvoiceService, Invoice>(odata_query);
         }
@@ -145,10 +145,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         public List<Order> GetSaleOrders(string odata_query = null, bool use_cache = false, bool force_refresh = false, bool fetch_all_pages = false)
         {
             if (use_cache)
-                _context.LogDebugMessage(LogLevel.Debug, "GetPurchaseOrders: Ignoring request for caching. This would return too many results");
+                _context.LogDebugMessage(LogLevel.Debug, "GetSaleOrders: Ignoring request for caching. This would return too many results");
 
             if (fetch_all_pages)
-                _context.LogDebugMessage(LogLevel.Debug, "GetPurchaseOrders: Ignoring request for fetching all pages. This would return too many results");
+                _context.LogDebugMessage(LogLevel.Debug, "GetSaleOrders: Ignoring request for fetching all pages. This would return too many results");
 
             return FetchItems<OrderService, Order>(odata_query);
         }
@@ -645,7 +645,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
                 _context.LogDebugMessage(LogLevel.Trace, "Initialising CustomerPaymentService");
                 var customer_payment_service = ApiSession.CreateService<CustomerPaymentService>();
 
-                _context.LogDebugMessage(LogLevel.Trace, $"Paying supplier bill: {invoice_uid}");
+                _context.LogDebugMessage(LogLevel.Trace, $"Paying customer invoice: {invoice_uid}");
                 var payment_ref = Insert(customer_payment_service, CompanyFile, payment_fields.AsCustomerPayment(invoice_uid), Credentials);
                 _context.LogDebugMessage(LogLevel.Trace, "Payment Url = " + payment_ref);
                 post_success = true;
@@ -718,7 +718,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
                     // paging parameters. The original query_string is replaced rather than
                     // extended.
                     query_string = collection.NextPageLink.Query.TrimStart('?');
-                    _context.LogDebugMessage(LogLevel.Trace, "Fetching more items: GET /" + service.Route + "?=" + query_string);
+                    _context.LogDebugMessage(LogLevel.Trace, "Fetching more items: GET /" + service.Route + "?" + query_string);
                     collection = GetRange<S, T>(service, CompanyFile, query_string, Credentials);
                     _context.LogDebugMessage(LogLevel.Trace, $"Fetch returned {collection.Items.Count()} items");
                     items.AddRange(collection.Items);

@@ -104,7 +104,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
             return authorisation_type switch
             {
                 IMPLICIT => GrantTypes.ImplicitGrant,
-                _ => GrantTypes.AuthorisationCode,
+                _ => GrantTypes.AuthorizationCode,
             };
         }
 

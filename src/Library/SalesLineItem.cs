@@ -4,6 +4,7 @@ using MYOB.AccountRight.SDK.Contracts.Version2.Contact;
 using MYOB.AccountRight.SDK.Contracts.Version2.Inventory;
 using MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger;
 using MYOB.AccountRight.SDK.Contracts.Version2.Sale;
+using MYOB.AccountRight.SDK.Contracts.Version2.TimeBilling;
 using MYOB.AccountRight.SDK.Service;
 using System;
 
@@ -84,14 +85,15 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         }
 
         /// <summary>
-        /// The time billing layout takes no account link. Hours, Rate and Units stay null when they
-        /// were not captured.
+        /// The time billing layout takes no account link but the activity. Hours, Rate and Units
+        /// stay null when they were not captured.
         /// </summary>
         public TimeBillingInvoiceLine AsTimeBillingInvoiceLine()
         {
             var line = AsInvoiceLine<TimeBillingInvoiceLine>();
             line.Date = Date;
             line.Hours = Hours;
+            line.Activity = ApiClient.GuidToLink<ActivityLink>(ActivityUID);
             line.Rate = Rate;
             line.Item = ApiClient.GuidToLink<ItemLink>(ItemUID);
             line.Units = Units;

@@ -92,7 +92,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service
                     var file = session.GetCompanyFile(selector);
 
                     context.LogDebugMessage(LogLevel.Detailed, "Creating AccountRight API Client");
-                    var creddentials = new MYOB.AccountRight.SDK.CompanyFileCredentials(settings.Params.Username, settings.Params.Username);
+                    var creddentials = new MYOB.AccountRight.SDK.CompanyFileCredentials(settings.Params.Username, settings.Params.Password);
                     client = new ApiClient(context, session, file, creddentials);
                     requires_interactive_authorisation = false;
 
@@ -106,7 +106,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service
                     var file = session.GetCompanyFile(selector);
 
                     context.LogDebugMessage(LogLevel.Detailed, "Creating AccountRight API Client");
-                    var creddentials = new MYOB.AccountRight.SDK.CompanyFileCredentials(settings.Params.Username, settings.Params.Username);
+                    var creddentials = new MYOB.AccountRight.SDK.CompanyFileCredentials(settings.Params.Username, settings.Params.Password);
                     client = new ApiClient(context, session, file, creddentials);
                     requires_interactive_authorisation = false;
 
@@ -146,6 +146,17 @@ namespace PriraTor.Connectors.MyobAccountRight.Service
                 selector.Id = Guid.Parse(bits[1]);
             }
             return selector;
+        }
+
+        /// <summary>
+        /// No search setting chooses a realm: every search looks in the company file that the
+        /// connection settings name, so the realm is always found.
+        /// </summary>
+        internal bool TryGetRealm(IContext context, ISettings search_settings, out Realm realm, out string message)
+        {
+            realm = Realm.CompanyFile;
+            message = null;
+            return true;
         }
 
         /// <summary>

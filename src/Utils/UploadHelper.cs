@@ -204,7 +204,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Utils
 
             string query = $"$top=1&$filter=Code eq '{field_value?.Replace("'", "''")}'";
 
-            context.LogDebugMessage(LogLevel.DEBUG, "Executing Tax Code Lookup: {0}", query);
+            context.LogDebugMessage(LogLevel.DEBUG, "Executing Currency Lookup: {0}", query);
             var item = connection.GetCurrencies(query, true, false, true).FirstOrDefault();
             if (item == null)
             {

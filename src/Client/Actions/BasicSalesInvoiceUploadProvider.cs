@@ -94,24 +94,24 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 			upload_field_set.AllowArbitraryFieldNameEntry = true;
 
 			upload_field_set.AddField("Invoice Number", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
-			upload_field_set.AddField("Invoice Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.DATE, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly);
+			upload_field_set.AddField("Invoice Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly);
 			upload_field_set.AddField("Customer Purchase Order Number", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 			upload_field_set.AddField("Customer", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly, true);
-			upload_field_set.AddField("Promised Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.DATE, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+			upload_field_set.AddField("Promised Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 			upload_field_set.AddField("Ship To Address", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 
 			upload_field_set.AddField("Payment Is Due", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly, true);
 			upload_field_set.AddField("Discount Date", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 			upload_field_set.AddField("Balance Due Date", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
-			upload_field_set.AddField("Discount For Early Payment", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.DECIMAL, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
-			upload_field_set.AddField("Monthly Charge For Late Payment", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.DECIMAL, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+			upload_field_set.AddField("Discount For Early Payment", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+			upload_field_set.AddField("Monthly Charge For Late Payment", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 
 			upload_field_set.AddField("Is Tax Inclusive", "Y", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly);  // can't use boolean type here as the default/empty value would be false, not null.
-			upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.CURRENCY, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
-			upload_field_set.AddField("Freight Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.CURRENCY, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+			upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+			upload_field_set.AddField("Freight Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 			upload_field_set.AddField("Freight Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly, true);
-			upload_field_set.AddField("Tax Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.CURRENCY, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
-			upload_field_set.AddField("Gross Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.CURRENCY, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly);
+			upload_field_set.AddField("Tax Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+			upload_field_set.AddField("Gross Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly);
 			upload_field_set.AddField("Category", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly, true);
 			upload_field_set.AddField("Sales Person", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly, true);
 
@@ -127,11 +127,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
 			// Declared Boolean with no length limit, unlike the other line fields, which take up
 			// to 255 characters.
-			upload_field_set.AddField("Line: Skip Line", "", false, UploadFieldTypes.BooleanTypes, UploadFieldTypes.BOOLEAN, 0, 0);
+			upload_field_set.AddField("Line: Skip Line", "", false, UploadFieldTypes.BooleanTypes, UploadFieldTypes.Boolean, 0, 0);
 			upload_field_set.AddField("Line: Description", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 			upload_field_set.AddField("Line: Job", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly, true);
 			upload_field_set.AddField("Line: Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly, true);
-			upload_field_set.AddField("Line: Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.CURRENCY, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly);
+			upload_field_set.AddField("Line: Total", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.DataEntryOnly);
 
 			return ActionResult.Success;
 		}
@@ -172,14 +172,14 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 					case SalesInvoiceTypes.Professional:
 						context.LogDebugMessage(LogLevel.Debug, $"Adding {SalesInvoiceTypes.Professional.ToLower()} invoice line fields");
 						custom_fields.AddField("Line: Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly, true);
-						custom_fields.AddField("Line: Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.DATE, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
+						custom_fields.AddField("Line: Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
 						break;
 					case SalesInvoiceTypes.Item:
 						context.LogDebugMessage(LogLevel.Debug, $"Adding {SalesInvoiceTypes.Item.ToLower()} invoice line fields");
-						custom_fields.AddField("Line: Ship Quantity", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.DECIMAL, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
-						custom_fields.AddField("Line: Discount Percent", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.DECIMAL, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
+						custom_fields.AddField("Line: Ship Quantity", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
+						custom_fields.AddField("Line: Discount Percent", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
 						custom_fields.AddField("Line: Inventory Item", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly, true);
-						custom_fields.AddField("Line: Unit Price", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.CURRENCY, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
+						custom_fields.AddField("Line: Unit Price", "", false, UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
 						break;
 					case SalesInvoiceTypes.Miscellaneous:
 						context.LogDebugMessage(LogLevel.Debug, $"Adding {SalesInvoiceTypes.Miscellaneous.ToLower()} invoice line fields");
@@ -189,10 +189,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 						context.LogDebugMessage(LogLevel.Debug, $"Adding {SalesInvoiceTypes.TimeBilling.ToLower()} invoice line fields");
 						custom_fields.AddField("Line: Activity", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly, true);
 						custom_fields.AddField("Line: Inventory Item", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly, true);
-						custom_fields.AddField("Line: Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.DATE, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
-						custom_fields.AddField("Line: Hours", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.DECIMAL, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
-						custom_fields.AddField("Line: Units", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.DECIMAL, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
-						custom_fields.AddField("Line: Rate", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.DECIMAL, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
+						custom_fields.AddField("Line: Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
+						custom_fields.AddField("Line: Hours", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
+						custom_fields.AddField("Line: Units", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
+						custom_fields.AddField("Line: Rate", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.BlankValuesOnly);
 						break;
 				}
 
@@ -206,8 +206,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 				{
 					context.LogDebugMessage(LogLevel.Debug, "Adding payment fields");
 					custom_fields.AddField("Payment: Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly, true);
-					custom_fields.AddField("Payment: Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.DATE, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
-					custom_fields.AddField("Payment: Total", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.DECIMAL, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
+					custom_fields.AddField("Payment: Date", "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
+					custom_fields.AddField("Payment: Total", "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.SetEntryOnly);
 					custom_fields.AddField("Payment: Method", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 					custom_fields.AddField("Payment: Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
 				}

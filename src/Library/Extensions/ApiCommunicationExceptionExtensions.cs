@@ -11,7 +11,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library.Extensions
         /// Logs the summary first, then one line per error; with no error list only the summary is
         /// written.
         /// </summary>
-        public static void Log(this ApiCommunicationException ex, ILogger logger, LogLevel severity)
+        public static void Log(this ApiCommunicationException ex, ILogger logger, LogLevel severity = LogLevel.Error)
         {
             logger.LogDebugMessage(severity,
                 $"{ex.Message}. StatusCode={ex.StatusCode} ErrorInformation='{ex.ErrorInformation}'");

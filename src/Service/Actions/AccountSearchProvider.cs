@@ -21,7 +21,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 		protected override IEnumerable<Account> SearchItems(ApiClient connection, ODataQueryBuilder odata_builder, bool fetch_all_pages)
 		{
 			// Rows and links are left out because search nodes need only the header fields.
-			return connection.GetAccounts(odata_builder.Text, includeRows: false, includeLink: false, fetchAllPages: fetch_all_pages);
+			return connection.GetAccounts(odata_builder.Text, false, false, fetch_all_pages);
 		}
 	}
 }

@@ -119,7 +119,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 // Gets the org file API client
                 ApiClient connection;
                 var status_code = _connector.GetOrCreateClient(context, connection_settings, client_authorisation, out connection, out var interactive_authorisation_required, out var message);
-                if (status_code != StatusCodes.SUCCESS)
+                if (status_code != StatusCodes.Success)
 				{
                     return new ActionResult(status_code, message) { InteractiveAuthorisationRequired = interactive_authorisation_required };
                 }

@@ -230,7 +230,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 var status = _connector.GetOrCreateClient(context, connection_settings,
                     client_authorisation, out var connection, out var interactive, out var message);
 
-                if (status != StatusCodes.Successful)
+                if (status != StatusCodes.Success)
                 {
                     return new ActionResult(status, message)
                     { InteractiveAuthorisationRequired = interactive };

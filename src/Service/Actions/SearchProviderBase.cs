@@ -90,7 +90,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 				// Authorisation failures pass straight back with the interactive flag, so the
 				// caller can prompt for sign-in instead of treating it as an error.
 				StatusCodes status_code = Connector.GetOrCreateClient(context, connection_settings, client_authorisation, out ApiClient connection, out bool interactive_authorisation_required, out string message);
-				if (status_code != StatusCodes.Good)
+				if (status_code != StatusCodes.Success)
 				{
 					return new SearchNodesResult(status_code, message) { InteractiveAuthorisationRequired = interactive_authorisation_required };
 				}
@@ -165,7 +165,12 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 				string additional_filter = search_settings[ADDITIONAL_FILTER].Value;
 				if (!string.IsNullOrEmpty(additional_filter))
 				{
-					odata_builder.Filter.WriteLogicalOperator(OData.LogicalOperators.And);
+					// "and" is written only after a filter, so a lone additional filter does not
+					// start with an operator.
+					if (!string.IsNullOrEmpty(odata_builder.Filter.Text))
+					{
+						odata_builder.Filter.WriteLogicalOperator(OData.LogicalOperators.And);
+					}
 					odata_builder.Filter.WriteStartGroup();
 					odata_builder.Filter.Write(additional_filter);
 					odata_builder.Filter.WriteEndGroup();

@@ -105,7 +105,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 // obtain the api client
                 var status = _connector.GetOrCreateClient(context, connection_settings, client_authorisation, out ApiClient api_client, out bool interactive_authorisation_required, out string error);
 
-                if (status != StatusCodes.OK)
+                if (status != StatusCodes.Success)
                 {
                     // The flag is passed back so that the caller can ask the user to sign in
                     // again, instead of treating this as an ordinary failure.

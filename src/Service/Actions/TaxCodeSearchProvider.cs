@@ -22,7 +22,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 		{
 			// Rows and links are left out; fetch_all_pages is true only when Max Results is zero
 			// or less.
-			return connection.GetTaxCodes(odata_builder.Text, includeRows: false, includeLink: false, fetchAllPages: fetch_all_pages);
+			return connection.GetTaxCodes(odata_builder.Text, false, false, fetch_all_pages);
 		}
 	}
 }

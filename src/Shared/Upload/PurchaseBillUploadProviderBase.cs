@@ -132,10 +132,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 							Category selected_item = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for category lookup", Array.Empty<object>());
 							// The lambda runs each time the dialog searches, so each query and
-							// refresh goes to the server with the typed text. Lookup errors are
-							// not logged here (log_exception: false); an exception that escapes is
-							// logged once by the catch below.
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Category", (query, refresh) => connection.GetCategories(query.Text, refresh: refresh, log_exception: false), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
+							// refresh goes to the server with the typed text. An exception that
+							// escapes is logged once by the catch below.
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Category", (query, refresh) => connection.GetCategories(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
 								return ActionResult.Ok;
@@ -148,7 +147,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						{
 							Supplier selected_supplier = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for supplier lookup", Array.Empty<object>());
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Supplier", (query, refresh) => connection.GetSuppliers(query.Text, refresh: refresh, log_exception: false), false, connection.ServerAllowsToLowerMethod, null, out selected_supplier) == DialogResult.OK)
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Supplier", (query, refresh) => connection.GetSuppliers(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_supplier) == DialogResult.OK)
 							{
 								field_value = selected_supplier.UID.ToString();
 								return ActionResult.Ok;
@@ -163,9 +162,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						{
 							MYOB.AccountRight.SDK.Contracts.Version2.Purchase.PurchaseOrder selected_purchase_order = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for purchase order lookup", Array.Empty<object>());
-							// This lookup does not pass log_exception, so it runs with the
-							// client's default logging.
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Purchase Order", (query, refresh) => connection.GetPurchaseOrders(query.Text, refresh: refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_purchase_order) == DialogResult.OK)
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Purchase Order", (query, refresh) => connection.GetPurchaseOrders(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_purchase_order) == DialogResult.OK)
 							{
 								// Purchase orders are stored by their Number, not their UID as the
 								// other lookups are. Code reading this field must resolve it by
@@ -181,7 +178,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						{
 							TaxCode selected_item = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for tax code lookup", Array.Empty<object>());
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Tax Code", (query, refresh) => connection.GetTaxCodes(query.Text, refresh: refresh, log_exception: false), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Tax Code", (query, refresh) => connection.GetTaxCodes(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
 								return ActionResult.Ok;
@@ -195,7 +192,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						{
 							Currency selected_item = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for currency lookup", Array.Empty<object>());
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Currency", (query, refresh) => connection.GetCurrencies(query.Text, refresh: refresh, log_exception: false), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Currency", (query, refresh) => connection.GetCurrencies(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
 								return ActionResult.Ok;
@@ -233,7 +230,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						{
 							Account selected_item = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for account lookup", Array.Empty<object>());
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Account", (query, refresh) => connection.GetAccounts(query.Text, refresh: refresh, log_exception: false), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Account", (query, refresh) => connection.GetAccounts(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
 								return ActionResult.Ok;
@@ -246,7 +243,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						{
 							MYOB.AccountRight.SDK.Contracts.Version2.Inventory.Item selected_item = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for inventory item lookup", Array.Empty<object>());
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Inventory Item", (query, refresh) => connection.GetItems(query.Text, refresh: refresh, log_exception: false), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Inventory Item", (query, refresh) => connection.GetItems(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
 								return ActionResult.Ok;
@@ -259,9 +256,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						{
 							MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger.Job selected_item = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for job lookup", Array.Empty<object>());
-							// Job lookup does not pass log_exception, so it runs with the client's
-							// default logging.
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Job", (query, refresh) => connection.GetJobs(query.Text, refresh: refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Job", (query, refresh) => connection.GetJobs(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
 								return ActionResult.Ok;
@@ -274,7 +269,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						{
 							TaxCode selected_item = null;
 							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for tax code lookup", Array.Empty<object>());
-							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Tax Code", (query, refresh) => connection.GetTaxCodes(query.Text, refresh: refresh, log_exception: false), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
+							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Tax Code", (query, refresh) => connection.GetTaxCodes(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
 								return ActionResult.Ok;
@@ -307,7 +302,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 					{
 						Account selected_item = null;
 						context.LogDebugMessage(LogLevel.Debug, "Displaying search form for account lookup", Array.Empty<object>());
-						if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Account", (query, refresh) => connection.GetAccounts(query.Text, refresh: refresh, log_exception: false), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
+						if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Account", (query, refresh) => connection.GetAccounts(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 						{
 							field_value = selected_item.UID.ToString();
 							return ActionResult.Ok;

@@ -1,7 +1,6 @@
 using PriraTor.Connectors.MyobAccountRight.Forms;
 using PriraTor.Connectors.MyobAccountRight.Library;
 using PriraTor.Connectors.MyobAccountRight.OData;
-using PriraTor.Connectors.MyobAccountRight.Shared.Download;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Client.Actions.Logic;
 using PriraTor.Connectors.Sdk.Client.Actions.Upload;
@@ -200,7 +199,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
                             Employee item = null;
                             var result = f.ShowDialog(context, null, context.OwnerWindow, "Search for Sales Person", (ODataQueryBuilder query, bool refresh) =>
                             {
-                                return connection.GetCustomers(query.Text, false, refresh);
+                                return connection.GetEmployees(query.Text, false, refresh);
                             }, false, connection.ServerAllowsToLowerMethod, null, out item);
                             if (DialogResult.OK == result)
                             {
@@ -253,7 +252,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
                         using (ActivitySearch_Form f = new ActivitySearch_Form())
                         {
                             context.LogDebugMessage(LogLevel.UserVerbose, "Displaying search form for activity lookup");
-                            Account item = null;
+                            MYOB.AccountRight.SDK.Contracts.Version2.TimeBilling.Activity item = null;
                             var result = f.ShowDialog(context, null, context.OwnerWindow, "Search for Activity", (ODataQueryBuilder query, bool refresh) =>
                             {
                                 return connection.GetActivities(query.Text, false, refresh);

@@ -18,6 +18,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
         public const string String = "String";
 
         /// <summary>
+        /// The maximum length of a text field that the upload declares as 255 characters long.
+        /// </summary>
+        public const int STRING_MAX_LENGTH_255 = 255;
+
+        /// <summary>
         /// Each group returns a new array on every read, so callers may change the result freely.
         /// </summary>
         public static string[] BooleanTypes => new string[] { Boolean };

@@ -4,15 +4,15 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using PriraTor.Connectors.ValnevikSolraNia.Forms;
-using PriraTor.Connectors.ValnevikSolraNia.Library;
-using PriraTor.Connectors.ValnevikSolraNia.OData;
+using PriraTor.Connectors.MyobAccountRight.Forms;
+using PriraTor.Connectors.MyobAccountRight.Library;
+using PriraTor.Connectors.MyobAccountRight.OData;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Client.Actions;
 using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.Core;
 
-namespace PriraTor.Connectors.ValnevikSolraNia.Client.Actions
+namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 {
     [ActionDescriptor]
     class DefaultKfiBrowseProvider : IKfiBrowse

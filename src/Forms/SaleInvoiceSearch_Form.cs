@@ -1,0 +1,10 @@
+namespace PriraTor.Connectors.MyobAccountRight.Forms
+{
+	/// <summary>
+	/// Search dialog for sale invoices.
+	/// </summary>
+	internal class SaleInvoiceSearch_Form : BaseSearch_Form
+	{
+		public override string[] DisplayMembers => new[] { "Number", "Date", "CustomerPurchaseOrderNumber", "TotalAmount" };
+	}
+}
