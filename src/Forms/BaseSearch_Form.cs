@@ -56,6 +56,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 				SelectionMode = DataGridViewSelectionMode.FullRowSelect,
 				AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
 			};
+			// Each row carries the grid's font, so ItemAddedToGrid can derive a bold one from its
+			// InheritedStyle (Mono leaves a row's inherited font unset otherwise).
+			_grid.RowTemplate.DefaultCellStyle.Font = _grid.Font;
 
 			var search_panel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
 			search_panel.Controls.AddRange(new Control[] { _fieldComboBox, _searchTextBox, _searchButton, _refreshButton });
