@@ -204,7 +204,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service
 
         /// <summary>
         /// Checks sign-in by building a client and making one user request. The status returned is
-        /// the one from GetOrCreateClient.
+        /// the one from GetOrCreateClient, with its request for interactive authorisation.
         /// </summary>
         public ActionResult CheckUserAuth(IContext context, PriraTor.Connectors.Sdk.Service.ISettings connection_settings, ClientAuthorisation client_authorisation)
         {
@@ -215,7 +215,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service
                 // successful build. An exception thrown by that request is turned into an Error
                 // result below.
                 client?.GetCurrentUser();
-                return new ActionResult(status, error_message);
+                return new ActionResult(status, error_message) { InteractiveAuthorisationRequired = requires_interactive_authorisation };
             }            
             catch (Exception ex) {
                 // The exception is logged with false here, whereas GetOrCreateClient logs with
