@@ -67,14 +67,17 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		/// </summary>
 		public T Read<TService, T>(Guid uid) where TService : ReadableService<T> where T : class
 		{
-			Assert.Equal(StatusCodes.Success, Connector.GetOrCreateClient(Context, Connection, Authorisation, out var client, out _, out var message));
+			Assert.Equal(StatusCodes.Success, Connector.GetOrCreateClient(Context, Connection, Authorisation, out var client, out _, out _));
 			return client.ApiSession.CreateService<TService>().Get(client.CompanyFile, uid, client.Credentials);
 		}
 
-		public T[] ReadAll<TService, T>(string query = null) where TService : ReadableRangeService<T> where T : class
+		/// <summary>
+		/// The first page of the service's records.
+		/// </summary>
+		public T[] ReadAll<TService, T>() where TService : ReadableRangeService<T> where T : class
 		{
-			Assert.Equal(StatusCodes.Success, Connector.GetOrCreateClient(Context, Connection, Authorisation, out var client, out _, out var message));
-			return client.ApiSession.CreateService<TService>().GetRange(client.CompanyFile, query, client.Credentials).Items.ToArray();
+			Assert.Equal(StatusCodes.Success, Connector.GetOrCreateClient(Context, Connection, Authorisation, out var client, out _, out _));
+			return client.ApiSession.CreateService<TService>().GetRange(client.CompanyFile, null, client.Credentials).Items.ToArray();
 		}
 	}
 }

@@ -204,7 +204,7 @@ namespace MYOB.AccountRight.SDK.Service
 
 		/// <summary>
 		/// Stores the record under the route once every link names a record of the file, and answers its URI,
-		/// whose last segment is its UID (a new one when it came without).
+		/// whose last segment is its UID (a new one when it came without). A record without a Number is numbered.
 		/// </summary>
 		internal static string Insert<T>(ServiceBase service, CompanyFile company_file, string route, T entity, ICompanyFileCredentials credentials) where T : BaseEntity
 		{
@@ -221,6 +221,8 @@ namespace MYOB.AccountRight.SDK.Service
 				var record = JObject.FromObject(entity, _json);
 				var uid = entity.UID == Guid.Empty ? Guid.NewGuid() : entity.UID;
 				record["UID"] = uid.ToString();
+				if (entity.GetType().GetProperty("Number")?.PropertyType == typeof(string) && string.IsNullOrEmpty(record.Value<string>("Number")))
+					record["Number"] = NextNumber(file, route);
 				if (FindRecord(file, new[] { "" }, uid) != null)
 					throw Fail(request, HttpStatusCode.BadRequest, "ValidationError", $"A record with UID {uid} already exists", "UID");
 
@@ -229,6 +231,17 @@ namespace MYOB.AccountRight.SDK.Service
 				records.Add(record);
 				return request.FileUrl(file) + "/" + route + "/" + uid;
 			}
+		}
+
+		/// <summary>
+		/// A sale or purchase sent without a number gets the next one of its kind (Purchase/Bill, Sale/Invoice…):
+		/// the highest numeric Number there plus one, in eight digits.
+		/// </summary>
+		private static string NextNumber(FileData file, string route)
+		{
+			var kind = string.Join("/", route.Split('/').Take(2));
+			var last = Records(file, kind).Select(record => long.TryParse(record.Value<string>("Number"), out long number) ? number : 0).DefaultIfEmpty(0).Max();
+			return (last + 1).ToString("D8");
 		}
 
 		private static ServerData RequireData()
