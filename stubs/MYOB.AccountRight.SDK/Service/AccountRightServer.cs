@@ -34,6 +34,7 @@ namespace MYOB.AccountRight.SDK.Service
 	{
 		public const string CLOUD_URL = "https://api.myob.com/accountright";
 		public const string DATA_FILE_NAME = "AccountRightData.json";
+		public const int MAX_PAGE_SIZE = 1000;
 
 		private static readonly object _sync = new object();
 		private static readonly Queue<DateTime> _recent_requests = new Queue<DateTime>();
@@ -72,7 +73,7 @@ namespace MYOB.AccountRight.SDK.Service
 		}
 
 		/// <summary>
-		/// The most records one GetRange answer holds; NextPageLink asks for the rest.
+		/// The records in one GetRange answer when the query gives no $top; NextPageLink asks for the rest.
 		/// </summary>
 		public static int PageSize
 		{
@@ -143,8 +144,8 @@ namespace MYOB.AccountRight.SDK.Service
 		}
 
 		/// <summary>
-		/// Filters and orders the route's records with the query, then answers one page of at most PageSize,
-		/// with the count of all matches and, while more remain within $top, a NextPageLink.
+		/// Filters and orders the route's records with the query, then answers one page of $top records (PageSize
+		/// without it, MAX_PAGE_SIZE at most), with the count of all matches and, while more remain, a NextPageLink.
 		/// </summary>
 		internal static PagedCollection<T> GetRange<T>(ServiceBase service, CompanyFile company_file, string route, string query_string, ICompanyFileCredentials credentials) where T : class
 		{
@@ -170,17 +171,16 @@ namespace MYOB.AccountRight.SDK.Service
 					throw Fail(request, HttpStatusCode.BadRequest, "InvalidQuery", ex.Message, query_string);
 				}
 
-				int end = top.HasValue ? Math.Min(matches.Count, skip + top.Value) : matches.Count;
-				int take = Math.Max(0, Math.Min(PageSize, end - skip));
-				var page = matches.AsQueryable().LinqToQuerystring($"$skip={skip}&$top={take}").ToArray();
+				// $top sets the size of the page (PageSize without it); NextPageLink asks for the next one.
+				int take = Math.Min(top ?? PageSize, MAX_PAGE_SIZE);
+				var page = matches.Skip(skip).Take(take).ToArray();
 
 				Uri next_page_link = null;
-				if (skip + take < end)
+				if (skip + take < matches.Count)
 				{
 					var next = filter_and_order.Select(option => option.Key + "=" + Uri.EscapeDataString(option.Value)).ToList();
+					next.Add("$top=" + take);
 					next.Add("$skip=" + (skip + take));
-					if (top.HasValue)
-						next.Add("$top=" + (end - skip - take));
 					next_page_link = new Uri(request.FileUrl(file) + "/" + route + "?" + string.Join("&", next));
 				}
 
