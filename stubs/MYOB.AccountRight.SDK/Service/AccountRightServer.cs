@@ -52,8 +52,7 @@ namespace MYOB.AccountRight.SDK.Service
 		/// </summary>
 		public static void Load(string data_file_path = null)
 		{
-			// CodeBase is where the DLL was loaded from, also when a test runner runs a shadow copy of it.
-			data_file_path = data_file_path ?? Path.Combine(Path.GetDirectoryName(new Uri(typeof(AccountRightServer).Assembly.CodeBase).LocalPath), DATA_FILE_NAME);
+			data_file_path = data_file_path ?? Path.Combine(Path.GetDirectoryName(typeof(AccountRightServer).Assembly.Location), DATA_FILE_NAME);
 			var data = JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(data_file_path), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 			foreach (var file in data.CompanyFiles)
 			{
