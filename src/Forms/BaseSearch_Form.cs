@@ -76,6 +76,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			ShowInTaskbar = false;
 			StartPosition = FormStartPosition.CenterParent;
 			MinimumSize = new Size(480, 300);
+			// Wide enough for five columns of names; designers that set ClientSize override it.
+			ClientSize = new Size(640, 360);
 
 			_searchButton.Click += (sender, e) => Search(false);
 			_refreshButton.Click += (sender, e) => Search(true);

@@ -5,6 +5,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	/// </summary>
 	internal class CurrencySearch_Form : BaseSearch_Form
 	{
-		public override string[] DisplayMembers => new[] { "Code", "CurrencyName" };
+		public override string[] DisplayMembers => new[] { "Code" };
 	}
 }

@@ -5,6 +5,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	/// </summary>
 	internal class ItemSearch_Form : BaseSearch_Form
 	{
-		public override string[] DisplayMembers => new[] { "Number", "Name", "Description" };
+		public override string[] DisplayMembers => new[] { "Number", "Name" };
 	}
 }

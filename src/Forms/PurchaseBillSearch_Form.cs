@@ -5,6 +5,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	/// </summary>
 	internal class PurchaseBillSearch_Form : BaseSearch_Form
 	{
-		public override string[] DisplayMembers => new[] { "Number", "Date", "SupplierInvoiceNumber", "TotalAmount" };
+		public override string[] DisplayMembers => new[] { "Number", "Date", "Supplier.Name", "SupplierInvoiceNumber", "TotalAmount" };
 	}
 }

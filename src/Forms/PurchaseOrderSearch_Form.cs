@@ -5,6 +5,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	/// </summary>
 	internal class PurchaseOrderSearch_Form : BaseSearch_Form
 	{
-		public override string[] DisplayMembers => new[] { "Number", "Date", "SupplierInvoiceNumber", "TotalAmount" };
+		public override string[] DisplayMembers => new[] { "Number", "Date", "Supplier.Name", "TotalAmount" };
 	}
 }

@@ -5,6 +5,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	/// </summary>
 	internal class SaleOrderSearch_Form : BaseSearch_Form
 	{
-		public override string[] DisplayMembers => new[] { "Number", "Date", "CustomerPurchaseOrderNumber", "TotalAmount" };
+		public override string[] DisplayMembers => new[] { "Number", "Name" };
 	}
 }

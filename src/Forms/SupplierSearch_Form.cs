@@ -5,6 +5,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	/// </summary>
 	internal class SupplierSearch_Form : BaseSearch_Form
 	{
-		public override string[] DisplayMembers => new[] { "DisplayID", "CompanyName", "LastName", "FirstName" };
+		public override string[] DisplayMembers => new[] { "DisplayID", "Name" };
 	}
 }

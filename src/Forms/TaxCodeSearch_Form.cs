@@ -5,6 +5,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	/// </summary>
 	internal class TaxCodeSearch_Form : BaseSearch_Form
 	{
-		public override string[] DisplayMembers => new[] { "Code", "Description", "Rate" };
+		public override string[] DisplayMembers => new[] { "Code", "Name" };
 	}
 }
