@@ -73,6 +73,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 				listed.AddRange(grid.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells["Name"].Value));
 				grid.CurrentCell = grid.Rows[listed.IndexOf("Kestrel Consulting")].Cells[0];
 				DialogDriver.Find<Button>(form, "okButton").PerformClick();
+				// A refused pick closes the dialog anyway, so the test fails rather than waits.
+				if (form.DialogResult == DialogResult.None)
+				{
+					form.DialogResult = DialogResult.Cancel;
+				}
 			});
 
 			var picked = connection.Browse("CompanyFile", context);

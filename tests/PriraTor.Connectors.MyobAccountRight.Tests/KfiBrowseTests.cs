@@ -127,6 +127,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 				}
 				grid.CurrentCell = row.Cells[0];
 				DialogDriver.Find<Button>(form, "okButton").PerformClick();
+				// A refused pick closes the dialog anyway, so the test fails rather than waits.
+				if (form.DialogResult == DialogResult.None)
+				{
+					form.DialogResult = DialogResult.Cancel;
+				}
 			});
 
 			var result = browse.ShowBrowseDialog(context, connection, field, display, new List<string>());

@@ -33,6 +33,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 				var grid = DialogDriver.Find<DataGridView>(form, "grid");
 				grid.CurrentCell = grid.Rows[0].Cells[0];
 				DialogDriver.Find<Button>(form, "okButton").PerformClick();
+				// A refused pick closes the dialog anyway, so the test fails rather than waits.
+				if (form.DialogResult == DialogResult.None)
+				{
+					form.DialogResult = DialogResult.Cancel;
+				}
 			});
 
 			using (var form = new AccountSearch_Form())
