@@ -224,6 +224,14 @@ namespace MYOB.AccountRight.SDK.Service
 				if (FindRecord(file, new[] { "" }, uid) != null)
 					throw Fail(request, HttpStatusCode.BadRequest, "ValidationError", $"A record with UID {uid} already exists", "UID");
 
+				// A bill or invoice sent without a number gets the next one of its kind, as the company file numbers them.
+				if (entity.GetType().GetProperty("Number") != null && string.IsNullOrEmpty(record.Value<string>("Number")))
+				{
+					string kind = string.Join("/", route.Split('/').Take(2));
+					long last = Records(file, kind).Select(r => long.TryParse(r.Value<string>("Number"), out long n) ? n : 0).DefaultIfEmpty(0).Max();
+					record["Number"] = (last + 1).ToString("00000000");
+				}
+
 				if (!file.Records.TryGetValue(route, out var records))
 					file.Records[route] = records = new List<JObject>();
 				records.Add(record);
