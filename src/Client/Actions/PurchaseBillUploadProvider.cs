@@ -81,7 +81,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             // This differs from "Convert Purchase Order To Bill": the value here is resolved by
             // UploadHelper and only linked to a newly created bill.
             upload_field_set.AddField("Purchase Order", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            // This field holds the UID of the purchase order to convert; any non-empty value
+            // This field holds the number of the purchase order to convert; any non-empty value
             // switches the upload to the conversion path.
             upload_field_set.AddField("Convert Purchase Order To Bill", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, true);
             upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
@@ -223,7 +223,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 Guid bill_uid = Guid.Empty;
                 string failure_reason = "";
 
-                // Two paths: with no purchase order UID, a new bill is built from the header and
+                // Two paths: with no purchase order number, a new bill is built from the header and
                 // line item fields; otherwise an existing purchase order is converted and the
                 // header fields are applied to it.
                 if (String.IsNullOrEmpty(convert_from_uid_value))
