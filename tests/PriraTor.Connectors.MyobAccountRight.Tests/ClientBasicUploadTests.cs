@@ -78,6 +78,30 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		}
 
 		[Fact]
+		public void BasicPurchaseBillWithoutAnIndexFileTakesNumberedLineFieldsAndIsPaid()
+		{
+			var host = new ClientUploadHost("PurchaseBillBasic", "BillType", "Item", "PayBill", "true");
+			Assert.Contains("Payment: Account", AddCustomFields(host));
+			ClientUploadHost.Fill(host.Fields, "Supplier", ClientPurchaseBillUploadTests.HARBOUR, "Invoice Number", "HOS-991", "Invoice Date", "2024-04-08", "Gross Total", "60.00",
+				"Line[2]: Description", "Toner", "Line[2]: Inventory Item", "TONER-01", "Line[2]: Tax Code", "GST", "Line[2]: Total", "40.00",
+				"Line: Description", "Paper", "Line: Inventory Item", "PAPER-A4", "Line: Tax Code", "GST", "Line: Total", "20.00", "Line: Bill Quantity", "2",
+				"Line[3]: Description", "Chair", "Line[3]: Inventory Item", "CHAIR-01", "Line[3]: Total", "300.00", "Line[3]: Skip Line", "Y",
+				"Payment: Account", ClientPurchaseBillUploadTests.CHEQUE_ACCOUNT, "Payment: Date", "2024-04-09", "Payment: Total", "60.00");
+
+			Assert.Same(ActionResult.Success, host.Run());
+
+			var bill_uid = host.ReferenceUid("BillUid");
+			var lines = host.Read<ItemBillService, ItemBill>(bill_uid).Lines.ToArray();
+			Assert.Equal(new[] { "Paper", "Toner" }, lines.Select(line => line.Description));
+			Assert.Equal(Guid.Parse(ClientPurchaseBillUploadTests.PAPER), lines[0].Item.UID);
+			Assert.Equal(2m, lines[0].BillQuantity);
+			var client = host.Client();
+			var payment = client.ApiSession.CreateService<SupplierPaymentService>().GetRange(client.CompanyFile, null, client.Credentials).Items
+				.Single(p => p.Lines.Any(l => l.Purchase.UID == bill_uid));
+			Assert.Equal(60.00m, payment.AmountPaid);
+		}
+
+		[Fact]
 		public void BasicSalesInvoiceTakesTimeBillingLinesFromTheCsvIndexFileAndIsPaid()
 		{
 			var host = new ClientUploadHost("SalesInvoiceBasic", "InvoiceType", "Time Billing");
