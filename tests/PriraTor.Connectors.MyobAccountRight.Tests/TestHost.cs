@@ -26,11 +26,13 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		}
 
 		/// <summary>
-		/// Reloads the server's data, so each test starts from the shipped company files.
+		/// Reloads the server's data, so each test starts from the shipped company files, served in
+		/// pages of ten, so that Clearwater's 17 accounts take two.
 		/// </summary>
 		public static HostSettings ConnectionSettings(Func<HostSettings, bool> define_settings, params string[] ids_and_values)
 		{
 			AccountRightServer.Load();
+			AccountRightServer.PageSize = 10;
 
 			var settings = new HostSettings();
 			define_settings(settings);
