@@ -11,7 +11,7 @@ using PriraTor.Connectors.Sdk.Core;
 namespace PriraTor.Connectors.MyobAccountRight.Forms
 {
 	/// <summary>
-	/// The search dialog shared by every browse: a search box over one of the DisplayMembers, a
+	/// The search dialog shared by every browse: a search box over one of the SearchMembers, a
 	/// grid with a column per member, and OK and Cancel. Subclasses name the columns and may style
 	/// rows or refuse items.
 	/// </summary>
@@ -92,6 +92,12 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 		public virtual string[] DisplayMembers => new string[0];
 
 		/// <summary>
+		/// The members offered to search on. A search writes substringof, so these are the text
+		/// members; forms that show dates, amounts, flags, ids or links leave those out.
+		/// </summary>
+		public virtual string[] SearchMembers => DisplayMembers;
+
+		/// <summary>
 		/// Called for each row once its cells are filled, so a subclass can restyle it.
 		/// </summary>
 		protected virtual void ItemAddedToGrid(object item, DataGridViewRow row)
@@ -121,8 +127,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			_refreshButton.Visible = use_cache;
 
 			_fieldComboBox.Items.Clear();
-			_fieldComboBox.Items.AddRange(DisplayMembers);
-			_fieldComboBox.SelectedIndex = DisplayMembers.Length > 0 ? 0 : -1;
+			_fieldComboBox.Items.AddRange(SearchMembers);
+			_fieldComboBox.SelectedIndex = SearchMembers.Length > 0 ? 0 : -1;
 
 			_grid.Columns.Clear();
 			foreach (var member in DisplayMembers)

@@ -18,6 +18,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
         /// </summary>
         public override string[] DisplayMembers => new[] { "Name", "Description", "DisplayID", "IsActive" };
 
+        public override string[] SearchMembers => new[] { "Name", "Description", "DisplayID" };
+
         protected override void Dispose( bool disposing )
         {
             if( disposing && ( components != null ) )

@@ -44,6 +44,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			get { return new string[] { "Name", "ProductVersion", "Id", "LibraryPath", "Uri" }; }
 		}
 
+		public override string[] SearchMembers
+		{
+			get { return new string[] { "Name", "ProductVersion", "LibraryPath" }; }
+		}
+
 		protected override void ItemAddedToGrid(object item, DataGridViewRow row)
 		{
 			base.ItemAddedToGrid(item, row);

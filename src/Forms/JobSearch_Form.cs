@@ -28,6 +28,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			get { return new string[] { NUMBER_FIELD, NAME_FIELD, CONTACT_FIELD, DESCRIPTION_FIELD }; }
 		}
 
+		public override string[] SearchMembers
+		{
+			get { return new string[] { NUMBER_FIELD, NAME_FIELD, DESCRIPTION_FIELD }; }
+		}
+
 		/// <summary>
 		/// Level is the count of digits left after trailing zeros are trimmed from the job number.
 		/// For example, "1200" trims to "12", giving level 2.

@@ -6,5 +6,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	internal class PurchaseOrderSearch_Form : BaseSearch_Form
 	{
 		public override string[] DisplayMembers => new[] { "Number", "Date", "Supplier.Name", "TotalAmount" };
+		public override string[] SearchMembers => new[] { "Number", "Supplier.Name" };
 	}
 }

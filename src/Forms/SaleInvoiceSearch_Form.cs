@@ -6,5 +6,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	internal class SaleInvoiceSearch_Form : BaseSearch_Form
 	{
 		public override string[] DisplayMembers => new[] { "Number", "Date", "Customer.Name", "CustomerPurchaseOrderNumber", "TotalAmount" };
+		public override string[] SearchMembers => new[] { "Number", "Customer.Name", "CustomerPurchaseOrderNumber" };
 	}
 }

@@ -109,7 +109,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.Contains("Line: Activity", AddCustomFields(host));
 			string csv = WriteCsv("Work,Hrs,Rate,Amount,Tax,Day", "CONSULT,2,100,200.00,GST,2024-04-09", "INSTALL || Installation,1.5,80,120.00,GST,2024-04-10");
 			ClientUploadHost.Fill(host.Fields, "Customer", ClientSalesInvoiceUploadTests.BAYSIDE, "Invoice Date", "2024-04-10", "Gross Total", "352.00",
-				"Is Tax Inclusive", "N", "Line Items Index Path", csv,
+				"Is Tax Inclusive", "N", "Monthly Charge For Late Payment", "1.5", "Line Items Index Path", csv,
 				"Line: Activity", "Work", "Line: Hours", "Hrs", "Line: Rate", "Rate", "Line: Total", "Amount", "Line: Tax Code", "Tax", "Line: Date", "Day",
 				"Payment: Account", ClientPurchaseBillUploadTests.CHEQUE_ACCOUNT, "Payment: Date", "2024-04-11", "Payment: Total", "352.00", "Payment: Method", "EFT");
 
@@ -118,7 +118,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			var invoice_uid = host.ReferenceUid("InvoiceUid");
 			var invoice = host.Read<TimeBillingInvoiceService, TimeBillingInvoice>(invoice_uid);
 			Assert.Equal(Guid.Parse(ClientSalesInvoiceUploadTests.BAYSIDE), invoice.Customer.UID);
-			Assert.Equal(352.00m, invoice.TotalAmount);
+			Assert.Equal((352.00m, 1.5), (invoice.TotalAmount, invoice.Terms.MonthlyChargeForLatePayment));
 			Assert.Equal(invoice.Number, host.References.Items.Single(item => item.Id == "InvoiceNumber").Value);
 			var lines = invoice.Lines.ToArray();
 			Assert.Equal(new[] { ClientSalesInvoiceUploadTests.CONSULT, "57925c71-fbc9-57b5-865a-2b47b932108f" }, lines.Select(line => line.Activity.UID.ToString()));

@@ -62,11 +62,21 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		public void APurchaseOrderPickedInItsSearchDialogIsConvertedToABill()
 		{
 			var host = new ClientUploadHost("PurchaseBill", "BillType", "Item", "PayBill", "false");
+			var offered = new string[0];
+			var harbour_orders = -1;
 			DialogDriver.OnNextDialog<PurchaseOrderSearch_Form>(form =>
 			{
+				// Only text members are offered; a link's member is searched as the order's own are.
+				var field_combo = DialogDriver.Find<ComboBox>(form, "fieldComboBox");
+				var grid = DialogDriver.Find<DataGridView>(form, "grid");
+				offered = field_combo.Items.Cast<string>().ToArray();
+				field_combo.SelectedItem = "Supplier.Name";
+				DialogDriver.Find<TextBox>(form, "searchTextBox").Text = "Harbour";
+				DialogDriver.Find<Button>(form, "searchButton").PerformClick();
+				harbour_orders = grid.Rows.Count;
+				field_combo.SelectedItem = "Number";
 				DialogDriver.Find<TextBox>(form, "searchTextBox").Text = "1003";
 				DialogDriver.Find<Button>(form, "searchButton").PerformClick();
-				var grid = DialogDriver.Find<DataGridView>(form, "grid");
 				grid.CurrentCell = grid.Rows[0].Cells[0];
 				DialogDriver.Find<Button>(form, "okButton").PerformClick();
 			});
@@ -77,6 +87,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.Same(ActionResult.True, host.Run());
 
 			var bill = host.Read<ProfessionalBillService, ProfessionalBill>(host.ReferenceUid("BillUid"));
+			Assert.Equal(new[] { "Number", "Supplier.Name" }, offered);
+			Assert.Equal(2, harbour_orders);
 			Assert.Equal("PO-1003", order);
 			Assert.Equal(Guid.Parse("8f495115-18c2-5560-81ce-bfeba886ab29"), bill.Order.UID);
 			Assert.Equal(Guid.Parse("354cdf1e-03c0-5167-91c2-5bf16a47c20e"), bill.Supplier.UID);

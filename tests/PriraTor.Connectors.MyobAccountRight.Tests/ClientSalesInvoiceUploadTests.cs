@@ -29,7 +29,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.Same(ActionResult.Success, host.BuiltinResult);
 			ClientUploadHost.Fill(host.Fields, "Customer", BAYSIDE, "Invoice Date", "2024-04-12", "Customer Purchase Order Number", "BC-801",
 				"Sales Person", SAM_LEE, "Payment Is Due", "InAGivenNumberOfDays", "Balance Due Date", "14", "Invoice Delivery Status", "Email",
-				"Net Total", "100.00", "Tax Total", "10.00", "Gross Total", "110.00", "Is Tax Inclusive", "N");
+				"Net Total", "100.00", "Tax Total", "10.00", "Gross Total", "110.00", "Is Tax Inclusive", "N", "Monthly Charge For Late Payment", "2.5");
 			host.AddSet("Line Items", "Line Item 1", "Line Item", line_field, line_value, "Description", "Fit-out work", "Tax Code", "GST",
 				"Job", "110", "Total", "100.00", "Date", "2024-04-11", "Hours", "2", "Rate", "50", "Ship Quantity", "2", "Unit Price", "50");
 			ClientUploadHost.Fill(host.Fields.FieldSets["Payment"], "Account", ClientPurchaseBillUploadTests.CHEQUE_ACCOUNT, "Date", "2024-04-13", "Total", "110.00", "Method", "Cash");
@@ -41,7 +41,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.Equal(Guid.Parse(BAYSIDE), invoice.Customer.UID);
 			Assert.Equal(Guid.Parse(SAM_LEE), invoice.Salesperson.UID);
 			Assert.Equal(TermsPaymentType.InAGivenNumberOfDays, invoice.Terms.PaymentIsDue);
-			Assert.Equal(14, invoice.Terms.BalanceDueDate);
+			Assert.Equal((14, 2.5), (invoice.Terms.BalanceDueDate, invoice.Terms.MonthlyChargeForLatePayment));
 			Assert.Equal(DocumentAction.Email, invoice.InvoiceDeliveryStatus);
 			Assert.Equal(110m, invoice.TotalAmount);
 			Assert.False(string.IsNullOrEmpty(invoice.Number));

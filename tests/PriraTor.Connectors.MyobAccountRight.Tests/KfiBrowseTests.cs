@@ -87,12 +87,13 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		/// <summary>
 		/// The dialog paths: it opens with the available items, with several primary hits, or empty
 		/// for a search (which keeps the additional filter); the pick, or a cancel, decides the
-		/// result; the dialog's position is kept in the field's setting.
+		/// result; the dialog's position is kept in the field's setting. An additional filter that
+		/// carries a sort leaves the dialog's searches working.
 		/// </summary>
 		[Theory]
 		[InlineData("", "Show Available Items", "", "", "", "4,4", "110", "Harbour St fit-out")]
 		[InlineData("", "Ignore", "substringof('fit', Name)", "", "", "2,2", "120", "Kings Rd fit-out")]
-		[InlineData("", "Show Search Form", "", "IsHeader eq false", "", "0,3", "200", "Maintenance")]
+		[InlineData("", "Show Search Form", "", "IsHeader eq false&$orderby=Name", "", "0,3", "200", "Maintenance")]
 		[InlineData("Show Search Form", "Ignore", "", "", "Kings", "0,1", "120", "Kings Rd fit-out")]
 		[InlineData("Show Available Items", "Ignore", "", "", "", "4,4", null, "Old")]
 		public void DialogBrowseReturnsThePickedJob(string existing_action, string fallback, string primary_query, string search_filter, string search_text, string rows, string pick_number, string expected)

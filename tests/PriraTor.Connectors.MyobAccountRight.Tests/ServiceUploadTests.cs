@@ -81,6 +81,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.Equal((HARBOUR, "HOS-1001", new DateTime(2024, 4, 15), 110m, "Paper"), (bill.Supplier.UID.ToString(), bill.SupplierInvoiceNumber, bill.Date, bill.TotalAmount, bill.JournalMemo));
 			Assert.Equal((linked_uid, GST, MAINTENANCE_JOB), (Line(bill, 0, line_link), Line(bill, 0, "TaxCode.UID"), Line(bill, 0, "Job.UID")));
 			Assert.Equal("00000022", references.Items.Single(reference => reference.Id == "BillNumber").Value);
+			Assert.Equal(bill_type, rig.Read<BillService, Bill>(uid).BillType.ToString());
 			var payment = Assert.Single(rig.ReadAll<SupplierPaymentService, SupplierPayment>());
 			Assert.Equal((HARBOUR, CHEQUE_ACCOUNT, 110m, "Paid"), (payment.Supplier.UID.ToString(), payment.Account.UID.ToString(), payment.AmountPaid, payment.Memo));
 			Assert.Equal((uid, 110m), (payment.Lines.Single().Purchase.UID, payment.Lines.Single().AmountApplied));
@@ -113,7 +114,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 
 			var result = await rig.Upload("SalesInvoice", fields =>
 			{
-				Fill(fields, "Customer", BAYSIDE, "Sales Person", SAM_LEE, "Invoice Date", "2024-04-18", "Customer Purchase Order Number", "BC-900", "Gross Total", "220.00", "Balance Due Date", "14", "Invoice Delivery Status", "Email");
+				Fill(fields, "Customer", BAYSIDE, "Sales Person", SAM_LEE, "Invoice Date", "2024-04-18", "Customer Purchase Order Number", "BC-900", "Gross Total", "220.00", "Balance Due Date", "14", "Invoice Delivery Status", "Email", "Monthly Charge For Late Payment", "1.5");
 				Fill(fields.FieldSets["Line Items"].AddFieldSet("Line Item 1", "Line Item"), line_field, line_value, "Tax Code", "GST", "Total", "220.00");
 				Fill(fields.FieldSets["Payment"], "Account", CHEQUE_ACCOUNT, "Date", "2024-04-25", "Total", "220.00", "Method", "EFT");
 			}, references, "InvoiceType", layout, "PayInvoice", "true");
@@ -128,7 +129,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 				"Service" => rig.Read<ServiceInvoiceService, ServiceInvoice>(uid),
 				_ => rig.Read<TimeBillingInvoiceService, TimeBillingInvoice>(uid),
 			};
-			Assert.Equal((BAYSIDE, SAM_LEE, "BC-900", 220m, 14, DocumentAction.Email), (invoice.Customer.UID.ToString(), invoice.Salesperson.UID.ToString(), invoice.CustomerPurchaseOrderNumber, invoice.TotalAmount, invoice.Terms.BalanceDueDate, invoice.InvoiceDeliveryStatus));
+			Assert.Equal((BAYSIDE, SAM_LEE, "BC-900", 220m, 14, 1.5, DocumentAction.Email), (invoice.Customer.UID.ToString(), invoice.Salesperson.UID.ToString(), invoice.CustomerPurchaseOrderNumber, invoice.TotalAmount, invoice.Terms.BalanceDueDate, invoice.Terms.MonthlyChargeForLatePayment, invoice.InvoiceDeliveryStatus));
 			Assert.Equal((linked_uid, GST), (Line(invoice, 0, line_link), Line(invoice, 0, "TaxCode.UID")));
 			Assert.Equal("00000052", references.Items.Single(reference => reference.Id == "InvoiceNumber").Value);
 			var payment = Assert.Single(rig.ReadAll<CustomerPaymentService, CustomerPayment>());
@@ -177,7 +178,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		}
 
 		[Fact]
-		public async Task AnUploadNamingAMissingSupplierOrAccountIsAnErrorWithTheServersMessage()
+		public async Task AnUploadNamingAMissingSupplierOrAccountFailsWithTheServersMessage()
 		{
 			var rig = new ServiceRig();
 			var bill_references = new DocumentReferences();
@@ -188,9 +189,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 				Fill(fields, "Supplier", MISSING, "Invoice Number", "X-1", "Invoice Date", "2024-04-15", "Gross Total", "11.00");
 				Fill(fields.FieldSets["Line Items"].AddFieldSet("Line Item 1", "Line Item"), "Account", "6-1100", "Tax Code", "GST", "Total", "11.00");
 			}, bill_references, "BillType", "Service");
-			var receipt = await rig.Upload("ReceiveMoney", fields =>
+			var spend = await rig.Upload("SpendMoney", fields =>
 			{
-				Fill(fields, "Desposit To", "Account", "Account", "1-1100", "Date", "2024-04-19");
+				Fill(fields, "Pay From", "Account", "Account", "1-1100", "Date", "2024-04-19");
 				Fill(fields.FieldSets["Lines"].FieldSets["Line[1]"], "Account", MISSING, "Amount", "5.00", "Tax Code", "GST");
 			}, new DocumentReferences());
 
@@ -198,8 +199,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.Contains("There is no Contact/Supplier with UID " + MISSING, bill.Message);
 			Assert.Empty(bill_references.Items);
 			Assert.Single(rig.ReadAll<BillService, Bill>());
-			Assert.Equal(StatusCodes.Failed, receipt.StatusCode);
-			Assert.Contains("There is no GeneralLedger/Account with UID " + MISSING, receipt.Message);
+			Assert.Equal(StatusCodes.Failed, spend.StatusCode);
+			Assert.Contains("There is no GeneralLedger/Account with UID " + MISSING, spend.Message);
 		}
 	}
 }

@@ -478,7 +478,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 					case "Referral Source": sales_invoice.ReferralSource = field.Value; break;
 					case "Invoice Delivery Status": sales_invoice.InvoiceDeliveryStatus = EnumUtil.GetValue<DocumentAction>(field.Value); break;
 					case "Payment Is Due": sales_invoice.Terms.PaymentIsDue = EnumUtil.GetValue<TermsPaymentType>(field.Value); break;
-					case "Monthly Charge For Late Payment": sales_invoice.Terms.MonthlyChargeForLatePayment = StringConverter.ConvertToInteger(field.Value); break;
+					case "Monthly Charge For Late Payment": sales_invoice.Terms.MonthlyChargeForLatePayment = (double)StringConverter.ConvertToDecimal(field.Value); break;
 					case "Balance Due Date": sales_invoice.Terms.BalanceDueDate = StringConverter.ConvertToInteger(field.Value); break;
 					case "Discount Date": sales_invoice.Terms.DiscountDate = StringConverter.ConvertToInteger(field.Value); break;
 					// The value is read as a decimal and cast to double because that is the

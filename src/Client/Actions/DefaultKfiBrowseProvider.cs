@@ -478,25 +478,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             try
             {
                 var query = new ODataQueryBuilder();
-                if (!string.IsNullOrEmpty(browse_options.AdditionSearchFilter))
-                {
-                    // The filter setting may carry a sort after the filter. For example
-                    // "startswith(DisplayID,'2-')&$orderby=Name" becomes the filter
-                    // "startswith(DisplayID,'2-')" ordered by "Name". The delimiter is matched
-                    // without regard to case.
-                    const string ORDER_BY_DELIMITER = "&$orderby=";
-                    var search_filter = browse_options.AdditionSearchFilter;
-                    var order_by_index = search_filter.IndexOf(ORDER_BY_DELIMITER, StringComparison.CurrentCultureIgnoreCase);
-                    if (order_by_index > -1)
-                    {
-                        var order_by_value = search_filter.Substring(order_by_index + ORDER_BY_DELIMITER.Length);
-                        query.OrderBy(order_by_value);
-
-                        search_filter = search_filter.Substring(0, order_by_index);
-                    }
-
-                    AppendFilterToQueryBuilder(context, query, search_filter);
-                }
+                AppendFilterToQueryBuilder(context, query, browse_options.AdditionSearchFilter);
 
                 context.LogDebugMessage(LogLevel.Trace, "Searching for available items");
                 // Unlike the primary query, this lookup never forces a refresh and never pages, so
@@ -655,6 +637,20 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
         static void AppendFilterToQueryBuilder(IContext context, ODataQueryBuilder query_builder, string search_filter)
         {
+            // The filter setting may carry a sort after the filter. For example
+            // "startswith(DisplayID,'2-')&$orderby=Name" becomes the filter
+            // "startswith(DisplayID,'2-')" ordered by "Name". The delimiter is matched
+            // without regard to case.
+            const string ORDER_BY_DELIMITER = "&$orderby=";
+            var order_by_index = search_filter?.IndexOf(ORDER_BY_DELIMITER, StringComparison.CurrentCultureIgnoreCase) ?? -1;
+            if (order_by_index > -1)
+            {
+                var order_by_value = search_filter.Substring(order_by_index + ORDER_BY_DELIMITER.Length);
+                query_builder.OrderBy(order_by_value);
+
+                search_filter = search_filter.Substring(0, order_by_index);
+            }
+
             if (!string.IsNullOrEmpty(search_filter))
             {
                 context.LogDebugMessage(LogLevel.Trace, $"Appending search filter: {search_filter}");

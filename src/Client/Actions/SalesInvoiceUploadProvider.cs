@@ -403,9 +403,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                         invoice.Terms.DiscountForEarlyPayment = (double) field.Value.ConvertToDecimal();
                         break;
                     case "Monthly Charge For Late Payment":
-                        // This is read as an integer, so a fractional value entered in the Decimal
-                        // field is not kept as a fraction.
-                        invoice.Terms.MonthlyChargeForLatePayment = field.Value.ConvertToInteger();
+                        invoice.Terms.MonthlyChargeForLatePayment = (double) field.Value.ConvertToDecimal();
                         break;
                     case "Is Tax Inclusive":
                         invoice.IsTaxInclusive = field.Value.ConvertToBoolean();

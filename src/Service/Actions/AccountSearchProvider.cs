@@ -20,7 +20,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 
 		protected override IEnumerable<Account> SearchItems(ApiClient connection, ODataQueryBuilder odata_builder, bool fetch_all_pages)
 		{
-			// Rows and links are left out because search nodes need only the header fields.
+			// The cache is neither used nor refreshed, so every search asks the server.
 			return connection.GetAccounts(odata_builder.Text, false, false, fetch_all_pages);
 		}
 	}

@@ -20,8 +20,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 
 		protected override IEnumerable<Customer> SearchItems(ApiClient connection, ODataQueryBuilder odata_builder, bool fetch_all_pages)
 		{
-			// Rows and links are left out; fetch_all_pages is true only when Max Results is zero
-			// or less.
+			// The cache is neither used nor refreshed; fetch_all_pages is true only when Max
+			// Results is zero or less.
 			return connection.GetCustomers(odata_builder.Text, false, false, fetch_all_pages);
 		}
 	}

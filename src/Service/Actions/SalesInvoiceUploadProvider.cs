@@ -430,9 +430,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                             invoice.InvoiceDeliveryStatus = EnumUtil.GetValue<DocumentAction>(upload_field.Value);
                             break;
                         case "Monthly Charge For Late Payment":
-                            // Monthly Charge For Late Payment is offered as a decimal field but
-                            // stored as an integer here.
-                            invoice.Terms.MonthlyChargeForLatePayment = StringConverter.ConvertToInteger(upload_field.Value);
+                            invoice.Terms.MonthlyChargeForLatePayment = (double)StringConverter.ConvertToDecimal(upload_field.Value);
                             break;
                         // Balance Due Date and Discount Date are whole-number fields on the terms,
                         // so a value like "30" is converted with ConvertToInteger.

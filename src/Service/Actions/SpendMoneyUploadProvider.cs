@@ -306,16 +306,14 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 }
 
                 // the api call is unsuccessful
-                return new ActionResult(StatusCodes.Processing, error);
+                return new ActionResult(StatusCodes.Failed, error);
             }
             catch (Exception ex)
             {
                 // Any failure in the conversions, lookups or insert ends up here, and nothing has
                 // been posted unless the insert itself already succeeded.
                 context.LogException(LogLevel.Error, ex);
-                // Conversion and lookup errors are reported with the Processing status, just like
-                // a failed insert, rather than as a distinct error status.
-                return new ActionResult(StatusCodes.Processing, "UploadDocumentAsync Ex: " + ex.Message);
+                return new ActionResult(StatusCodes.Failed, "UploadDocumentAsync Ex: " + ex.Message);
             }
         }
 

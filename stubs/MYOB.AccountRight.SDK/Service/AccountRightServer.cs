@@ -221,6 +221,10 @@ namespace MYOB.AccountRight.SDK.Service
 				var record = JObject.FromObject(entity, _json);
 				var uid = entity.UID == Guid.Empty ? Guid.NewGuid() : entity.UID;
 				record["UID"] = uid.ToString();
+				// The layout is the route's: what is posted to Purchase/Bill/Item is an Item bill (BillType).
+				var segments = route.Split('/');
+				if (segments.Length == 3)
+					record[segments[1] + "Type"] = segments[2];
 				if (entity.GetType().GetProperty("Number")?.PropertyType == typeof(string) && string.IsNullOrEmpty(record.Value<string>("Number")))
 					record["Number"] = NextNumber(file, route);
 				if (FindRecord(file, new[] { "" }, uid) != null)
