@@ -53,6 +53,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.True(connector.GetOrCreateClient(context, connection, out var again));
 			Assert.Same(first.ApiSession, again.ApiSession);
 			Assert.Equal("Clearwater Trading", first.CompanyFile.Name);
+			connection.SetValue("CompanyFile", TestHost.KESTREL);
+			connection.SetValue("Password", "kestrel");
+			Assert.True(connector.GetOrCreateClient(context, connection, out var kestrel));
+			Assert.NotSame(first.ApiSession, kestrel.ApiSession);
 
 			Assert.Equal(ActionResult.OK, connector.Heartbeat(context));
 			Assert.Equal(ActionResult.OK, connector.Load(context));

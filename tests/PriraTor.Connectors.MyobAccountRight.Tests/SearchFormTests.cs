@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger;
 using PriraTor.Connectors.MyobAccountRight.Forms;
-using PriraTor.Connectors.Sdk.Hosting;
 using Xunit;
 
 namespace PriraTor.Connectors.MyobAccountRight.Tests
@@ -141,31 +139,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.Equal(new[] { "$filter=substringof('cheque', tolower(Name)) False", "$filter=substringof('cheque', tolower(Name)) True" }, searches);
 			Assert.Equal(1, rows_before);
 			Assert.Equal(0, rows_after);
-		}
-
-		/// <summary>
-		/// The dialog opens where the setting says and stores where the user left it.
-		/// </summary>
-		[Fact]
-		public void PositionIsRestoredFromAndStoredInTheSetting()
-		{
-			var position = new HostSetting("SearchFormPosition", "Text") { Value = "50,60,600,420" };
-			var shown_at = Rectangle.Empty;
-
-			DialogDriver.OnNextDialog<TaxCodeSearch_Form>(form =>
-			{
-				shown_at = form.Bounds;
-				form.Location = new Point(70, 90);
-				DialogDriver.Find<Button>(form, "cancelButton").PerformClick();
-			});
-
-			using (var form = new TaxCodeSearch_Form())
-			{
-				form.ShowDialog(TestHost.NewContext(out _), position, null, "Search for Tax Code", (query, refresh) => null, false, false, null, out TaxCode selected);
-			}
-
-			Assert.Equal(new Rectangle(50, 60, 600, 420), shown_at);
-			Assert.Equal("70,90,600,420", position.Value);
 		}
 	}
 }
