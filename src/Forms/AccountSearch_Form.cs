@@ -18,6 +18,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 		const string TAX_CODE_FIELD = "TaxCode.Code";
 		const string DESCRIPTION_FIELD = "Description";
 
+		// One bold font serves every header row, and the form disposes it.
+		private Font _headerFont;
+
 		public AccountSearch_Form() : base() {
 			InitializeComponent();
 		}
@@ -42,9 +45,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			// Header accounts are bolded in every cell so they stand out from postable accounts.
 			if (account.IsHeader)
 			{
+				_headerFont = _headerFont ?? new Font(row.InheritedStyle.Font, FontStyle.Bold);
 				foreach (var cell in row.Cells)
 				{
-					((DataGridViewCell)cell).Style.Font = new Font(row.InheritedStyle.Font, FontStyle.Bold);
+					((DataGridViewCell)cell).Style.Font = _headerFont;
 				}
 			}
 		}

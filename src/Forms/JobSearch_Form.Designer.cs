@@ -17,6 +17,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			{
 				components.Dispose();
 			}
+			if (disposing)
+			{
+				_headerFont?.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 

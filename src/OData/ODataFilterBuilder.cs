@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace PriraTor.Connectors.MyobAccountRight.OData
@@ -151,13 +152,14 @@ namespace PriraTor.Connectors.MyobAccountRight.OData
 
 		public void WriteValue(decimal value)
 		{
-			// The M and d suffixes mark decimal and double literals: 12.5m becomes 12.5M.
-			_stringBuilder.Append($"{value}M");
+			// The M and d suffixes mark decimal and double literals: 12.5m becomes 12.5M, with a
+			// point whatever the machine's culture.
+			_stringBuilder.Append(value.ToString(CultureInfo.InvariantCulture) + "M");
 		}
 
 		public void WriteValue(double value)
 		{
-			_stringBuilder.Append($"{value}d");
+			_stringBuilder.Append(value.ToString(CultureInfo.InvariantCulture) + "d");
 		}
 
 		public void WriteValue(DateTime value)

@@ -57,23 +57,31 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		}
 
 		[Fact]
-		public void ALineActivityIsPickedInTheActivitySearchDialog()
+		public void TheSalesPersonAndALineActivityArePickedInTheirSearchDialogs()
 		{
 			var host = new ClientUploadHost("SalesInvoice", "InvoiceType", "Time Billing");
 			var line = host.AddSet("Line Items", "Line Item 1", "Line Item");
-			DialogDriver.OnNextDialog<ActivitySearch_Form>(form =>
-			{
-				DialogDriver.Find<ComboBox>(form, "fieldComboBox").SelectedItem = "Name";
-				DialogDriver.Find<TextBox>(form, "searchTextBox").Text = "Consult";
-				DialogDriver.Find<Button>(form, "searchButton").PerformClick();
-				var grid = DialogDriver.Find<DataGridView>(form, "grid");
-				grid.CurrentCell = grid.Rows[0].Cells[0];
-				DialogDriver.Find<Button>(form, "okButton").PerformClick();
-			});
+			DialogDriver.OnNextDialog<ContactSearch_Form>(form => PickFirstByName(form, "Sam"));
+			string sales_person = "";
+
+			Assert.Same(ActionResult.Success, host.Browse(host.Fields, "Sales Person", ref sales_person));
+			Assert.Equal(SAM_LEE, sales_person);
+
+			DialogDriver.OnNextDialog<ActivitySearch_Form>(form => PickFirstByName(form, "Consult"));
 			string value = "";
 
 			Assert.Same(ActionResult.Success, host.Browse(line, "Activity", ref value));
 			Assert.Equal(CONSULT, value);
+		}
+
+		private static void PickFirstByName(Form form, string name)
+		{
+			DialogDriver.Find<ComboBox>(form, "fieldComboBox").SelectedItem = "Name";
+			DialogDriver.Find<TextBox>(form, "searchTextBox").Text = name;
+			DialogDriver.Find<Button>(form, "searchButton").PerformClick();
+			var grid = DialogDriver.Find<DataGridView>(form, "grid");
+			grid.CurrentCell = grid.Rows[0].Cells[0];
+			DialogDriver.Find<Button>(form, "okButton").PerformClick();
 		}
 
 		internal static void AssertPaid(ClientUploadHost host, Guid invoice_uid, decimal amount)

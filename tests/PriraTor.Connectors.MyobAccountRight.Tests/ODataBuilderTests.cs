@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using PriraTor.Connectors.MyobAccountRight.OData;
 using Xunit;
 
@@ -23,8 +24,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		}
 
 		[Fact]
-		public void FilterEscapesQuotesAndTypesLiterals()
+		public void FilterEscapesQuotesAndTypesLiteralsWithAPointInAnyCulture()
 		{
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 			var filter = new ODataFilterBuilder();
 			filter.WriteValue("O'Brien");
 			filter.WriteLogicalOperator(LogicalOperators.NotEqual);
@@ -37,6 +40,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			filter.WriteValue((object)new DateTime(2024, 3, 1, 9, 30, 45));
 			filter.WriteLogicalOperator(LogicalOperators.Or);
 			filter.WriteValue((object)null);
+			CultureInfo.CurrentCulture = culture;
 
 			Assert.Equal("$filter='O''Brien' ne 12.5M ge 1.5d lt guid'0b5f6a3e-1b2c-4d5e-8f90-123456789abc'"
 				+ " le datetime'2024-03-01T09:30' or null", filter.Text);

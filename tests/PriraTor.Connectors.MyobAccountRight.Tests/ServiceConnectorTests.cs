@@ -28,9 +28,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		}
 
 		[Fact]
-		public async Task CheckUserAuthOnTheCloudTakesTheOAuthTokenAndWithoutOneAsksForInteractiveAuthorisation()
+		public async Task CheckUserAuthOnTheCloudTakesTheOAuthTokenAndThePasswordAndWithoutATokenAsksForInteractiveAuthorisation()
 		{
-			var rig = new ServiceRig("ServiceURL", CLOUD_URL, "DeveloperKey", "developer-key", "RedirectUri", "http://localhost/callback");
+			var rig = new ServiceRig("ServiceURL", CLOUD_URL, "DeveloperKey", "developer-key", "RedirectUri", "http://localhost/callback", "CompanyFile", TestHost.KESTREL, "Password", "kestrel");
 
 			var without = rig.Connector.CheckUserAuth(rig.Context, rig.Connection, rig.Authorisation);
 			var token = await OAuthUtil.ShowLoginWindowAndGetAccessTokenAsync(rig.Context, new OAuthClient { ClientId = "developer-key" }, null, null, null);

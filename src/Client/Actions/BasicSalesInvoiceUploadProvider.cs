@@ -384,7 +384,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 				context.LogDebugMessage(LogLevel.Debug, $"Invoice number = { invoice.Number }");
 				// These references give later steps the invoice number and UID to work from.
 				document_references.Add("InvoiceNumber", "Invoice Number", invoice.Number, invoice.Number, invoice.Number, DocumentReferenceTypes.String);
-				document_references.Add("InvoiceUid", "Invoice UID", uid.ToString(), uid.ToString(), uid.ToString(), DocumentReferenceTypes.Number);
+				document_references.Add("InvoiceUid", "Invoice UID", uid.ToString(), uid.ToString(), uid.ToString(), DocumentReferenceTypes.GUID);
 
 				#region Pay bill if required
 

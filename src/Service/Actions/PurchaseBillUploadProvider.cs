@@ -188,7 +188,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                     return new ActionResult(StatusCodes.INTERNAL_ERROR, message);
                 }
                 context.LogDebugMessage(LogLevel.DIAGNOSE, $"Purchase bill number = {upload_pi.Number}");
-                document_references.Add("BillNumber", "Bill Number", upload_pi.Number, upload_pi.Number, upload_pi.Number, DocumentReferenceTypes.URL);
+                document_references.Add("BillNumber", "Bill Number", upload_pi.Number, upload_pi.Number, upload_pi.Number, DocumentReferenceTypes.TEXT);
                 document_references.Add("BillUid", "Bill UID", uid.ToString(), uid.ToString(), uid.ToString(), DocumentReferenceTypes.TEXT);
 
                 // If the bill is flagged for auto payment - attempt to pay it

@@ -30,7 +30,6 @@ namespace PriraTor.Connectors.Sdk.Client.Actions.Upload
 		Default,
 		GUID,
 		String,
-		Number,
 		DocumentMetaData,
 		Internal,
 		Index,

@@ -23,7 +23,6 @@ namespace PriraTor.Connectors.Sdk.Service.Actions.Upload
 	/// </summary>
 	public enum DocumentReferenceTypes
 	{
-		URL,
 		TEXT,
 		String,
 		UserDefined,
