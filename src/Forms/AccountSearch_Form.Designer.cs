@@ -17,10 +17,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			{
 				components.Dispose();
 			}
-			if (disposing)
-			{
-				_headerFont?.Dispose();
-			}
 			base.Dispose(disposing);
 		}
 

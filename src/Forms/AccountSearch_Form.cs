@@ -18,9 +18,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 		const string TAX_CODE_FIELD = "TaxCode.Code";
 		const string DESCRIPTION_FIELD = "Description";
 
-		// One bold font serves every header row, and the form disposes it.
-		private Font _headerFont;
-
 		public AccountSearch_Form() : base() {
 			InitializeComponent();
 		}
@@ -45,10 +42,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			// Header accounts are bolded in every cell so they stand out from postable accounts.
 			if (account.IsHeader)
 			{
-				_headerFont = _headerFont ?? new Font(row.InheritedStyle.Font, FontStyle.Bold);
 				foreach (var cell in row.Cells)
 				{
-					((DataGridViewCell)cell).Style.Font = _headerFont;
+					((DataGridViewCell)cell).Style.Font = BoldFont(row);
 				}
 			}
 		}

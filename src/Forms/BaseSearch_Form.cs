@@ -35,6 +35,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 		private SearchDelegate _search;
 		private bool _serverAllowsToLower;
 
+		// One bold font serves every header row, and the form disposes it.
+		private Font _boldFont;
+
 		public BaseSearch_Form()
 		{
 			_fieldComboBox = new ComboBox { Name = "fieldComboBox", DropDownStyle = ComboBoxStyle.DropDownList, Width = 120 };
@@ -102,6 +105,23 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 		/// </summary>
 		protected virtual void ItemAddedToGrid(object item, DataGridViewRow row)
 		{
+		}
+
+		/// <summary>
+		/// The row's font in bold, for header rows; made once and disposed with the form.
+		/// </summary>
+		protected Font BoldFont(DataGridViewRow row)
+		{
+			return _boldFont = _boldFont ?? new Font(row.InheritedStyle.Font, FontStyle.Bold);
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				_boldFont?.Dispose();
+			}
+			base.Dispose(disposing);
 		}
 
 		/// <summary>

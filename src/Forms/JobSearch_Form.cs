@@ -19,9 +19,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 		const string CONTACT_FIELD = "Contact";
 		const string DESCRIPTION_FIELD = "Description";
 
-		// One bold font serves every header row, and the form disposes it.
-		private Font _headerFont;
-
 		public JobSearch_Form() : base() {
 			InitializeComponent();
 		}
@@ -70,10 +67,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 
 			if (IsJobHeader(job))
 			{
-				_headerFont = _headerFont ?? new Font(row.InheritedStyle.Font, FontStyle.Bold);
 				foreach (var cell in row.Cells)
 				{
-					((DataGridViewCell)cell).Style.Font = _headerFont;
+					((DataGridViewCell)cell).Style.Font = BoldFont(row);
 				}
 			}
 		}
