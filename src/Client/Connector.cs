@@ -160,12 +160,17 @@ namespace PriraTor.Connectors.MyobAccountRight.Client {
 
                 switch (e.CurrentSetting.Id) {
                     case "CompanyFile": {
-                        // This runs before any session is opened, so a malformed stored value
-                        // fails here and the catch cancels the browse. The returned selector is
-                        // not used.
-                        ParseCompanyFile(
-                            e.Context,
-                            action_settings.Params.CompanyFile);
+                        // This runs before any session is opened. The returned selector is not
+                        // used, so an empty or malformed stored value is only logged and the
+                        // chooser below still opens to replace it.
+                        try {
+                            ParseCompanyFile(
+                                e.Context,
+                                action_settings.Params.CompanyFile);
+                        }
+                        catch (Exception ex) {
+                            e.Context.LogException(LogLevel.Warning, ex, false);
+                        }
 
                         ClientApiSession client_session = GetOrCreateApiSession(e.Context, action_settings);
 

@@ -68,7 +68,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		[Fact]
 		public void CompanyFileBrowseListsTheServersFilesAndStoresThePick()
 		{
-			ClientHost.Start(out _, out var context, out var connection, "CompanyFile", "");
+			// A stored id that is not a GUID is replaced by the pick.
+			ClientHost.Start(out _, out var context, out var connection, "CompanyFile", "Kestrel Consulting||53765f96");
 			var listed = new List<string>();
 
 			DialogDriver.OnNextDialog<CompanyFileSearch_Form>(form =>
@@ -89,14 +90,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 			Assert.False(picked.Cancel);
 			Assert.Equal(new[] { "Clearwater Trading", "Kestrel Consulting" }, listed);
 			Assert.Equal(TestHost.KESTREL, connection["CompanyFile"].Value);
-
-			// A stored id that is not a GUID stops the browse before any dialog opens.
-			connection.SetValue("CompanyFile", "Kestrel Consulting||53765f96");
-			var refused = connection.Browse("CompanyFile", context);
-
-			Assert.True(refused.Cancel);
-			Assert.Equal("Kestrel Consulting||53765f96", connection["CompanyFile"].Value);
-			Assert.Contains("GUID", Assert.Single(context.UserErrorMessages), System.StringComparison.OrdinalIgnoreCase);
 		}
 
 		/// <summary>
