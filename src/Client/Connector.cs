@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 using MYOB.AccountRight.SDK;
 using MYOB.AccountRight.SDK.Contracts;
@@ -22,8 +21,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Client {
         public string DisplayName { get; } = "MYOB AccountRight";
         public string Description { get; } = "PriraTor Connector for MYOB AccountRight";
         public string DocumentationPath { get; } = "PriraTor_MYOB_AccountRight_User_Guide.pdf";
-
-        private readonly List<ClientApiSession> _apiServer = new List<ClientApiSession>();
 
         public void RegisterActions(IContext context, IConnectorActions actions) {
             // Each provider gets this connector so it can call GetOrCreateClient. Several upload
@@ -155,8 +152,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Client {
         private void OnSettingBrowsing(object sender, SettingBrowsingEventArgs e) {
             
             try {
-                Settings action_settings = new Settings();
-                action_settings.Load(e.ConnectionSettings);
+                Settings settings = new Settings();
+                settings.Load(e.ConnectionSettings);
 
                 switch (e.CurrentSetting.Id) {
                     case "CompanyFile": {
@@ -166,13 +163,13 @@ namespace PriraTor.Connectors.MyobAccountRight.Client {
                         try {
                             ParseCompanyFile(
                                 e.Context,
-                                action_settings.Params.CompanyFile);
+                                settings.Params.CompanyFile);
                         }
                         catch (Exception ex) {
                             e.Context.LogException(LogLevel.Warning, ex, false);
                         }
 
-                        ClientApiSession client_session = GetOrCreateApiSession(e.Context, action_settings);
+                        ClientApiSession client_session = GetOrCreateApiSession(e.Context, settings);
 
                         // OK Get the List 
                         using (CompanyFileSearch_Form form = new CompanyFileSearch_Form()) {
@@ -191,12 +188,12 @@ namespace PriraTor.Connectors.MyobAccountRight.Client {
                         break;
                     }
 
-                    case "AuthorisationToken": {
+                    case Settings.AUTHORISATION_TOKEN: {
 
                         // Interactive sign-in is offered only for the authorization-code grant.
                         // Any other type cancels the browse after logging the reason for both the
                         // debug log and the user.
-                        if (action_settings.Params.AuthorisationType != GrantTypes.AuthorizationCode) {
+                        if (settings.Params.AuthorisationType != GrantTypes.AuthorizationCode) {
                             e.Context.LogDebugMessage(LogLevel.Warning, "Authorisation Token can only be set with a 'Authorisation Code' Authorisation Type");
                             e.Context.LogUserErrorMessage("Authorisation Token can only be set with a 'Authorisation Code' Authorisation Type");
                             e.Cancel = true;
@@ -205,8 +202,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Client {
 
                         Token token = ClientApiSession.GetAccessTokenWithLoginWindow(
                             e.Context, 
-                            action_settings.Params, 
-                            action_settings.LoginFormPosition);
+                            settings.Params, 
+                            settings.LoginFormPosition);
 
                         // The token is stored as the setting's new value in serialized form.
                         // Settings.Load later reads it through the AuthorisationToken key when a
@@ -235,21 +232,21 @@ namespace PriraTor.Connectors.MyobAccountRight.Client {
             client = null;
 
             try {
-                Settings action_settings = new Settings();
-                action_settings.Load(connection_settings);
+                Settings settings = new Settings();
+                settings.Load(connection_settings);
 
                 CompanySelector company_selector = ParseCompanyFile(
                     context,
-                    action_settings.Params.CompanyFile);
+                    settings.Params.CompanyFile);
 
-                ClientApiSession client_session = GetOrCreateApiSession(context, action_settings);
+                ClientApiSession client_session = GetOrCreateApiSession(context, settings);
                 // Resolves the parsed selector against the session's company files. The username
                 // and password below are company-file credentials, separate from the OAuth
                 // sign-in.
                 CompanyFile company_file = client_session.GetCompanyFile(company_selector);
 
                 context.LogDebugMessage(LogLevel.Info, "Creating AccountRight API Client");
-                CompanyFileCredentials credentials = new CompanyFileCredentials(action_settings.Params.Username, action_settings.Params.Password);
+                CompanyFileCredentials credentials = new CompanyFileCredentials(settings.Params.Username, settings.Params.Password);
 
                 client = new ApiClient(
                     context,

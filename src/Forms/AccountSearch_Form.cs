@@ -29,7 +29,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 
         protected override void ItemAddedToGrid(object item, DataGridViewRow row)
 		{
-			var account = (item as Account);
+			var account = item as Account;
 
 			// Level 1 accounts stay flush left. Each deeper level adds four spaces, so level 3
 			// gets eight.

@@ -18,7 +18,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 	internal partial class CompanyFileSearch_Form : BaseSearch_Form
 	{
 		private IContext _context;
-		private ClientApiSession _server;
+		private ClientApiSession _session;
 
 		public CompanyFileSearch_Form() : base() 
 		{
@@ -29,9 +29,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 		/// Loads the initial list with an empty filter, then opens the shared dialog with
 		/// SearchCompanyFiles as the callback for later searches.
 		/// </summary>
-		public DialogResult ShowDialog(IContext context, IWin32Window owner, ClientApiSession server, out CompanyFile selection)
+		public DialogResult ShowDialog(IContext context, IWin32Window owner, ClientApiSession session, out CompanyFile selection)
 		{
-			_server = server;
+			_session = session;
 			_context = context;
 
 			var items = SearchCompanyFiles(new ODataQueryBuilder(), false);
@@ -68,7 +68,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 
 				// force_refresh is ignored; the company file list is fetched from the server on
 				// every search.
-				var company_files = _server.GetCompanyFiles();
+				var company_files = _session.GetCompanyFiles();
 
 				_context.LogDebugMessage(LogLevel.Trace, "Applying OData filter '" + filter + "' to company files");
 

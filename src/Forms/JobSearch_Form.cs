@@ -42,7 +42,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Forms
 			if (job == null)
 				return 0;
 
-			return job.Number.ToString().TrimEnd(new char[] { '0' }).Length;
+			return job.Number.TrimEnd(new char[] { '0' }).Length;
 		}
 
 		private static bool IsJobHeader(Job job)

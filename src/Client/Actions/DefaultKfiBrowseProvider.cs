@@ -89,7 +89,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             public PrimaryQueryResultTypes ResultType { get; set; }
             public PrimaryQueryFallbackActions FallbackAction { get; set; }
             public ExistingValueActions ExistingValueAction { get; set; }
-            public string AdditionSearchFilter { get; set; }
+            public string AdditionalSearchFilter { get; set; }
             public bool DisplayAsList { get; set; }
             public string DisplayValueFormat { get; set; }
             public string HiddenValueFormat { get; set; }
@@ -310,7 +310,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 ResultType = EnumUtil.GetValue<PrimaryQueryResultTypes>(kfi_field_settings[PRIMARY_QUERY_RESULT_TYPE].Value),
                 FallbackAction = EnumUtil.GetValue<PrimaryQueryFallbackActions>(kfi_field_settings[PRIMARY_QUERY_FALLBACK_ACTION].Value),
                 ExistingValueAction = EnumUtil.GetValue<ExistingValueActions>(kfi_field_settings[EXISTING_VALUE_ACTION].Value),
-                AdditionSearchFilter = context.ReplacePlaceholders(kfi_field_settings[ADDITIONAL_SEARCH_FILTER].Value),
+                AdditionalSearchFilter = context.ReplacePlaceholders(kfi_field_settings[ADDITIONAL_SEARCH_FILTER].Value),
                 DisplayValueFormat = kfi_field_settings[DISPLAY_VALUE_FORMAT].Value,
                 HiddenValueFormat = kfi_field_settings[HIDDEN_VALUE_FORMAT].Value,
                 DisplayAsList = kfi_field_settings[DISPLAY_AS_LIST].Checked,
@@ -321,7 +321,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
         static ActionResult PerformFieldBrowseOrLookup(IContext context, ApiClient connection, BrowseOptions browse_options, List<string> display_values, List<string> hidden_values)
         {
-            var values = (IEnumerable<object>)null;
+            IEnumerable<object> values = null;
 
             // If no case below matches, result stays Cancel and the output lists are left as they
             // were.
@@ -390,7 +390,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
             try
             {
-                var found_items = (IEnumerable<object>)null;
+                IEnumerable<object> found_items = null;
                 if (!string.IsNullOrEmpty(browse_options.PrimaryQuery))
                 {
                     var query = new ODataQueryBuilder();
@@ -478,7 +478,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             try
             {
                 var query = new ODataQueryBuilder();
-                AppendFilterToQueryBuilder(context, query, browse_options.AdditionSearchFilter);
+                AppendFilterToQueryBuilder(context, query, browse_options.AdditionalSearchFilter);
 
                 context.LogDebugMessage(LogLevel.Trace, "Searching for available items");
                 // Unlike the primary query, this lookup never forces a refresh and never pages, so
@@ -488,7 +488,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 // same items pre-fill the search form and only the one the user picks is returned.
                 if (browse_options.DisplayAsList)
                 {
-                    context.LogDebugMessage(LogLevel.Trace, $"Returning results as list");
+                    context.LogDebugMessage(LogLevel.Trace, "Returning results as list");
 
                     selected_items = found_items;
                     return ActionResult.Success;
@@ -604,18 +604,16 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                     // outside it.
                     BaseSearch_Form.SearchDelegate search_method = (query_builder, force_refresh) =>
                     {
-                        AppendFilterToQueryBuilder(context, query_builder, browse_options.AdditionSearchFilter);
+                        AppendFilterToQueryBuilder(context, query_builder, browse_options.AdditionalSearchFilter);
 
                         return LookupItems(context, connection, browse_options, query_builder.Text, force_refresh, false);
                     };
-
-                    var use_cache = browse_options.UseCache;
 
                     context.LogDebugMessage(LogLevel.Trace, $"Showing {search_form.GetType().Name}");
 
                     // The hidden SearchFormPosition setting is passed so the form can restore and
                     // store its position between uses.
-                    if (search_form.ShowDialog(context, browse_options.SearchFormPosition, context.OwnerWindow, search_form_title, search_method, use_cache, connection.ServerAllowsToLowerMethod, initial_search_results, out object selected_item) == DialogResult.OK)
+                    if (search_form.ShowDialog(context, browse_options.SearchFormPosition, context.OwnerWindow, search_form_title, search_method, browse_options.UseCache, connection.ServerAllowsToLowerMethod, initial_search_results, out object selected_item) == DialogResult.OK)
                     {
                         // The form returns one object, so a dialog selection always produces
                         // exactly one item.
@@ -675,67 +673,67 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
         /// fetch_all_pages are passed through unchanged, and browse_options.UseCache decides
         /// whether cached data may answer.
         /// </summary>
-        static IEnumerable<object> LookupItems(IContext context, ApiClient connection, BrowseOptions browse_options, string odata_filter, bool force_refresh, bool fetch_all_pages)
+        static IEnumerable<object> LookupItems(IContext context, ApiClient connection, BrowseOptions browse_options, string odata_query, bool force_refresh, bool fetch_all_pages)
         {
-            context.LogDebugMessage(LogLevel.Trace, $"Executing query: {odata_filter}");
+            context.LogDebugMessage(LogLevel.Trace, $"Executing query: {odata_query}");
 
             IEnumerable<object> items;
             switch (browse_options.LookupType)
             {
                 case LookupTypes.Activity:
-                    items = connection.GetActivities(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetActivities(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.Account:
-                    items = connection.GetAccounts(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetAccounts(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.Category:
-                    items = connection.GetCategories(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetCategories(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.Currency:
-                    items = connection.GetCurrencies(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetCurrencies(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.Customer:
-                    items = connection.GetCustomers(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetCustomers(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.Employee:
-                    items = connection.GetEmployees(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetEmployees(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.InventoryItem:
-                    items = connection.GetItems(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetItems(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.Job:
-                    items = connection.GetJobs(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetJobs(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.PurchaseBill:
-                    items = connection.GetPurchaseBills(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetPurchaseBills(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.PurchaseOrder:
-                    items = connection.GetPurchaseOrders(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetPurchaseOrders(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.SaleInvoice:
-                    items = connection.GetSaleInvoices(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetSaleInvoices(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.SaleOrder:
-                    items = connection.GetSaleOrders(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetSaleOrders(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.Supplier:
-                    items = connection.GetSuppliers(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetSuppliers(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 case LookupTypes.TaxCode:
-                    items = connection.GetTaxCodes(odata_filter, browse_options.UseCache, force_refresh, fetch_all_pages);
+                    items = connection.GetTaxCodes(odata_query, browse_options.UseCache, force_refresh, fetch_all_pages);
                     break;
 
                 // Unreachable for values produced by LookupTypeFromBrowseMode. Any new LookupTypes
@@ -818,7 +816,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
         static string GetObjectPropertyValueString(IContext context, object input_object, string property_name)
         {
-            var value = (object)null;
+            object value = null;
             try
             {
                 // A missing property or a failed read is only logged. The placeholder then becomes

@@ -64,7 +64,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
         /// LookupTypeFromName; changing one text without the other makes that choice fail at
         /// validation time.
         /// </summary>
-        private readonly string[] BROWSE_MODES = new[]
+        private readonly string[] LOOKUP_MODES = new[]
             {
                 SELECT_ACTIVITY,
                 SELECT_ACCOUNT,
@@ -104,7 +104,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 "Select the type of lookup to perform",
                 ConnectorEditModes.Editable,
                 SELECT_ACCOUNT,
-                BROWSE_MODES);
+                LOOKUP_MODES);
 
             validation_settings.AddTextSetting(LOOKUP_QUERY, "Lookup Query",
                 "Specify an ODATA filter string to be used to find an object of the specified lookup type. The following query can be used to lookup a supplier by ABN where Field1 contains the ABN number: \"BuyingDetails/ABN eq '<<F1>>'\".");
@@ -155,7 +155,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 // configuration error rather than run.
                 if (string.IsNullOrEmpty(lookup_query))
                 {
-                    context.LogDebugMessage(LogLevel.Errors, $"Validation lookup must not be blank");
+                    context.LogDebugMessage(LogLevel.Errors, "Validation lookup must not be blank");
                     validation_errors.Add("Validation lookup must not be blank");
                     return ActionResult.Error;
                 }
@@ -165,7 +165,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 var query = new ODataQueryBuilder();
                 query.Filter.Write(lookup_query);
 
-                context.LogDebugMessage(LogLevel.Debug, $"Executing validation lookup");
+                context.LogDebugMessage(LogLevel.Debug, "Executing validation lookup");
 
                 // values_to_validate is not read here; the outcome depends only on the filter
                 // after placeholder substitution.
@@ -175,7 +175,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 // is invalid. Null entries in the results are ignored in both modes, so a lookup
                 // that returns only nulls counts as "no match".
                 if (validation_mode == ValidationModes.FailWhenExists)
-                    is_valid = results.NonNull().Any() == false;
+                    is_valid = !results.NonNull().Any();
                 else
                     is_valid = results.NonNull().Any();
 
@@ -193,52 +193,52 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
         /// Dispatches to the client call for the chosen record kind. use_cache is passed through so
         /// each call can reuse data from the server instead of issuing another API request.
         /// </summary>
-        private static IEnumerable<object> LookupItems(IContext context, ApiClient connection, LookupTypes lookup_type, string odata_filter, bool use_cache)
+        private static IEnumerable<object> LookupItems(IContext context, ApiClient connection, LookupTypes lookup_type, string odata_query, bool use_cache)
         {
-            context.LogDebugMessage(LogLevel.Debug, $"Executing query: {odata_filter}");
+            context.LogDebugMessage(LogLevel.Debug, $"Executing query: {odata_query}");
 
-            var results = default(IEnumerable<object>);
+            IEnumerable<object> results;
 
             switch (lookup_type)
             {
                 case LookupTypes.Activity:
-                    results = connection.GetActivities(odata_filter, use_cache);
+                    results = connection.GetActivities(odata_query, use_cache);
                     break;
                 case LookupTypes.Account:
-                    results = connection.GetAccounts(odata_filter, use_cache);
+                    results = connection.GetAccounts(odata_query, use_cache);
                     break;
                 case LookupTypes.Category:
-                    results = connection.GetCategories(odata_filter, use_cache);
+                    results = connection.GetCategories(odata_query, use_cache);
                     break;
                 case LookupTypes.Customer:
-                    results = connection.GetCustomers(odata_filter, use_cache);
+                    results = connection.GetCustomers(odata_query, use_cache);
                     break;
                 case LookupTypes.Employee:
-                    results = connection.GetEmployees(odata_filter, use_cache);
+                    results = connection.GetEmployees(odata_query, use_cache);
                     break;
                 case LookupTypes.InventoryItem:
-                    results = connection.GetItems(odata_filter, use_cache);
+                    results = connection.GetItems(odata_query, use_cache);
                     break;
                 case LookupTypes.Job:
-                    results = connection.GetJobs(odata_filter, use_cache);
+                    results = connection.GetJobs(odata_query, use_cache);
                     break;
                 case LookupTypes.PurchaseBill:
-                    results = connection.GetPurchaseBills(odata_filter, use_cache);
+                    results = connection.GetPurchaseBills(odata_query, use_cache);
                     break;
                 case LookupTypes.PurchaseOrder:
-                    results = connection.GetPurchaseOrders(odata_filter, use_cache);
+                    results = connection.GetPurchaseOrders(odata_query, use_cache);
                     break;
                 case LookupTypes.SaleInvoice:
-                    results = connection.GetSaleInvoices(odata_filter, use_cache);
+                    results = connection.GetSaleInvoices(odata_query, use_cache);
                     break;
                 case LookupTypes.SaleOrder:
-                    results = connection.GetSaleOrders(odata_filter, use_cache);
+                    results = connection.GetSaleOrders(odata_query, use_cache);
                     break;
                 case LookupTypes.Supplier:
-                    results = connection.GetSuppliers(odata_filter, use_cache);
+                    results = connection.GetSuppliers(odata_query, use_cache);
                     break;
                 case LookupTypes.TaxCode:
-                    results = connection.GetTaxCodes(odata_filter, use_cache);
+                    results = connection.GetTaxCodes(odata_query, use_cache);
                     break;
                 default:
                     // Only reachable if a LookupTypes member is added without a matching case
@@ -255,7 +255,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
         /// <summary>
         /// Maps the display text stored by the Lookup Type setting to a LookupTypes value. The
-        /// match is exact and case-sensitive, so every entry in BROWSE_MODES needs a case here or
+        /// match is exact and case-sensitive, so every entry in LOOKUP_MODES needs a case here or
         /// validation throws.
         /// </summary>
         private static LookupTypes LookupTypeFromName(string lookup_type_name)
