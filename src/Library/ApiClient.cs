@@ -824,7 +824,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
                     case ' ':
                         if(!within_single_quotes)
                         {
-                            // Remove all leading and trailing spaces, but be carefult not to remove extra internal spaces
+                            // Remove all leading and trailing spaces, but be careful not to remove extra internal spaces
                             int j = i + 1;
                             // j stays fixed while characters are removed, because each Remove
                             // shifts the next character into position j. Any run of spaces after
@@ -882,19 +882,19 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         /// The GetRange, Get and Insert wrappers route every SDK call through BaseCall, so that the
         /// rate-limit, timeout and authorisation retries apply uniformly.
         /// </summary>
-        private PagedCollection<TItem> GetRange<TService, TItem>(TService service, CompanyFile cf, string queryString, ICompanyFileCredentials credentials, string eTag = null) where TService : ReadableRangeService<TItem> where TItem : class
+        private PagedCollection<TItem> GetRange<TService, TItem>(TService service, CompanyFile company_file, string query_string, ICompanyFileCredentials credentials, string e_tag = null) where TService : ReadableRangeService<TItem> where TItem : class
         {
-            return BaseCall(() => service.GetRange(cf, queryString, credentials, eTag));
+            return BaseCall(() => service.GetRange(company_file, query_string, credentials, e_tag));
         }
 
-        private TItem Get<TService, TItem>(TService service, CompanyFile cf, Guid uid, ICompanyFileCredentials credentials, string eTag = null) where TService : ReadableService<TItem> where TItem : class
+        private TItem Get<TService, TItem>(TService service, CompanyFile company_file, Guid uid, ICompanyFileCredentials credentials, string e_tag = null) where TService : ReadableService<TItem> where TItem : class
         {
-            return BaseCall(() => service.Get(cf, uid, credentials, eTag));
+            return BaseCall(() => service.Get(company_file, uid, credentials, e_tag));
         }
 
-        private string Insert<TService, TItem>(TService service, CompanyFile cf, TItem item, ICompanyFileCredentials credentials) where TService : MutableService<TItem> where TItem : BaseEntity
+        private string Insert<TService, TItem>(TService service, CompanyFile company_file, TItem item, ICompanyFileCredentials credentials) where TService : MutableService<TItem> where TItem : BaseEntity
         {
-            return BaseCall(() => service.Insert(cf, item, credentials));
+            return BaseCall(() => service.Insert(company_file, item, credentials));
         }
 
         /// <summary>
@@ -923,8 +923,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
                         _context.LogDebugMessage(LogLevel.Trace, $"Retry {retry_count} of {num_retries}");
                     }
 
-                    var result = func();
-                    return result;
+                    return func();
                 }
                 catch (Exception ex)
                 {
@@ -971,8 +970,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
                     case HttpStatusCode.Forbidden:
                         // Client has violated usage in some manner.
                         // Check for rate limitations
-                        var firstError = acex.Errors.FirstOrDefault();
-                        switch (firstError?.Name)
+                        var first_error = acex.Errors.FirstOrDefault();
+                        switch (first_error?.Name)
                         {
                             case "RateLimitError":
                                 // This limit is checked against the attempt index, before the

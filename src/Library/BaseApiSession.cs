@@ -1,4 +1,3 @@
-using PriraTor.Connectors.MyobAccountRight.Library;
 using PriraTor.Connectors.Sdk.Cache;
 using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.Core;
@@ -49,7 +48,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
 
         public BaseApiSession(IContextBase context, ConnectionParams connection_params)
         {
-            this.Context = context;
+            Context = context;
             _clientCache = new Dictionary<string, CacheManager>();
             _connectionParams = connection_params;
             _configuration = _connectionParams.MakeApiConfiguration();
@@ -186,8 +185,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
             }
             catch
             {
-                this.Invalidate();
-                this.ClearCaches();
+                Invalidate();
+                ClearCaches();
 
                 throw;
             }

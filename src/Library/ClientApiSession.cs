@@ -1,4 +1,3 @@
-using PriraTor.Connectors.MyobAccountRight.Library;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.Core;
@@ -19,7 +18,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         public ISetting OAuthToken { get; set; }
         public IWin32Window OwnerWindow { get; set; }
 
-        private SessionData _store;
+        private SessionData _sessionData;
 
         public ClientApiSession(IContext context, ConnectionParams connection_params, ISetting oauth_token, ISetting login_form_position = null, IWin32Window owner_window = null)
             : base(context, connection_params)
@@ -40,10 +39,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
                     Scope = new[] { AccountRightConstants.SCOPE },
                 };
 
-                _store = new SessionData(oauth_client, null);
+                _sessionData = new SessionData(oauth_client, null);
 
                 var authorisation_provider = AuthorisationProviderFactory(ConnectionParams.AuthorisationType);
-                var token_store = TokenStoreFactory(_store);
+                var token_store = TokenStoreFactory(_sessionData);
 
                 SafeWindowHandle safe_window_handle = null;
 
@@ -91,7 +90,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         /// </summary>
         private ITokenStore TokenStoreFactory(SessionData session_data)
         {
-            var context = this.Context as IContext;
+            var context = Context as IContext;
 
             // A background service cannot show a sign-in window, so it fails early when no token
             // was saved interactively.

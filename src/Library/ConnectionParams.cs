@@ -87,11 +87,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
             {
                 // The cloud endpoint is fixed here; ServiceURL only decides whether the cloud is
                 // used at all.
-                return new ApiConfiguration(this.DeveloperKey, this.DeveloperSecret, this.RedirectUri, "https://api.myob.com/accountright", isAuthenticated: true);
+                return new ApiConfiguration(DeveloperKey, DeveloperSecret, RedirectUri, AccountRightConstants.CLOUD_SERVICE_URL, isAuthenticated: true);
             }
             else
             {
-                return new ApiConfiguration(this.ServiceURL);
+                return new ApiConfiguration(ServiceURL);
             }
         }
 

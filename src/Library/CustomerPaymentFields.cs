@@ -21,19 +21,19 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         /// </summary>
         public CustomerPayment AsCustomerPayment(Guid invoice_uid)
         {
-            var customerPayment = new CustomerPayment();
+            var customer_payment = new CustomerPayment();
             // A new UID is drawn on every call, so calling this twice for the same invoice yields
             // two distinct payment records.
-            customerPayment.UID = Guid.NewGuid();
-            customerPayment.DepositTo = DepositTo;
-            customerPayment.Account = ApiClient.GuidToLink<AccountLink>(AccountUID);
-            customerPayment.Customer = ApiClient.GuidToLink<CustomerLink>(CustomerUID);
-            customerPayment.Date = Date;
-            customerPayment.AmountReceived = Amount;
-            customerPayment.PaymentMethod = PaymentMethod;
-            customerPayment.Invoices = new CustomerPaymentLine[] { GetCustomerPaymentLine(invoice_uid) };
-            customerPayment.Memo = Memo;
-            return customerPayment;
+            customer_payment.UID = Guid.NewGuid();
+            customer_payment.DepositTo = DepositTo;
+            customer_payment.Account = ApiClient.GuidToLink<AccountLink>(AccountUID);
+            customer_payment.Customer = ApiClient.GuidToLink<CustomerLink>(CustomerUID);
+            customer_payment.Date = Date;
+            customer_payment.AmountReceived = Amount;
+            customer_payment.PaymentMethod = PaymentMethod;
+            customer_payment.Invoices = new CustomerPaymentLine[] { GetCustomerPaymentLine(invoice_uid) };
+            customer_payment.Memo = Memo;
+            return customer_payment;
         }
 
         /// <summary>

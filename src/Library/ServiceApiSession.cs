@@ -13,7 +13,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
             // as the base class set it.
             if (ConnectionParams.IsCloudServer)
             {
-                var oauthClient = new OAuthClient
+                var oauth_client = new OAuthClient
                 {
                     ClientId = ConnectionParams.DeveloperKey,
                     ClientSecret = ConnectionParams.DeveloperSecret,
@@ -22,12 +22,12 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
                 };
 
                 // Tokens are read and stored through the supplied client authorisation.
-                var tokenStore = new ServiceTokenStore(client_authorisation);
+                var token_store = new ServiceTokenStore(client_authorisation);
 
                 // Only the client id is logged; the developer secret never reaches the log.
-                context.LogDebugMessage(LogLevel.DebugOAuth, "Creating session: ClientId='" + oauthClient.ClientId + "'");
+                context.LogDebugMessage(LogLevel.DebugOAuth, "Creating session: ClientId='" + oauth_client.ClientId + "'");
 
-                OAuthSession = new ServiceSession(context, oauthClient, tokenStore);
+                OAuthSession = new ServiceSession(context, oauth_client, token_store);
             }
         }
     }

@@ -18,19 +18,19 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
         /// </summary>
         public SupplierPayment AsSupplierPayment(Guid purchase_uid)
         {
-            var supplierPayment = new SupplierPayment();
+            var supplier_payment = new SupplierPayment();
             // A new UID is drawn on every call, so repeated calls create separate payments for the
             // same purchase.
-            supplierPayment.UID = Guid.NewGuid();
-            supplierPayment.Account = ApiClient.GuidToLink<AccountLink>(AccountUID);
-            supplierPayment.AmountPaid = Amount;
-            supplierPayment.Date = Date;
-            supplierPayment.DeliveryStatus = MYOB.AccountRight.SDK.Contracts.Version2.Sale.DocumentAction.Print;
-            supplierPayment.Lines = new SupplierPaymentLine[] { GetSupplierPaymentLine(purchase_uid) };
-            supplierPayment.Memo = Memo;
-            supplierPayment.PayFrom = PayFrom.Account;
-            supplierPayment.Supplier = ApiClient.GuidToLink<MYOB.AccountRight.SDK.Contracts.Version2.Contact.SupplierLink>(SupplierUID);
-            return supplierPayment;
+            supplier_payment.UID = Guid.NewGuid();
+            supplier_payment.Account = ApiClient.GuidToLink<AccountLink>(AccountUID);
+            supplier_payment.AmountPaid = Amount;
+            supplier_payment.Date = Date;
+            supplier_payment.DeliveryStatus = MYOB.AccountRight.SDK.Contracts.Version2.Sale.DocumentAction.Print;
+            supplier_payment.Lines = new SupplierPaymentLine[] { GetSupplierPaymentLine(purchase_uid) };
+            supplier_payment.Memo = Memo;
+            supplier_payment.PayFrom = PayFrom.Account;
+            supplier_payment.Supplier = ApiClient.GuidToLink<MYOB.AccountRight.SDK.Contracts.Version2.Contact.SupplierLink>(SupplierUID);
+            return supplier_payment;
         }
 
         /// <summary>

@@ -59,9 +59,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Library.Extensions
             }
 
             // Walks the full inner exception chain, outermost first.
-            for (var innerException = ex.InnerException; innerException != null; innerException = innerException.InnerException)
+            for (var inner_exception = ex.InnerException; inner_exception != null; inner_exception = inner_exception.InnerException)
             {
-                msg.Append("\nError = " + innerException.Message + ")");
+                msg.Append("\nError = " + inner_exception.Message + ")");
             }
 
             return msg.ToString();
