@@ -194,7 +194,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Utils
         /// Currencies are matched on Code exactly as entered, using the same two-step lookup as tax
         /// codes.
         /// </summary>
-        public static Guid GetCurrenyUidFromFieldValue(IContextBase context, ApiClient connection, string field_value)
+        public static Guid GetCurrencyUidFromFieldValue(IContextBase context, ApiClient connection, string field_value)
         {
             // Handle Guid values.
             if (Guid.TryParse(field_value, out Guid currency_uid))

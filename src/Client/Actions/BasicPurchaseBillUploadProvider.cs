@@ -61,7 +61,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
         {
             upload_settings.AddListSetting(BILL_TYPE, "Bill Type",
                                            "Select the bill type to upload to the company file. Use the Auto Populate button to return the required upload fields.", 
-                                           ConnectorEditModes.ReadOnlyLabel, "Professional",
+                                           ConnectorEditModes.ReadOnlyLabel, PurchaseBillTypes.Professional,
                                            PurchaseBillTypes.All);
 
             upload_settings.AddCheckBoxSetting(PAY_BILL, "Pay Bill",
@@ -102,7 +102,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             upload_field_set.AddField(LINE_ITEMS_INDEX_PATH_FIELD_NAME, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.NotApplicable, false);
             // Declared with the line prefix so it is grouped with each line; a true value makes
             // the readers drop that line.
-            upload_field_set.AddField(LINE_FIELD_PREFIX + "Skip Line", "", false, UploadFieldTypes.BooleanTypes, "Boolean", 0, 0);
+            upload_field_set.AddField(LINE_FIELD_PREFIX + SKIP_LINE_FIELD_NAME, "", false, UploadFieldTypes.BooleanTypes, "Boolean", 0, 0);
 
             // line item fields
             upload_field_set.AddField(LINE_FIELD_PREFIX + "Description", "", false, UploadFieldTypes.StringTypes, "String", 0, 255);
@@ -231,11 +231,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
                 // A non-empty value here switches the upload to converting that purchase order,
                 // and the header and line fields are not read on that path.
-                string po_uid = upload_fields["Convert Purchase Order To Bill"].Value;
+                string purchase_order_number = upload_fields["Convert Purchase Order To Bill"].Value;
                 var bill_uid = Guid.Empty;
                 
                 string error = "";
-                if (string.IsNullOrEmpty(po_uid)) // create a new bill
+                if (string.IsNullOrEmpty(purchase_order_number)) // create a new bill
                 {
                     context.LogDebugMessage(LogLevel.Trace, "Extracting header field values");
                     PurchaseInvoice bill_fields = ReadHeaderFields(context, connection, upload_fields);
@@ -295,7 +295,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                         UpdateConvertedBillBeforeSave(context, connection, upload_fields, converted_bill);
                     };
 
-                    if (!connection.ConvertPurchaseOrderToBill(po_uid, update_handler, out bill_uid, out error))
+                    if (!connection.ConvertPurchaseOrderToBill(purchase_order_number, update_handler, out bill_uid, out error))
                     {
                         context.LogUserErrorMessage(error);
                         return ActionResult.ConnectorFailed;
@@ -321,22 +321,22 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 {
                     // The Supplier field value is parsed as a GUID and passed as the supplier for
                     // the payment.
-                    string account_uid = upload_fields["Supplier"].Value;
-                    if (string.IsNullOrEmpty(account_uid))
+                    string supplier_value = upload_fields["Supplier"].Value;
+                    if (string.IsNullOrEmpty(supplier_value))
                     {
                         context.LogDebugMessage(LogLevel.Debug, "Supplier UID is required to pay bill");
                         context.LogUserErrorMessage("Supplier UID is required to pay bill");
                         return ActionResult.ConnectorFailed;
                     }
 
-                    Guid uid = account_uid.ConvertToGuid();
+                    Guid supplier_uid = supplier_value.ConvertToGuid();
 
                     // Only payment-prefixed fields are passed on, matched case-insensitively, so
                     // ReadPaymentFields can remove the prefix by length.
                     IEnumerable<ITargetField> prefixed_fields = upload_fields.Where(f => f.Name.StartsWith(PAYMENT_FIELD_PREFIX, StringComparison.InvariantCultureIgnoreCase));
 
                     context.LogDebugMessage(LogLevel.Trace, "Extracting payment field values from upload fields");
-                    SupplierPaymentFields payment_fields = ReadPaymentFields(context, prefixed_fields, uid);
+                    SupplierPaymentFields payment_fields = ReadPaymentFields(context, prefixed_fields, supplier_uid);
 
                     if (!connection.PaySupplierBill(payment_fields, bill_uid, out error))
                     {
@@ -472,7 +472,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                         break;
 
                     case "Foreign Currency":
-                        result.ForeignCurrencyUid = UploadHelper.GetCurrenyUidFromFieldValue(context, connection, field.Value);
+                        result.ForeignCurrencyUid = UploadHelper.GetCurrencyUidFromFieldValue(context, connection, field.Value);
                         break;
                 }
             }

@@ -18,7 +18,7 @@ using System.Text.RegularExpressions;
 namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 {
 	/// <summary>
-	/// The first argument is the action identifier and the second is its display name.
+	/// Provides basic sales invoice upload functionality
 	/// </summary>
 	[ActionDescriptor("SalesInvoiceBasic", "Sales Invoice (Basic)")]
 	internal class BasicSalesInvoiceUploadProvider : SalesInvoiceUploadProviderBase, IUploadDocument
@@ -264,7 +264,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 				{
 					// Only the bare field name is passed on; the line number part is discarded,
 					// because the browse result does not depend on which line it is for.
-					LineUploadField.SplitName(field_name, out var _, out var name);
+					LineUploadField.SplitName(field_name, out _, out var name);
 					return BrowseLineItemStaticFieldValue(context, connection, name, ref field_value);
 				}
 
@@ -336,7 +336,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
 				var invoice_type = upload_settings[INVOICE_TYPE].Value;
 				context.LogDebugMessage(LogLevel.Debug, $"Upload Bill Type = { invoice_type }");
-				Guid uid = Guid.Empty;
+				Guid invoice_uid = Guid.Empty;
 				string error = "";
 				bool upload_ok = false;
 				// Only these five invoice types upload. Any other setting value leaves upload_ok
@@ -344,19 +344,19 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 				switch (invoice_type)
 				{
 					case SalesInvoiceTypes.Item:
-						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.Item, sales_invoice, out uid, out error);
+						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.Item, sales_invoice, out invoice_uid, out error);
 						break;
 					case SalesInvoiceTypes.Miscellaneous:
-						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.Miscellaneous, sales_invoice, out uid, out error);
+						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.Miscellaneous, sales_invoice, out invoice_uid, out error);
 						break;
 					case SalesInvoiceTypes.Professional:
-						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.Professional, sales_invoice, out uid, out error);
+						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.Professional, sales_invoice, out invoice_uid, out error);
 						break;
 					case SalesInvoiceTypes.Service:
-						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.Service, sales_invoice, out uid, out error);
+						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.Service, sales_invoice, out invoice_uid, out error);
 						break;
 					case SalesInvoiceTypes.TimeBilling:
-						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.TimeBilling, sales_invoice, out uid, out error);
+						upload_ok = connection.UploadSalesInvoice(InvoiceLayoutType.TimeBilling, sales_invoice, out invoice_uid, out error);
 						break;
 				}
 
@@ -374,7 +374,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 				// The invoice is read back by the UID the upload returned. This gives the number
 				// stored in the company file, which is then used as the document reference even
 				// when no "Invoice Number" field was supplied.
-				var invoice = connection.GetInvoiceByUid(uid, out error);
+				var invoice = connection.GetInvoiceByUid(invoice_uid, out error);
 				if (invoice == null)
 				{
 					context.LogUserErrorMessage(error);
@@ -384,9 +384,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 				context.LogDebugMessage(LogLevel.Debug, $"Invoice number = { invoice.Number }");
 				// These references give later steps the invoice number and UID to work from.
 				document_references.Add("InvoiceNumber", "Invoice Number", invoice.Number, invoice.Number, invoice.Number, DocumentReferenceTypes.String);
-				document_references.Add("InvoiceUid", "Invoice UID", uid.ToString(), uid.ToString(), uid.ToString(), DocumentReferenceTypes.GUID);
+				document_references.Add("InvoiceUid", "Invoice UID", invoice_uid.ToString(), invoice_uid.ToString(), invoice_uid.ToString(), DocumentReferenceTypes.GUID);
 
-				#region Pay bill if required
+				#region Pay invoice if required
 
 				// Payment runs only after a successful upload. Any failure from here on returns
 				// Error while the invoice stays in the company file.
@@ -398,8 +398,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 					// was raised for.
 					if (string.IsNullOrEmpty(upload_fields["Customer"].Value))
 					{
-						context.LogDebugMessage(LogLevel.Info, $"Customer UID is required to pay bill");
-						context.LogUserErrorMessage($"Customer UID is required to pay bill");
+						context.LogDebugMessage(LogLevel.Info, "Customer UID is required to pay bill");
+						context.LogUserErrorMessage("Customer UID is required to pay bill");
 						return ActionResult.Error;
 					}
 
@@ -410,14 +410,14 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 					context.LogDebugMessage(LogLevel.Debug, "Extracting payment field values from upload fields");
 					CustomerPaymentFields customer_payment_fields = ReadPaymentFields(context, payment_fields, customer_uid);
 
-					if (!connection.PayCustomerInvoice(customer_payment_fields, uid, out error))
+					if (!connection.PayCustomerInvoice(customer_payment_fields, invoice_uid, out error))
 					{
-						context.LogUserErrorMessage($"Invoice uploaded okay, but payment failed with error: " + error);
+						context.LogUserErrorMessage("Invoice uploaded okay, but payment failed with error: " + error);
 						return ActionResult.Error;
 					}
 				}
 
-				#endregion Pay bill if required
+				#endregion Pay invoice if required
 
 				#endregion Add invoice document references to drive data from
 
@@ -496,7 +496,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 			// Line fields are grouped by their line number, and each group becomes one invoice
 			// line. Groups are taken in ascending line order, so fields for line 2 cannot end up
 			// before line 1 however the field set is ordered.
-			var field_items = upload_fields
+			var lines = upload_fields
 				.Where(field => LineUploadField.IsLineField(field))
 				.Select(field => new LineUploadField(field))
 				.GroupBy(field => field.LineNo)
@@ -504,12 +504,12 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 				.ToList();
 
 			var line_no = 0;
-			foreach (var field_numbered_group in field_items)
+			foreach (var line in lines)
 			{
 				// This counter is the position of the group after sorting, not its LineNo key.
 				// With groups keyed 1, 3 and 7, the log shows lines #1, #2 and #3.
 				line_no++;
-				var skip_line = field_numbered_group.FirstOrDefault(field => field.Name == SKIP_LINE_FIELD_NAME)?.Value;
+				var skip_line = line.FirstOrDefault(field => field.Name == SKIP_LINE_FIELD_NAME)?.Value;
 				// A line is skipped only when "Skip Line" has a value and that value converts to
 				// true. A missing or empty skip field keeps the line.
 				if (!string.IsNullOrEmpty(skip_line) && StringConverter.ConvertToBoolean(skip_line))
@@ -520,7 +520,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
 				context.LogDebugMessage(LogLevel.Debug, $"Processing line #{ line_no }");
 				var sales_line_item = new SalesLineItem();
-				foreach (var field in field_numbered_group)
+				foreach (var field in line)
 				{
 					// Empty values are left unset rather than written as zero or blank, so the SDK
 					// object keeps its defaults for them.

@@ -18,7 +18,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
     [ActionDescriptor("PurchaseBill", "Purchase Bill")]
     class PurchaseBillUploadProvider : PurchaseBillUploadProviderBase, IUploadDocument
     {
-        #region filed names
+        #region field names
         private const string LINE_ITEMS_FIELD_NAME = "Line Items";
         private const string LINE_ITEM_TEMPLATE_NAME = "Line Item";
         private const string PAYMENT_FIELD_NAME = "Payment";
@@ -228,7 +228,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 // header fields are applied to it.
                 if (String.IsNullOrEmpty(convert_from_uid_value))
                 {
-                    var headers = ReadHeaderFields(context,
+                    var purchase_invoice = ReadHeaderFields(context,
                                                    connection,
                                                    upload_field_set.BuiltinFields);
                     // Line items are read only when the line items set is not ignored; otherwise
@@ -238,7 +238,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                         var line_items = ReadLineItemsFields(context,
                                                              connection,
                                                              upload_field_set.FieldSets[LINE_ITEMS_FIELD_NAME]);
-                        headers.Items.AddRange(line_items);
+                        purchase_invoice.Items.AddRange(line_items);
                     }
 
                     string bill_type = upload_settings[BILL_TYPE].Value;
@@ -253,16 +253,16 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                     switch (bill_type)
                     {
                         case "Item":
-                            success = connection.UploadPurchaseInvoice(MYOB.AccountRight.SDK.Contracts.Version2.Purchase.BillType.Item, headers, out bill_uid, out failure_reason);
+                            success = connection.UploadPurchaseInvoice(MYOB.AccountRight.SDK.Contracts.Version2.Purchase.BillType.Item, purchase_invoice, out bill_uid, out failure_reason);
                             break;
                         case "Miscellaneous":
-                            success = connection.UploadPurchaseInvoice(MYOB.AccountRight.SDK.Contracts.Version2.Purchase.BillType.Miscellaneous, headers, out bill_uid, out failure_reason);
+                            success = connection.UploadPurchaseInvoice(MYOB.AccountRight.SDK.Contracts.Version2.Purchase.BillType.Miscellaneous, purchase_invoice, out bill_uid, out failure_reason);
                             break;
                         case "Professional":
-                            success = connection.UploadPurchaseInvoice(MYOB.AccountRight.SDK.Contracts.Version2.Purchase.BillType.Professional, headers, out bill_uid, out failure_reason);
+                            success = connection.UploadPurchaseInvoice(MYOB.AccountRight.SDK.Contracts.Version2.Purchase.BillType.Professional, purchase_invoice, out bill_uid, out failure_reason);
                             break;
                         case "Service":
-                            success = connection.UploadPurchaseInvoice(MYOB.AccountRight.SDK.Contracts.Version2.Purchase.BillType.Service, headers, out bill_uid, out failure_reason);
+                            success = connection.UploadPurchaseInvoice(MYOB.AccountRight.SDK.Contracts.Version2.Purchase.BillType.Service, purchase_invoice, out bill_uid, out failure_reason);
                             break;
                         default:
                             break;
@@ -410,7 +410,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                                         ApiClient connection,
                                                         IEnumerable<ITargetField> upload_fields)
         {
-            var headers = new PurchaseInvoice();
+            var purchase_invoice = new PurchaseInvoice();
             foreach (var field in upload_fields)
             {
                 if (!String.IsNullOrEmpty(field.Value))
@@ -419,49 +419,49 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                     switch (field.Name)
                     {
                         case "Supplier":
-                            headers.SupplierUID = field.Value.ConvertToGuid();
+                            purchase_invoice.SupplierUID = field.Value.ConvertToGuid();
                             break;
                         case "Category":
-                            headers.CategoryUID = field.Value.ConvertToGuid();
+                            purchase_invoice.CategoryUID = field.Value.ConvertToGuid();
                             break;
                         case "Invoice Number":
-                            headers.InvoiceNumber = field.Value;
+                            purchase_invoice.InvoiceNumber = field.Value;
                             break;
                         case "Invoice Date":
-                            headers.Date = field.Value.ConvertToDate();
+                            purchase_invoice.Date = field.Value.ConvertToDate();
                             break;
                         case "Purchase Order":
                             // Purchase order, tax code and currency values are passed to
                             // UploadHelper for resolution, while Supplier and Category are parsed
                             // directly as UIDs.
-                            headers.PurchaseOrderUid = UploadHelper.GetPurchaseOrderUidFromFieldValue(context, connection, field.Value);
+                            purchase_invoice.PurchaseOrderUid = UploadHelper.GetPurchaseOrderUidFromFieldValue(context, connection, field.Value);
                             break;
                         case "Comments":
-                            headers.Comments = field.Value;
+                            purchase_invoice.Comments = field.Value;
                             break;
                         case "Journal Memo":
-                            headers.JournalMemo = field.Value;
+                            purchase_invoice.JournalMemo = field.Value;
                             break;
                         case "Net Total":
-                            headers.NetTotal = field.Value.ConvertToCurrency();
+                            purchase_invoice.NetTotal = field.Value.ConvertToCurrency();
                             break;
                         case "Tax Total":
-                            headers.TaxTotal = field.Value.ConvertToCurrency();
+                            purchase_invoice.TaxTotal = field.Value.ConvertToCurrency();
                             break;
                         case "Gross Total":
-                            headers.GrossTotal = field.Value.ConvertToCurrency();
+                            purchase_invoice.GrossTotal = field.Value.ConvertToCurrency();
                             break;
                         case "Is Tax Inclusive":
-                            headers.IsTaxInclusive = field.Value.ConvertToBoolean();
+                            purchase_invoice.IsTaxInclusive = field.Value.ConvertToBoolean();
                             break;
                         case "Freight Total":
-                            headers.FreightTotal = field.Value.ConvertToCurrency();
+                            purchase_invoice.FreightTotal = field.Value.ConvertToCurrency();
                             break;
                         case "Freight Tax Code":
-                            headers.FreightTaxCodeUID = UploadHelper.GetTaxCodeUidFromFieldValue(context, connection, field.Value);
+                            purchase_invoice.FreightTaxCodeUID = UploadHelper.GetTaxCodeUidFromFieldValue(context, connection, field.Value);
                             break;
                         case "Foreign Currency":
-                            headers.ForeignCurrencyUid = UploadHelper.GetCurrenyUidFromFieldValue(context, connection, field.Value);
+                            purchase_invoice.ForeignCurrencyUid = UploadHelper.GetCurrencyUidFromFieldValue(context, connection, field.Value);
                             break;
                         default:
                             break;
@@ -469,7 +469,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 }
             }
 
-            return headers;
+            return purchase_invoice;
         }
 
         /// <summary>
@@ -484,7 +484,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
             // Sets are ordered with a natural comparer so that names with numbers sort by value,
             // for example "Item 2" before "Item 10", keeping line order on the bill.
-            var ordered_sets = line_items_set.FieldSets.OrderBy(field => field.Name, new Sdk.Common.NaturalComparer());
+            var ordered_sets = line_items_set.FieldSets.OrderBy(field => field.Name, new NaturalComparer());
             var line_items = new List<PurchaseLineItem>();
             foreach (var item_set in ordered_sets)
             {

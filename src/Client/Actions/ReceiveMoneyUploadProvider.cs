@@ -74,14 +74,14 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             upload_field_set.AddField( HeaderFieldNames.Contact, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255 );
             upload_field_set.AddField( HeaderFieldNames.ReceiptNumber, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255 );
             upload_field_set.AddField( HeaderFieldNames.Date, "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, 255, ValueRequiredTypes.Empty, false );
-            upload_field_set.AddField( HeaderFieldNames.IsTaxInclusive, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, default( ValueRequiredTypes ), false );
-            upload_field_set.AddField( HeaderFieldNames.PaymentMethod, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, default( ValueRequiredTypes ), false );
+            upload_field_set.AddField( HeaderFieldNames.IsTaxInclusive, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false );
+            upload_field_set.AddField( HeaderFieldNames.PaymentMethod, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false );
             upload_field_set.AddField( HeaderFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.Empty, false );
             upload_field_set.AddField( HeaderFieldNames.Category, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255 );
             var lines_fieldset = upload_field_set.AddFieldSet( HeaderFieldNames.Lines, UploadFieldTypes.CommonTypes, true, ValueRequiredTypes.Empty );
             var line_fieldset = lines_fieldset.Templates.AddFieldSet( "Line", UploadFieldTypes.CommonTypes, false );
             line_fieldset.AddField( LineFieldNames.Account, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 0 );
-            line_fieldset.AddField( LineFieldNames.Amount, "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255, default( ValueRequiredTypes ), false );
+            line_fieldset.AddField( LineFieldNames.Amount, "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255, ValueRequiredTypes.None, false );
             line_fieldset.AddField( LineFieldNames.Job, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255 );
             line_fieldset.AddField( LineFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.Empty, false );
             line_fieldset.AddField( LineFieldNames.TaxCode, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.Empty );
@@ -112,7 +112,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 {
                     switch ( field_name )
                     {
-                        case "Account":
+                        case HeaderFieldNames.Account:
                             using ( AccountSearch_Form form = new AccountSearch_Form() )
                             {
                                 Account selected_account = null;
@@ -129,7 +129,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                 }
                                 return ActionResult.Ignored;
                             }
-                        case "Category":
+                        case HeaderFieldNames.Category:
                             using ( CategorySearch_Form form = new CategorySearch_Form() )
                             {
                                 Category selected_category = null;
@@ -142,7 +142,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                 }
                                 return ActionResult.Ignored;
                             }
-                        case "Contact":
+                        case HeaderFieldNames.Contact:
                             using ( ContactSearch_Form form = new ContactSearch_Form() )
                             {
                                 Customer selected_customer = null;
@@ -155,11 +155,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                 }
                                 return ActionResult.Ignored;
                             }
-                        // This label must equal HeaderFieldNames.DepositTo character for
-                        // character, including its spelling, or the Deposit To browse will never
-                        // be reached. Renaming the constant also changes the field name that saved
-                        // field sets are matched against.
-                        case "Desposit To":
+                        // Renaming HeaderFieldNames.DepositTo, spelling included, also changes the field
+                        // name that saved field sets are matched against.
+                        case HeaderFieldNames.DepositTo:
                             {
                                 // Only enum descriptions are shown, not member names. The chosen
                                 // description is written back into field_value through the out
@@ -170,11 +168,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                             }
                     }
                 }
-                else if ( ((IReadOnlyFieldDefinitionObject) current_field_set.Definition).TemplateName == "Line" )
+                else if ( current_field_set.Definition.TemplateName == "Line" )
                 {
                     switch ( field_name )
                     {
-                        case "Account":
+                        case LineFieldNames.Account:
                             using ( AccountSearch_Form form = new AccountSearch_Form() )
                             {
                                 Account selected_account = null;
@@ -190,7 +188,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                             // Ignored, which gives the same result as the header cases that return
                             // Ignored directly.
                             break;
-                        case "Job":
+                        case LineFieldNames.Job:
                             using ( JobSearch_Form form = new JobSearch_Form() )
                             {
                                 Job selected_job = null;
@@ -203,15 +201,15 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                 }
                             }
                             break;
-                        case "Tax Code":
+                        case LineFieldNames.TaxCode:
                             using ( TaxCodeSearch_Form form = new TaxCodeSearch_Form() )
                             {
-                                TaxCode selected_taxCode = null;
+                                TaxCode selected_tax_code = null;
 
                                 context.LogDebugMessage( LogLevel.Debug, "Displaying search form for tax code lookup" );
-                                if ( form.ShowDialog( context, null, context.OwnerWindow, "Search for Tax Code", ( query, refresh ) => connection.GetTaxCodes( query.Text, false, refresh, false ), false, connection.ServerAllowsToLowerMethod, null, out selected_taxCode ) == System.Windows.Forms.DialogResult.OK )
+                                if ( form.ShowDialog( context, null, context.OwnerWindow, "Search for Tax Code", ( query, refresh ) => connection.GetTaxCodes( query.Text, false, refresh, false ), false, connection.ServerAllowsToLowerMethod, null, out selected_tax_code ) == System.Windows.Forms.DialogResult.OK )
                                 {
-                                    field_value = selected_taxCode.UID.ToString();
+                                    field_value = selected_tax_code.UID.ToString();
                                     return ActionResult.Success;
                                 }
                             }
@@ -324,7 +322,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                     {
                         context.LogDebugMessage( LogLevel.Debug, $"Skipping '{field_set.Name}', field set is ignored" );
                     }
-                    else if ( ((IReadOnlyFieldDefinitionObject) field_set.Definition).TemplateName == "Line" )
+                    else if ( field_set.Definition.TemplateName == "Line" )
                     {
                         context.LogDebugMessage( LogLevel.Debug, $"Processing '{field_set.Name}'" );
                         ReceiveMoneyTxnLine line = new ReceiveMoneyTxnLine();

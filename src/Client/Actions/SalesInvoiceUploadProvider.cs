@@ -464,33 +464,33 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             // Line sets are ordered with a natural comparer so that numbered names sort by value,
             // e.g. "Line Item 2" before "Line Item 10", keeping the uploaded lines in the order
             // they were numbered.
-            var sorted_fields = line_items_set.FieldSets.OrderBy(field => field.Name, new NaturalComparer());
+            var ordered_sets = line_items_set.FieldSets.OrderBy(field => field.Name, new NaturalComparer());
             var line_items = new List<SalesLineItem>();
 
-            foreach (var templated_fields in sorted_fields)
+            foreach (var item_set in ordered_sets)
             {
-                if (templated_fields.IsIgnored)
+                if (item_set.IsIgnored)
                 {
                     context.LogDebugMessage(LogLevel.Trace,
-                        "Skipping '" + templated_fields.Name + "', field set is ignored");
+                        "Skipping '" + item_set.Name + "', field set is ignored");
                     continue;
                 }
 
                 // Only sets built from the "Line Item" template are read, because the switch below
                 // knows only that template's field names; any other set is skipped with a warning
                 // rather than failing the upload.
-                if (templated_fields.Definition.TemplateName != LINE_ITEM_TEMPLATE_NAME)
+                if (item_set.Definition.TemplateName != LINE_ITEM_TEMPLATE_NAME)
                 {
                     context.LogDebugMessage(LogLevel.Warning,
-                        "Skipping '" + templated_fields.Name + "', field set must derive from template '" +
+                        "Skipping '" + item_set.Name + "', field set must derive from template '" +
                         LINE_ITEM_TEMPLATE_NAME + "'");
                     continue;
                 }
 
-                context.LogDebugMessage(LogLevel.Trace, "Reading line item '" + templated_fields.Name + "'");
+                context.LogDebugMessage(LogLevel.Trace, "Reading line item '" + item_set.Name + "'");
                 var line_item = new SalesLineItem();
 
-                foreach (var field in templated_fields.Fields)
+                foreach (var field in item_set.Fields)
                 {
                     // Empty values are skipped so the SDK object keeps its defaults instead of
                     // receiving an empty conversion.

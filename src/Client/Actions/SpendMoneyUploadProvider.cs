@@ -46,7 +46,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
         #endregion
 
-        #region IDocumentUpload Members
+        #region IUploadDocument Members
 
         public ActionResult GetBuiltinUploadFields(IContext context,
                                                    ISettings connection_settings,
@@ -521,8 +521,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                     return ActionResult.Error;
                 }
 
-                Guid transactionUid;
-                string response;
+                Guid transaction_uid;
+                string error_message;
 
                 //------------ Process header fields ------------
 
@@ -700,44 +700,44 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
                 context.LogDebugMessage(LogLevel.Standard, "Processing line fields");
 
-                var spendMoneyTxnLines = new List<SpendMoneyTxnLine>();
+                var transaction_lines = new List<SpendMoneyTxnLine>();
 
                 // Sorted with a natural comparer so "Line[10]" comes after "Line[2]" rather than
                 // after "Line[1]". The posted line order then follows the numbering on the scanned
                 // document.
-                foreach (var fst in upload_field_set.FieldSets[HeaderFieldNames.Lines].FieldSets
+                foreach (var field_set in upload_field_set.FieldSets[HeaderFieldNames.Lines].FieldSets
                                                     .OrderBy(field => field.Name, new NaturalComparer()))
                 {
                     // Ignored field sets are left out of the list entirely, so they never reach
                     // the posted transaction.
-                    if (fst.IsIgnored)
+                    if (field_set.IsIgnored)
                     {
-                        context.LogDebugMessage(LogLevel.Standard, "Skipping '" + fst.Name + "', field set is ignored");
+                        context.LogDebugMessage(LogLevel.Standard, "Skipping '" + field_set.Name + "', field set is ignored");
                         continue;
                     }
 
                     // Only sets built from the "Line" template are turned into transaction lines.
                     // Any other child of "Lines" is logged as a warning and skipped, and the
                     // upload continues.
-                    if (fst.Definition.TemplateName == "Line")
+                    if (field_set.Definition.TemplateName == "Line")
                     {
-                        context.LogDebugMessage(LogLevel.Standard, "Processing '" + fst.Name + "'");
+                        context.LogDebugMessage(LogLevel.Standard, "Processing '" + field_set.Name + "'");
 
-                        var fieldSetLine = new SpendMoneyTxnLine();
+                        var line = new SpendMoneyTxnLine();
 
                         // The line is added before its fields are filled, so the count taken next
                         // is this line's 1-based position. That number is used only in the log
                         // messages below.
-                        spendMoneyTxnLines.Add(fieldSetLine);
-                        int cur = spendMoneyTxnLines.Count;
+                        transaction_lines.Add(line);
+                        int line_number = transaction_lines.Count;
 
-                        foreach (ITargetField field in fst.BuiltinFields)
+                        foreach (ITargetField field in field_set.BuiltinFields)
                         {
                             // As with the header, empty line values leave the line property unset
                             // instead of creating an empty link.
                             if (!String.IsNullOrEmpty(field.Value))
                             {
-                                context.LogDebugMessage(LogLevel.Standard, string.Format("Line #{0}: Setting field '{1}' = '{2}'", cur, field.Name, field.Value));
+                                context.LogDebugMessage(LogLevel.Standard, string.Format("Line #{0}: Setting field '{1}' = '{2}'", line_number, field.Name, field.Value));
 
                                 switch (field.Name)
                                 {
@@ -745,10 +745,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
                                     case LineFieldNames.Account:
                                         {
-                                            fieldSetLine.Account = new AccountLink();
+                                            line.Account = new AccountLink();
                                             // As in the header, line accounts are resolved through
                                             // the upload helper using the connection.
-                                            fieldSetLine.Account.UID = UploadHelper.GetAccountUidFromFieldValue(context, connection, field.Value);
+                                            line.Account.UID = UploadHelper.GetAccountUidFromFieldValue(context, connection, field.Value);
                                             break;
                                         }
 
@@ -760,7 +760,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                         {
                                             // The amount text is converted to a currency value.
                                             // The field is declared with decimal value types.
-                                            fieldSetLine.Amount = field.Value.ConvertToCurrency();
+                                            line.Amount = field.Value.ConvertToCurrency();
                                             break;
                                         }
 
@@ -770,11 +770,11 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
                                     case LineFieldNames.Job:
                                         {
-                                            fieldSetLine.Job = new JobLink();
+                                            line.Job = new JobLink();
                                             // Job and tax code values are resolved through the
                                             // upload helper against the connection, not parsed
                                             // locally.
-                                            fieldSetLine.Job.UID = UploadHelper.GetJobUidFromFieldValue(context, connection, field.Value);
+                                            line.Job.UID = UploadHelper.GetJobUidFromFieldValue(context, connection, field.Value);
                                             break;
                                         }
 
@@ -784,7 +784,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
                                     case LineFieldNames.Memo:
                                         {
-                                            fieldSetLine.Memo = field.Value;
+                                            line.Memo = field.Value;
                                             break;
                                         }
 
@@ -794,8 +794,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
 
                                     case LineFieldNames.TaxCode:
                                         {
-                                            fieldSetLine.TaxCode = new TaxCodeLink();
-                                            fieldSetLine.TaxCode.UID = UploadHelper.GetTaxCodeUidFromFieldValue(context, connection, field.Value);
+                                            line.TaxCode = new TaxCodeLink();
+                                            line.TaxCode.UID = UploadHelper.GetTaxCodeUidFromFieldValue(context, connection, field.Value);
                                             break;
                                         }
 
@@ -806,23 +806,23 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                     }
                     else
                     {
-                        context.LogDebugMessage(LogLevel.Warning, "Skipping '" + fst.Name + "', field set must derive from template 'Line'");
+                        context.LogDebugMessage(LogLevel.Warning, "Skipping '" + field_set.Name + "', field set must derive from template 'Line'");
                     }
                 }
 
-                context.LogDebugMessage(LogLevel.Standard, string.Format("Line Count = {0}", spendMoneyTxnLines.Count));
+                context.LogDebugMessage(LogLevel.Standard, string.Format("Line Count = {0}", transaction_lines.Count));
                 // The lines are attached only after every line set has been processed. If there
                 // are no usable sets, the list is empty, not null.
-                transaction.Lines = spendMoneyTxnLines;
+                transaction.Lines = transaction_lines;
 
                 // Posting happens once, after the header and all lines are built. An exception at
                 // any earlier step means nothing is posted.
-                if (connection.InsertSpendMoneyTransaction(transaction, out transactionUid, out response))
+                if (connection.InsertSpendMoneyTransaction(transaction, out transaction_uid, out error_message))
                 {
                     // The returned UID is recorded against the document, and the same string
                     // serves as every value of the reference.
                     document_references.Add("TransactionUid", "Transaction UID",
-                                            transactionUid.ToString(), transactionUid.ToString(), transactionUid.ToString());
+                                            transaction_uid.ToString(), transaction_uid.ToString(), transaction_uid.ToString());
 
                     // Intercepted marks the upload as handled by this provider once the
                     // transaction has been posted and recorded.
@@ -830,7 +830,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 }
 
                 // On failure, the response text from the post is shown to the user as the error.
-                context.LogUserErrorMessage(response);
+                context.LogUserErrorMessage(error_message);
 
                 return ActionResult.Error;
             }

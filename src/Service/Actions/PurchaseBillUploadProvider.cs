@@ -123,10 +123,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 				{
                     return new ActionResult(status_code, message) { InteractiveAuthorisationRequired = interactive_authorisation_required };
                 }
-                var convert_from_uid = upload_field_set.BuiltinFields["Convert Purchase Order To Bill"].Value;
+                var purchase_order_number = upload_field_set.BuiltinFields["Convert Purchase Order To Bill"].Value;
                 Guid uid = Guid.Empty;
 
-                if (String.IsNullOrEmpty(convert_from_uid))
+                if (String.IsNullOrEmpty(purchase_order_number))
                 {
                     // Normal Purchase Bill so needs all fields
                     // Reads the fields from the upload fields
@@ -173,7 +173,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                         UpdateConvertedBillBeforeSave(context, connection, upload_field_set.Fields, converted_bill);
                     };
 
-                    if (!connection.ConvertPurchaseOrderToBill(convert_from_uid, update_before_save, out uid, out message))
+                    if (!connection.ConvertPurchaseOrderToBill(purchase_order_number, update_before_save, out uid, out message))
                     {
                         //something bad happened
                         return new ActionResult(StatusCodes.INTERNAL_ERROR, message);
@@ -306,7 +306,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                         purchase.FreightTaxCodeUID = UploadHelper.GetTaxCodeUidFromFieldValue(context, connection, field.Value);
                         break;
                     case "Foreign Currency":
-                        purchase.ForeignCurrencyUid = UploadHelper.GetCurrenyUidFromFieldValue(context, connection, field.Value);
+                        purchase.ForeignCurrencyUid = UploadHelper.GetCurrencyUidFromFieldValue(context, connection, field.Value);
                         break;
                 }
             }
