@@ -101,12 +101,12 @@ namespace PriraTor.Connectors.MyobAccountRight.Library
 
             if (context.RoutingMode || context.RunningAsService || !string.IsNullOrEmpty(OAuthToken.Value))
             {
-                Context.LogDebugMessage(LogLevel.Detail, $"Creating SettingTokenStore");
+                Context.LogDebugMessage(LogLevel.Detail, "Creating SettingTokenStore");
                 return new SettingTokenStore(Context, OAuthToken);
             }
             else
             {
-                Context.LogDebugMessage(LogLevel.Detail, $"Creating MemoryTokenStore");
+                Context.LogDebugMessage(LogLevel.Detail, "Creating MemoryTokenStore");
                 return new MemoryTokenStore(Context, session_data);
             }
         }

@@ -81,7 +81,7 @@ namespace PriraTor.Connectors.MyobAccountRight.OData
 		/// </summary>
 		public void WriteValue(object value)
 		{
-			if ((value == null))
+			if (value == null)
 			{
 				WriteNull();
 			}
@@ -205,7 +205,7 @@ namespace PriraTor.Connectors.MyobAccountRight.OData
 			get
 			{
 				// Empty when nothing was written, so the query builder can leave the option out.
-				if ((_stringBuilder.Length > 0))
+				if (_stringBuilder.Length > 0)
 				{
 					return "$filter=" + _stringBuilder.ToString();
 				}

@@ -12,7 +12,7 @@ namespace PriraTor.Connectors.MyobAccountRight.OData
 		private readonly ODataFilterBuilder _filterBuilder;
 		private string _skipExpression = "";
 		private string _topExpression = "";
-		private string _orderbyExpression = "";
+		private string _orderByExpression = "";
 
 		internal ODataQueryBuilder()
 		{
@@ -53,7 +53,7 @@ namespace PriraTor.Connectors.MyobAccountRight.OData
 		/// </summary>
 		internal void OrderBy(string raw_expression)
 		{
-			_orderbyExpression = "$orderby=" + raw_expression;
+			_orderByExpression = "$orderby=" + raw_expression;
 		}
 
 		internal ODataFilterBuilder Filter
@@ -70,7 +70,7 @@ namespace PriraTor.Connectors.MyobAccountRight.OData
 			{
 				// Options are joined with "&" in this fixed order after empty ones are removed,
 				// e.g. "$top=10&$filter=Name eq 'A'".
-				string[] parts = {_skipExpression, _topExpression, _orderbyExpression, _filterBuilder.Text};
+				string[] parts = {_skipExpression, _topExpression, _orderByExpression, _filterBuilder.Text};
 				return string.Join("&", ArrayUtil.RemoveEmptyValues(parts));
 			}
 		}

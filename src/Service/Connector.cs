@@ -92,8 +92,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Service
                     var file = session.GetCompanyFile(selector);
 
                     context.LogDebugMessage(LogLevel.Detailed, "Creating AccountRight API Client");
-                    var creddentials = new MYOB.AccountRight.SDK.CompanyFileCredentials(settings.Params.Username, settings.Params.Password);
-                    client = new ApiClient(context, session, file, creddentials);
+                    var credentials = new MYOB.AccountRight.SDK.CompanyFileCredentials(settings.Params.Username, settings.Params.Password);
+                    client = new ApiClient(context, session, file, credentials);
                     requires_interactive_authorisation = false;
 
                     return StatusCodes.Success;
@@ -106,8 +106,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Service
                     var file = session.GetCompanyFile(selector);
 
                     context.LogDebugMessage(LogLevel.Detailed, "Creating AccountRight API Client");
-                    var creddentials = new MYOB.AccountRight.SDK.CompanyFileCredentials(settings.Params.Username, settings.Params.Password);
-                    client = new ApiClient(context, session, file, creddentials);
+                    var credentials = new MYOB.AccountRight.SDK.CompanyFileCredentials(settings.Params.Username, settings.Params.Password);
+                    client = new ApiClient(context, session, file, credentials);
                     requires_interactive_authorisation = false;
 
                     return StatusCodes.Success;
@@ -243,7 +243,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service
             public ConnectionParams Params { get; private set; }
 
             public void Load(ISettings action_settings) {
-                this.Params = ConnectionParams.From(action_settings);
+                Params = ConnectionParams.From(action_settings);
             }
 
             /// <summary>

@@ -83,32 +83,32 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             upload_field_set.AllowArbitraryFieldNameEntry = true;
 
             // header fields
-            upload_field_set.AddField("Supplier", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
-            upload_field_set.AddField("Category", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.NotApplicable, true);
-            upload_field_set.AddField("Invoice Number", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired);
-            upload_field_set.AddField("Invoice Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.AlwaysRequired);
-            upload_field_set.AddField("Purchase Order", "", false, UploadFieldTypes.StringTypes, "String", 0, 255);
-            upload_field_set.AddField("Convert Purchase Order To Bill", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.NotApplicable, true);
-            upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255);
-            upload_field_set.AddField("Tax Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255);
-            upload_field_set.AddField("Gross Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysRequired);
-            upload_field_set.AddField("Is Tax Inclusive", "Y", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired);
-            upload_field_set.AddField("Comments", "", false, UploadFieldTypes.StringTypes, "String", 0, 255);
-            upload_field_set.AddField("Journal Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, 255);
-            upload_field_set.AddField("Freight Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255);
-            upload_field_set.AddField("Freight Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.NotApplicable, true);
-            upload_field_set.AddField("Foreign Currency", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.NotApplicable, true);
+            upload_field_set.AddField("Supplier", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
+            upload_field_set.AddField("Category", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.NotApplicable, true);
+            upload_field_set.AddField("Invoice Number", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+            upload_field_set.AddField("Invoice Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+            upload_field_set.AddField("Purchase Order", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+            upload_field_set.AddField("Convert Purchase Order To Bill", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.NotApplicable, true);
+            upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+            upload_field_set.AddField("Tax Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+            upload_field_set.AddField("Gross Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+            upload_field_set.AddField("Is Tax Inclusive", "Y", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+            upload_field_set.AddField("Comments", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+            upload_field_set.AddField("Journal Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+            upload_field_set.AddField("Freight Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+            upload_field_set.AddField("Freight Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.NotApplicable, true);
+            upload_field_set.AddField("Foreign Currency", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.NotApplicable, true);
             // When set, this is the path of a CSV file whose rows become the bill lines.
-            upload_field_set.AddField(LINE_ITEMS_INDEX_PATH_FIELD_NAME, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.NotApplicable, false);
+            upload_field_set.AddField(LINE_ITEMS_INDEX_PATH_FIELD_NAME, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.NotApplicable, false);
             // Declared with the line prefix so it is grouped with each line; a true value makes
             // the readers drop that line.
             upload_field_set.AddField(LINE_FIELD_PREFIX + SKIP_LINE_FIELD_NAME, "", false, UploadFieldTypes.BooleanTypes, "Boolean", 0, 0);
 
             // line item fields
-            upload_field_set.AddField(LINE_FIELD_PREFIX + "Description", "", false, UploadFieldTypes.StringTypes, "String", 0, 255);
-            upload_field_set.AddField(LINE_FIELD_PREFIX + "Job", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.NotApplicable, true);
-            upload_field_set.AddField(LINE_FIELD_PREFIX + "Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
-            upload_field_set.AddField(LINE_FIELD_PREFIX + "Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysRequired);
+            upload_field_set.AddField(LINE_FIELD_PREFIX + "Description", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
+            upload_field_set.AddField(LINE_FIELD_PREFIX + "Job", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.NotApplicable, true);
+            upload_field_set.AddField(LINE_FIELD_PREFIX + "Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
+            upload_field_set.AddField(LINE_FIELD_PREFIX + "Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
 
             return ActionResult.Success;
         }
@@ -127,31 +127,31 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                     case PurchaseBillTypes.Item:
                         context.LogDebugMessage(LogLevel.Trace, "Adding item bill line fields");
 
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Bill Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.AlwaysRequired);
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Discount percent", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.AlwaysRequired);
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Inventory Item", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Received Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.AlwaysRequired);
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Unit Price", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysRequired);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Bill Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Discount percent", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Inventory Item", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Received Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Unit Price", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
 
                         break;
 
                     case PurchaseBillTypes.Miscellaneous:
                         context.LogDebugMessage(LogLevel.Trace, "Adding miscellaneous bill line fields");
 
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Account", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
                         break;
 
                     case PurchaseBillTypes.Professional:
                         context.LogDebugMessage(LogLevel.Trace, "Adding professional bill line fields");
 
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Account", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.NotApplicable);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.NotApplicable);
                         break;
 
                     case PurchaseBillTypes.Service:
                         context.LogDebugMessage(LogLevel.Trace, "Adding service bill line fields");
 
-                        custom_fields.AddField(LINE_FIELD_PREFIX + "Account", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
+                        custom_fields.AddField(LINE_FIELD_PREFIX + "Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
                         break;
                 }
 
@@ -159,10 +159,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 {
                     context.LogDebugMessage(LogLevel.Trace, "Adding payment fields");
 
-                    custom_fields.AddField(PAYMENT_FIELD_PREFIX + "Account", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
-                    custom_fields.AddField(PAYMENT_FIELD_PREFIX + "Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.AlwaysRequired);
-                    custom_fields.AddField(PAYMENT_FIELD_PREFIX + "Total", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.AlwaysRequired);
-                    custom_fields.AddField(PAYMENT_FIELD_PREFIX + "Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, 255);
+                    custom_fields.AddField(PAYMENT_FIELD_PREFIX + "Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
+                    custom_fields.AddField(PAYMENT_FIELD_PREFIX + "Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+                    custom_fields.AddField(PAYMENT_FIELD_PREFIX + "Total", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired);
+                    custom_fields.AddField(PAYMENT_FIELD_PREFIX + "Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
                 }
 
                 return ActionResult.Success;

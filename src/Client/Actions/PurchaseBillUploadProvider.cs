@@ -74,51 +74,51 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             upload_field_set.AvailableFieldTypes = UploadFieldTypes.CommonTypes;
             upload_field_set.AllowArbitraryFieldNameEntry = true;
 
-            upload_field_set.AddField("Supplier", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
-            upload_field_set.AddField("Category", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, true);
-            upload_field_set.AddField("Invoice Number", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, false);
-            upload_field_set.AddField("Invoice Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.AlwaysRequired, false);
+            upload_field_set.AddField("Supplier", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
+            upload_field_set.AddField("Category", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, true);
+            upload_field_set.AddField("Invoice Number", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, false);
+            upload_field_set.AddField("Invoice Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, false);
             // This differs from "Convert Purchase Order To Bill": the value here is resolved by
             // UploadHelper and only linked to a newly created bill.
-            upload_field_set.AddField("Purchase Order", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
+            upload_field_set.AddField("Purchase Order", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
             // This field holds the number of the purchase order to convert; any non-empty value
             // switches the upload to the conversion path.
-            upload_field_set.AddField("Convert Purchase Order To Bill", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, true);
-            upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            upload_field_set.AddField("Tax Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            upload_field_set.AddField("Gross Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysRequired, false);
+            upload_field_set.AddField("Convert Purchase Order To Bill", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, true);
+            upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            upload_field_set.AddField("Tax Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            upload_field_set.AddField("Gross Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, false);
             // The default value is "Y", so bills are treated as tax inclusive unless a different
             // value is mapped.
-            upload_field_set.AddField("Is Tax Inclusive", "Y", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, false);
-            upload_field_set.AddField("Comments", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            upload_field_set.AddField("Journal Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            upload_field_set.AddField("Freight Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            upload_field_set.AddField("Freight Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, true);
-            upload_field_set.AddField("Foreign Currency", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, true);
+            upload_field_set.AddField("Is Tax Inclusive", "Y", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, false);
+            upload_field_set.AddField("Comments", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            upload_field_set.AddField("Journal Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            upload_field_set.AddField("Freight Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            upload_field_set.AddField("Freight Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, true);
+            upload_field_set.AddField("Foreign Currency", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, true);
 
             // The line items set holds any number of child sets made from the template below, and
             // each one becomes one line on the bill.
             var line_items_set = upload_field_set.AddFieldSet(LINE_ITEMS_FIELD_NAME, UploadFieldTypes.CommonTypes, true, ValueRequiredTypes.AlwaysIgnored);
             var line_item_template_set = line_items_set.Templates.AddFieldSet(LINE_ITEM_TEMPLATE_NAME, UploadFieldTypes.CommonTypes, false, ValueRequiredTypes.AlwaysIgnored);
-            line_item_template_set.AddField("Account", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, true);
-            line_item_template_set.AddField("Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            line_item_template_set.AddField("Description", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            line_item_template_set.AddField("Discount percent", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            line_item_template_set.AddField("Inventory Item", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, true);
-            line_item_template_set.AddField("Job", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, true);
-            line_item_template_set.AddField("Bill Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            line_item_template_set.AddField("Received Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
-            line_item_template_set.AddField("Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
-            line_item_template_set.AddField("Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysRequired, false);
-            line_item_template_set.AddField("Unit Price", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
+            line_item_template_set.AddField("Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, true);
+            line_item_template_set.AddField("Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            line_item_template_set.AddField("Description", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            line_item_template_set.AddField("Discount percent", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            line_item_template_set.AddField("Inventory Item", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, true);
+            line_item_template_set.AddField("Job", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, true);
+            line_item_template_set.AddField("Bill Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            line_item_template_set.AddField("Received Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
+            line_item_template_set.AddField("Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
+            line_item_template_set.AddField("Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, false);
+            line_item_template_set.AddField("Unit Price", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
 
             // Payment fields are checked as required, but they are read only when the Pay Bill
             // setting is on.
             var payment_set = upload_field_set.AddFieldSet(PAYMENT_FIELD_NAME, UploadFieldTypes.CommonTypes, false, ValueRequiredTypes.AlwaysIgnored);
-            payment_set.AddField("Account", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysRequired, true);
-            payment_set.AddField("Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.AlwaysRequired, false);
-            payment_set.AddField("Total", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.AlwaysRequired, false);
-            payment_set.AddField("Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.AlwaysIgnored, false);
+            payment_set.AddField("Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, true);
+            payment_set.AddField("Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, false);
+            payment_set.AddField("Total", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysRequired, false);
+            payment_set.AddField("Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.AlwaysIgnored, false);
 
             return ActionResult.True;
         }

@@ -69,22 +69,22 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             // Only the names added below can exist, so the header and line switches in
             // UploadDocument cover every field that can arrive.
             upload_field_set.AllowArbitraryFieldNameEntry = false;
-            upload_field_set.AddField( HeaderFieldNames.DepositTo, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.Empty );
-            upload_field_set.AddField( HeaderFieldNames.Account, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.Empty );
-            upload_field_set.AddField( HeaderFieldNames.Contact, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255 );
-            upload_field_set.AddField( HeaderFieldNames.ReceiptNumber, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255 );
-            upload_field_set.AddField( HeaderFieldNames.Date, "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, 255, ValueRequiredTypes.Empty, false );
-            upload_field_set.AddField( HeaderFieldNames.IsTaxInclusive, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false );
-            upload_field_set.AddField( HeaderFieldNames.PaymentMethod, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false );
-            upload_field_set.AddField( HeaderFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.Empty, false );
-            upload_field_set.AddField( HeaderFieldNames.Category, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255 );
+            upload_field_set.AddField( HeaderFieldNames.DepositTo, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Empty );
+            upload_field_set.AddField( HeaderFieldNames.Account, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Empty );
+            upload_field_set.AddField( HeaderFieldNames.Contact, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255 );
+            upload_field_set.AddField( HeaderFieldNames.ReceiptNumber, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255 );
+            upload_field_set.AddField( HeaderFieldNames.Date, "", false, UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Empty, false );
+            upload_field_set.AddField( HeaderFieldNames.IsTaxInclusive, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false );
+            upload_field_set.AddField( HeaderFieldNames.PaymentMethod, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false );
+            upload_field_set.AddField( HeaderFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Empty, false );
+            upload_field_set.AddField( HeaderFieldNames.Category, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255 );
             var lines_fieldset = upload_field_set.AddFieldSet( HeaderFieldNames.Lines, UploadFieldTypes.CommonTypes, true, ValueRequiredTypes.Empty );
             var line_fieldset = lines_fieldset.Templates.AddFieldSet( "Line", UploadFieldTypes.CommonTypes, false );
             line_fieldset.AddField( LineFieldNames.Account, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 0 );
-            line_fieldset.AddField( LineFieldNames.Amount, "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255, ValueRequiredTypes.None, false );
-            line_fieldset.AddField( LineFieldNames.Job, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255 );
-            line_fieldset.AddField( LineFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.Empty, false );
-            line_fieldset.AddField( LineFieldNames.TaxCode, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.Empty );
+            line_fieldset.AddField( LineFieldNames.Amount, "", false, UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false );
+            line_fieldset.AddField( LineFieldNames.Job, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255 );
+            line_fieldset.AddField( LineFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Empty, false );
+            line_fieldset.AddField( LineFieldNames.TaxCode, "", false, UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Empty );
             // The template alone creates no line. Seeding "Line[1]" gives every new field set one
             // line to fill in, and further lines are created from the "Line" template.
             lines_fieldset.AddFieldSet( "Line[1]", line_fieldset, ValueRequiredTypes.Empty );

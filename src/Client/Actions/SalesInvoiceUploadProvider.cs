@@ -52,58 +52,58 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             upload_field_set.AllowArbitraryFieldNameEntry = true;
 
             upload_field_set.AddField("Invoice Number", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Invoice Date", "", false,
-                UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, 255, ValueRequiredTypes.CreateOnly, false);
+                UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.CreateOnly, false);
             upload_field_set.AddField("Customer Purchase Order Number", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             // The trailing true marks fields whose values can be browsed; those are resolved
             // against the company file by BrowseStaticFieldValue.
             upload_field_set.AddField("Customer", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.CreateOnly, true);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.CreateOnly, true);
             upload_field_set.AddField("Promised Date", "", false,
-                UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Ship To Address", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Payment Is Due", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, true);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, true);
             upload_field_set.AddField("Discount Date", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Balance Due Date", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Discount For Early Payment", "", false,
-                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Monthly Charge For Late Payment", "", false,
-                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             // Defaults to "Y", so invoices are tax inclusive unless the mapping overrides it.
             upload_field_set.AddField("Is Tax Inclusive", "Y", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.CreateOnly, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.CreateOnly, false);
             upload_field_set.AddField("Net Total", "", false,
-                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Freight Total", "", false,
-                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Freight Tax Code", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, true);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, true);
             upload_field_set.AddField("Tax Total", "", false,
-                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Gross Total", "", false,
-                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, 255, ValueRequiredTypes.CreateOnly, false);
+                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.CreateOnly, false);
             upload_field_set.AddField("Category", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, true);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, true);
             upload_field_set.AddField("Sales Person", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, true);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, true);
             upload_field_set.AddField("Comments", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Shipping Method", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, true);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, true);
             upload_field_set.AddField("Journal Memo", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Referral Source", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Invoice Delivery Status", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
             upload_field_set.AddField("Sales Order", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255, ValueRequiredTypes.None, false);
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.None, false);
 
             // define the Line Items multi-line field and its templated fields
             var line_items_set_definition = upload_field_set.AddFieldSet(
@@ -112,46 +112,46 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
             var line_item_template = line_items_templates.AddFieldSet(
                 LINE_ITEM_TEMPLATE_NAME, UploadFieldTypes.CommonTypes, false, ValueRequiredTypes.None);
             line_item_template.AddField("Account", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, true);
             line_item_template.AddField("Activity", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, true);
             line_item_template.AddField("Date", "", false,
-                UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, 255,
+                UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
             line_item_template.AddField("Description", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
             line_item_template.AddField("Discount Percent", "", false,
-                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255,
+                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
             line_item_template.AddField("Job", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, true);
             line_item_template.AddField("Hours", "", false,
-                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255,
+                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
             line_item_template.AddField("Inventory Item", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, true);
             line_item_template.AddField("Rate", "", false,
-                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255,
+                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
             line_item_template.AddField("Ship Quantity", "", false,
-                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255,
+                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
             line_item_template.AddField("Tax Code", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.CreateOnly, true);
             line_item_template.AddField("Total", "", false,
-                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, 255,
+                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.CreateOnly, false);
             line_item_template.AddField("Unit Price", "", false,
-                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, 255,
+                UploadFieldTypes.CurrencyTypes, UploadFieldTypes.Currency, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
             line_item_template.AddField("Units", "", false,
-                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255,
+                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
 
             // define the Payment multi-line field and its fields
@@ -159,19 +159,19 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                 PAYMENT_FIELD_NAME, UploadFieldTypes.CommonTypes, true, ValueRequiredTypes.None);
             // Account, Date and Total must always be present whenever the Payment set is used.
             payment_set_definition.AddField("Account", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.Always, true);
             payment_set_definition.AddField("Date", "", false,
-                UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, 255,
+                UploadFieldTypes.DateTypes, UploadFieldTypes.Date, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.Always, false);
             payment_set_definition.AddField("Total", "", false,
-                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, 255,
+                UploadFieldTypes.DecimalTypes, UploadFieldTypes.Decimal, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.Always, false);
             payment_set_definition.AddField("Method", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
             payment_set_definition.AddField("Memo", "", false,
-                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, 255,
+                UploadFieldTypes.StringTypes, UploadFieldTypes.String, 0, UploadFieldTypes.STRING_MAX_LENGTH_255,
                 ValueRequiredTypes.None, false);
 
             return ActionResult.Success;

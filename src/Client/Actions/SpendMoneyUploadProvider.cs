@@ -68,7 +68,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.EmptyValueFails,
                                       true);
 
@@ -78,7 +78,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.EmptyValueFails,
                                       true);
 
@@ -90,7 +90,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       true);
 
@@ -100,7 +100,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       false);
 
@@ -110,7 +110,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       true);
 
@@ -120,7 +120,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.DateTypes,
                                       UploadFieldTypes.Date,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.EmptyValueFails,
                                       false);
 
@@ -130,7 +130,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       false);
 
@@ -140,7 +140,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       false);
 
@@ -150,7 +150,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.EmptyValueFails,
                                       false);
 
@@ -160,7 +160,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       true);
 
@@ -170,7 +170,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       false);
 
@@ -180,7 +180,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       false);
 
@@ -190,7 +190,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       false);
 
@@ -200,7 +200,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                                       UploadFieldTypes.StringTypes,
                                       UploadFieldTypes.String,
                                       0,
-                                      255,
+                                      UploadFieldTypes.STRING_MAX_LENGTH_255,
                                       ValueRequiredTypes.None,
                                       false);
 
@@ -234,7 +234,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                           UploadFieldTypes.DecimalTypes,
                           UploadFieldTypes.Decimal,
                           0,
-                          255,
+                          UploadFieldTypes.STRING_MAX_LENGTH_255,
                           ValueRequiredTypes.None,
                           false);
 
@@ -244,7 +244,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                           UploadFieldTypes.StringTypes,
                           UploadFieldTypes.String,
                           0,
-                          255,
+                          UploadFieldTypes.STRING_MAX_LENGTH_255,
                           ValueRequiredTypes.None,
                           true);
 
@@ -256,7 +256,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                           UploadFieldTypes.StringTypes,
                           UploadFieldTypes.String,
                           0,
-                          255,
+                          UploadFieldTypes.STRING_MAX_LENGTH_255,
                           ValueRequiredTypes.EmptyValueFails,
                           false);
 
@@ -267,7 +267,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Client.Actions
                           UploadFieldTypes.StringTypes,
                           UploadFieldTypes.String,
                           0,
-                          255,
+                          UploadFieldTypes.STRING_MAX_LENGTH_255,
                           ValueRequiredTypes.EmptyValueFails,
                           true);
 

@@ -37,6 +37,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 			get;
 		}
 
+		#endregion
+
 
 		#region Constructor
 
@@ -58,7 +60,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 		/// </summary>
 		abstract protected IEnumerable<TEntity> LookupItems ( ApiClient connection, ODataQueryBuilder odata_builder, Boolean fetch_all_pages );
 
-		#endregion
 		#endregion
 
 
@@ -88,13 +89,13 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 			try
 			{
 				// Create API client
-				StatusCodes s = Connector.GetOrCreateClient ( context, connection_settings, client_authorisation, out ApiClient connection, out var authorise_required, out var error_message );
+				StatusCodes status = Connector.GetOrCreateClient ( context, connection_settings, client_authorisation, out ApiClient connection, out var authorise_required, out var error_message );
 
 				// Stops before any query is built and passes on whether the user must sign in
 				// interactively.
-				if ( s != StatusCodes.Success )
+				if ( status != StatusCodes.Success )
 				{
-					return new LookupValuesResult ( s, error_message ) {
+					return new LookupValuesResult ( status, error_message ) {
 						InteractiveAuthorisationRequired = authorise_required
 					};
 				}

@@ -60,41 +60,41 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
             upload_field_set.AvailableFieldTypes = UploadFieldTypes.CommonTypes;
             upload_field_set.AllowArbitraryFieldNameEntry = true;
 
-            upload_field_set.AddField("Supplier", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.EXACT);
-            upload_field_set.AddField("Category", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Invoice Number", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.EXACT);
-            upload_field_set.AddField("Invoice Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.EXACT);
-            upload_field_set.AddField("Purchase Order", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Convert Purchase Order To Bill", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Tax Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Gross Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.EXACT);
-            upload_field_set.AddField("Is Tax Inclusive", "Y", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.EXACT);
-            upload_field_set.AddField("Comments", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Journal Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Freight Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Freight Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            upload_field_set.AddField("Foreign Currency", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Supplier", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            upload_field_set.AddField("Category", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Invoice Number", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            upload_field_set.AddField("Invoice Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            upload_field_set.AddField("Purchase Order", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Convert Purchase Order To Bill", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Net Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Tax Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Gross Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            upload_field_set.AddField("Is Tax Inclusive", "Y", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            upload_field_set.AddField("Comments", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Journal Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Freight Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Freight Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            upload_field_set.AddField("Foreign Currency", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
 
             var line_item_field_set = upload_field_set.AddFieldSet(LINE_ITEMS_FIELD_NAME, UploadFieldTypes.CommonTypes, allow_repeated_field_sets: true);
             var line_item_template = line_item_field_set.Templates.AddFieldSet(LINE_ITEM_TEMPLATE_NAME, UploadFieldTypes.CommonTypes, allow_repeated_field_sets: false);
-            line_item_template.AddField("Account", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            line_item_template.AddField("Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.OPTIONAL);
-            line_item_template.AddField("Description", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            line_item_template.AddField("Discount percent", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.OPTIONAL);
-            line_item_template.AddField("Inventory Item", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            line_item_template.AddField("Job", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
-            line_item_template.AddField("Bill Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.OPTIONAL);
-            line_item_template.AddField("Received Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.OPTIONAL);
-            line_item_template.AddField("Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.EXACT);
-            line_item_template.AddField("Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.EXACT);
-            line_item_template.AddField("Unit Price", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Description", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Discount percent", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Inventory Item", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Job", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Bill Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Received Quantity", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
+            line_item_template.AddField("Tax Code", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            line_item_template.AddField("Total", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            line_item_template.AddField("Unit Price", "", false, UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
 
             var payment_field_set = upload_field_set.AddFieldSet(PAYMENT_FIELD_NAME, UploadFieldTypes.CommonTypes, allow_repeated_field_sets: false);
-            payment_field_set.AddField("Account", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.EXACT);
-            payment_field_set.AddField("Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.EXACT);
-            payment_field_set.AddField("Total", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.EXACT);
-            payment_field_set.AddField("Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.OPTIONAL);
+            payment_field_set.AddField("Account", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            payment_field_set.AddField("Date", "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            payment_field_set.AddField("Total", "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.EXACT);
+            payment_field_set.AddField("Memo", "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.OPTIONAL);
 
             return new ActionResult();
         }
@@ -116,9 +116,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
         {
             try
             {
-                // Gets the org file API client
-                ApiClient connection;
-                var status_code = _connector.GetOrCreateClient(context, connection_settings, client_authorisation, out connection, out var interactive_authorisation_required, out var message);
+                // Gets the company file API client
+                var status_code = _connector.GetOrCreateClient(context, connection_settings, client_authorisation, out ApiClient connection, out var interactive_authorisation_required, out var message);
                 if (status_code != StatusCodes.Success)
 				{
                     return new ActionResult(status_code, message) { InteractiveAuthorisationRequired = interactive_authorisation_required };
@@ -179,7 +178,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                         return new ActionResult(StatusCodes.INTERNAL_ERROR, message);
                     }
                 }
-                context.LogDebugMessage(LogLevel.DIAGNOSE, $"Attempting to get bill purchase number");
+                context.LogDebugMessage(LogLevel.DIAGNOSE, "Attempting to get bill purchase number");
 
                 // Fetch the uploaded invoice back again
                 var upload_pi = connection.GetBillByUid(uid, out message);
@@ -195,17 +194,17 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 if (upload_settings[PAY_BILL].Checked)
                 {
                     // Get the payment details from the fields and then call MYOB to pay the invoice
-                    var supplier_uid = upload_field_set.BuiltinFields["Supplier"];
-                    if (String.IsNullOrEmpty(supplier_uid.Value))
+                    var supplier_field = upload_field_set.BuiltinFields["Supplier"];
+                    if (String.IsNullOrEmpty(supplier_field.Value))
                     {
                         context.LogDebugMessage(LogLevel.ERROR, "Supplier UID is required to pay bill");
                         return new ActionResult(StatusCodes.INTERNAL_ERROR, "Supplier UID is required to pay bill");
                     }
-                    var supplier = StringConverter.ConvertToGuid(supplier_uid.Value);
+                    var supplier_uid = StringConverter.ConvertToGuid(supplier_field.Value);
                     context.LogDebugMessage(LogLevel.DIAGNOSE, "Extracting payment field values from upload fields");
-                    SupplierPaymentFields paymentFields = ReadPaymentFields(context, upload_field_set.FieldSets[PAYMENT_FIELD_NAME].Fields, supplier);
+                    SupplierPaymentFields payment_fields = ReadPaymentFields(context, upload_field_set.FieldSets[PAYMENT_FIELD_NAME].Fields, supplier_uid);
 
-                    if (!connection.PaySupplierBill(paymentFields, uid, out message))
+                    if (!connection.PaySupplierBill(payment_fields, uid, out message))
                     {
                         return new ActionResult(StatusCodes.INTERNAL_ERROR, "Bill uploaded okay, but payment failed with error: " + message);
                     }
@@ -395,8 +394,8 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 		{
             context.LogDebugMessage(LogLevel.DIAGNOSE, "Reading payment fields");
 
-            var paymentFields = new SupplierPaymentFields();
-            paymentFields.SupplierUID = supplier_uid;
+            var payment_fields = new SupplierPaymentFields();
+            payment_fields.SupplierUID = supplier_uid;
             foreach (var field in upload_fields)
             {
                 if (String.IsNullOrEmpty(field.Value))
@@ -406,21 +405,21 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 switch (field.Name)
                 {
                     case "Account":
-                        paymentFields.AccountUID = field.Value.ConvertToGuid();
+                        payment_fields.AccountUID = field.Value.ConvertToGuid();
                         break;
                     case "Date":
-                        paymentFields.Date = field.Value.ConvertToDate();
+                        payment_fields.Date = field.Value.ConvertToDate();
                         break;
                     case "Memo":
-                        paymentFields.Memo = field.Value;
+                        payment_fields.Memo = field.Value;
                         break;
                     case "Total":
-                        paymentFields.Amount = field.Value.ConvertToCurrency();
+                        payment_fields.Amount = field.Value.ConvertToCurrency();
                         break;
                 }
             }
 
-            return paymentFields;
+            return payment_fields;
 		}
     }
 }

@@ -69,15 +69,15 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 
 			// Field order here is the order the fields are offered; fields marked Disallow can
 			// never be left without a value.
-			upload_field_set.AddField(HeaderFieldNames.DepositTo, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Allow);
-			upload_field_set.AddField(HeaderFieldNames.Account, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Allow);
-			upload_field_set.AddField(HeaderFieldNames.Contact, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Disallow);
-			upload_field_set.AddField(HeaderFieldNames.ReceiptNumber, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Disallow);
-			upload_field_set.AddField(HeaderFieldNames.Date, "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.Allow);
-			upload_field_set.AddField(HeaderFieldNames.IsTaxInclusive, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Disallow);
-			upload_field_set.AddField(HeaderFieldNames.PaymentMethod, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Disallow);
-			upload_field_set.AddField(HeaderFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Allow);
-			upload_field_set.AddField(HeaderFieldNames.Category, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Disallow);
+			upload_field_set.AddField(HeaderFieldNames.DepositTo, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Allow);
+			upload_field_set.AddField(HeaderFieldNames.Account, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Allow);
+			upload_field_set.AddField(HeaderFieldNames.Contact, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Disallow);
+			upload_field_set.AddField(HeaderFieldNames.ReceiptNumber, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Disallow);
+			upload_field_set.AddField(HeaderFieldNames.Date, "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Allow);
+			upload_field_set.AddField(HeaderFieldNames.IsTaxInclusive, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Disallow);
+			upload_field_set.AddField(HeaderFieldNames.PaymentMethod, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Disallow);
+			upload_field_set.AddField(HeaderFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Allow);
+			upload_field_set.AddField(HeaderFieldNames.Category, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Disallow);
 
 			// The Lines field set holds line entries built from the "Line" template; only field
 			// sets derived from that template are turned into lines on upload.
@@ -86,10 +86,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 			var line_field_set = lines_field_set.Templates.AddFieldSet("Line", UploadFieldTypes.CommonTypes, false, ValueRequiredTypes.Disallow);
 			// Unlike the other line fields, Account is registered with a maximum length of 0.
 			line_field_set.AddField(LineFieldNames.Account, "", false, UploadFieldTypes.StringTypes, "String", 0, 0, ValueRequiredTypes.Disallow);
-			line_field_set.AddField(LineFieldNames.Amount, "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.Disallow);
-			line_field_set.AddField(LineFieldNames.Job, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Disallow);
-			line_field_set.AddField(LineFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Allow);
-			line_field_set.AddField(LineFieldNames.TaxCode, "", false, UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Allow);
+			line_field_set.AddField(LineFieldNames.Amount, "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Disallow);
+			line_field_set.AddField(LineFieldNames.Job, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Disallow);
+			line_field_set.AddField(LineFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Allow);
+			line_field_set.AddField(LineFieldNames.TaxCode, "", false, UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Allow);
 
 			// Seeds one line instance from the template so a new field set starts with a single
 			// line.
@@ -190,17 +190,17 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 
 				// Natural ordering keeps "Line[2]" before "Line[10]", so lines are submitted in
 				// the order they were numbered.
-				foreach (var field in upload_field_set.FieldSets[HeaderFieldNames.Lines].FieldSets.OrderBy((IFieldSet field) => (field.Name), new NaturalComparer()))
+				foreach (var field_set in upload_field_set.FieldSets[HeaderFieldNames.Lines].FieldSets.OrderBy((field) => field.Name, new NaturalComparer()))
 				{
-					if (field.IsIgnored)
+					if (field_set.IsIgnored)
 					{
-						context.LogDebugMessage(LogLevel.Trace, $"Skipping '{field.Name}', field set is ignored");
+						context.LogDebugMessage(LogLevel.Trace, $"Skipping '{field_set.Name}', field set is ignored");
 						continue;
 					}
 
-					if (field.Definition.TemplateName == "Line")
+					if (field_set.Definition.TemplateName == "Line")
 					{
-						context.LogDebugMessage(LogLevel.Trace, $"Processing '{field.Name}'");
+						context.LogDebugMessage(LogLevel.Trace, $"Processing '{field_set.Name}'");
 
 						var receive_money_txn_line = new ReceiveMoneyTxnLine();
 						// The line is added before its fields are read, so line_number is its
@@ -209,41 +209,41 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 
 						var line_number = lines.Count;
 
-						foreach (var builtinField in field.BuiltinFields)
+						foreach (var builtin_field in field_set.BuiltinFields)
 						{
-							if (string.IsNullOrEmpty(builtinField.Value))
+							if (string.IsNullOrEmpty(builtin_field.Value))
 								continue;
 
-							context.LogDebugMessage(LogLevel.Trace, $"Line #{line_number}: Setting field '{builtinField.Name}' = '{builtinField.Value}'");
+							context.LogDebugMessage(LogLevel.Trace, $"Line #{line_number}: Setting field '{builtin_field.Name}' = '{builtin_field.Value}'");
 
-							switch (builtinField.Name)
+							switch (builtin_field.Name)
 							{
 								case LineFieldNames.Account:
 									receive_money_txn_line.Account = new MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger.AccountLink()
 									{
-										UID = UploadHelper.GetAccountUidFromFieldValue(context, client, builtinField.Value)
+										UID = UploadHelper.GetAccountUidFromFieldValue(context, client, builtin_field.Value)
 									};
 									break;
 
 								case LineFieldNames.Amount:
-									receive_money_txn_line.Amount = StringConverter.ConvertToCurrency(builtinField.Value);
+									receive_money_txn_line.Amount = StringConverter.ConvertToCurrency(builtin_field.Value);
 									break;
 
 								case LineFieldNames.Job:
 									receive_money_txn_line.Job = new MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger.JobLink()
 									{
-										UID = UploadHelper.GetJobUidFromFieldValue(context, client, builtinField.Value)
+										UID = UploadHelper.GetJobUidFromFieldValue(context, client, builtin_field.Value)
 									};
 									break;
 
 								case LineFieldNames.Memo:
-									receive_money_txn_line.Memo = builtinField.Value;
+									receive_money_txn_line.Memo = builtin_field.Value;
 									break;
 
 								case LineFieldNames.TaxCode:
 									receive_money_txn_line.TaxCode = new MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger.TaxCodeLink
 									{
-										UID = UploadHelper.GetTaxCodeUidFromFieldValue(context, client, builtinField.Value)
+										UID = UploadHelper.GetTaxCodeUidFromFieldValue(context, client, builtin_field.Value)
 									};
 									break;
 							}
@@ -251,7 +251,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 					}
 					else
 					{
-						context.LogDebugMessage(LogLevel.Warning, $"Skipping '{field.Name}', field set must derive from template 'Line'");
+						context.LogDebugMessage(LogLevel.Warning, $"Skipping '{field_set.Name}', field set must derive from template 'Line'");
 					}
 				}
 

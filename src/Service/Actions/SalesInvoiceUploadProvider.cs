@@ -14,8 +14,6 @@ using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Service.Actions;
 using PriraTor.Connectors.Sdk.Service.Actions.Upload;
-using Invoice = MYOB.AccountRight.SDK.Contracts.Version2.Sale.Invoice;
-using Terms = MYOB.AccountRight.SDK.Contracts.Version2.Terms;
 
 namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 {
@@ -63,81 +61,81 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
             upload_field_set.AllowArbitraryFieldNameEntry = true;
             
             upload_field_set.AddField("Invoice Number", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             upload_field_set.AddField("Invoice Date", "", false, 
-                UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.Yes);
+                UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Yes);
             
             upload_field_set.AddField("Customer Purchase Order Number", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             upload_field_set.AddField("Customer", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Yes);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Yes);
             
             upload_field_set.AddField("Promised Date", "", false, 
-                UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             upload_field_set.AddField("Ship To Address", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Payment Is Due", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Discount Date", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             upload_field_set.AddField("Balance Due Date", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Discount For Early Payment", "", false, 
-                UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Monthly Charge For Late Payment", "", false, 
-                UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             // Defaults to "Y" so amounts are treated as tax inclusive unless the field says
             // otherwise.
             upload_field_set.AddField("Is Tax Inclusive", "Y", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Yes);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Yes);
            
             upload_field_set.AddField("Net Total", "", false,
-                UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             upload_field_set.AddField("Freight Total", "", false, 
-                UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             upload_field_set.AddField("Freight Tax Code", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
            
             upload_field_set.AddField("Tax Total", "", false,
-                UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Gross Total", "", false,
-                UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.Yes);
+                UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Yes);
 
             upload_field_set.AddField("Category", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Sales Person", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Comments", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Shipping Method", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Journal Memo", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Referral Source", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Invoice Delivery Status", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             upload_field_set.AddField("Sales Order", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             var line_items = upload_field_set.AddFieldSet(LINE_ITEMS_FIELD_NAME, UploadFieldTypes.CommonTypes,
                 true, ValueRequiredTypes.No);
@@ -145,66 +143,66 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 LINE_ITEM_TEMPLATE_NAME, UploadFieldTypes.CommonTypes, false, ValueRequiredTypes.No);
 
             line_item_template.AddField("Account", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Activity", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Date", "", false,
-                UploadFieldTypes.DateTypes, "Date", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Description", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Discount Percent", "", false, 
-                UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Job", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Hours", "", false, 
-                UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Inventory Item", "", false,
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Rate", "", false, 
-                UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             line_item_template.AddField("Ship Quantity", "", false, 
-                UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             // Each line must carry a tax code and a total; other line fields are optional.
             line_item_template.AddField("Tax Code", "", false, 
-                UploadFieldTypes.StringTypes, "String", 0, 255, ValueRequiredTypes.Yes);
+                UploadFieldTypes.StringTypes, "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Yes);
 
             line_item_template.AddField("Total", "", false,
-                UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.Yes);
+                UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Yes);
            
             line_item_template.AddField("Unit Price", "", false, 
-                UploadFieldTypes.CurrencyTypes, "Currency", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.CurrencyTypes, "Currency", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
             line_item_template.AddField("Units", "", false, 
-                UploadFieldTypes.DecimalTypes, "Decimal", 0, 255, ValueRequiredTypes.No);
+                UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
 
 
             var payment_set = upload_field_set.AddFieldSet(
                 PAYMENT_FIELD_NAME, UploadFieldTypes.CommonTypes, true, ValueRequiredTypes.No);
 
             payment_set.AddField("Account", "", false, UploadFieldTypes.StringTypes, 
-                "String", 0, 255, ValueRequiredTypes.Conditional);
+                "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Conditional);
             
             payment_set.AddField("Date", "", false, UploadFieldTypes.DateTypes, 
-                "Date", 0, 255, ValueRequiredTypes.Conditional);
+                "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Conditional);
             
             payment_set.AddField("Total", "", false, UploadFieldTypes.DecimalTypes, 
-                "Decimal", 0, 255, ValueRequiredTypes.Conditional);
+                "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.Conditional);
             
             payment_set.AddField("Method", "", false, UploadFieldTypes.StringTypes, 
-                "String", 0, 255, ValueRequiredTypes.No);
+                "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
             payment_set.AddField("Memo", "", false, UploadFieldTypes.StringTypes,
-                "String", 0, 255, ValueRequiredTypes.No);
+                "String", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, ValueRequiredTypes.No);
             
 
             return new ActionResult(StatusCodes.Successful);
@@ -250,7 +248,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                     invoice.Items.AddRange(invoice_lines);
                 }
 
-                var invoice_type = upload_settings["InvoiceType"].Value;
+                var invoice_type = upload_settings[INVOICE_TYPE].Value;
 
                 context.LogDebugMessage(LogLevel.Debug, "Upload Bill Type = " + invoice_type);
 
@@ -308,12 +306,12 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 document_references.Add("InvoiceNumber", "Invoice Number", new_inv.Number, new_inv.Number, new_inv.Number, DocumentReferenceTypes.UserDefined);
                 document_references.Add("InvoiceUid", "Invoice UID", invoice_uid.ToString(), invoice_uid.ToString(), invoice_uid.ToString(), DocumentReferenceTypes.Connector);
 
-                var pay_bill = upload_settings["PayInvoice"].Checked;
+                var pay_invoice = upload_settings[PAY_INVOICE].Checked;
 
                 // Payment is attempted only after the invoice exists and its references are
                 // recorded. A payment failure therefore still leaves the invoice in the company
                 // file, and the error text says so.
-                if (pay_bill)
+                if (pay_invoice)
                 {
                     var cust_uid_field = upload_field_set.BuiltinFields["Customer"];
 
@@ -435,18 +433,18 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                         // Balance Due Date and Discount Date are whole-number fields on the terms,
                         // so a value like "30" is converted with ConvertToInteger.
                         case "Balance Due Date":
-                            ((Terms)invoice.Terms).BalanceDueDate = StringConverter.ConvertToInteger(upload_field.Value);
+                            invoice.Terms.BalanceDueDate = StringConverter.ConvertToInteger(upload_field.Value);
                             break;
                         case "Discount Date":
-                            ((Terms)invoice.Terms).DiscountDate = StringConverter.ConvertToInteger(upload_field.Value);
+                            invoice.Terms.DiscountDate = StringConverter.ConvertToInteger(upload_field.Value);
                             break;
                         // The terms store the early-payment discount as a double, so the decimal
                         // read from the field is cast.
                         case "Discount For Early Payment":
-                            ((Terms)invoice.Terms).DiscountForEarlyPayment = (double)StringConverter.ConvertToDecimal(upload_field.Value);
+                            invoice.Terms.DiscountForEarlyPayment = (double)StringConverter.ConvertToDecimal(upload_field.Value);
                             break;
                         case "Payment Is Due":
-                            ((Terms)invoice.Terms).PaymentIsDue = EnumUtil.GetValue<TermsPaymentType>(upload_field.Value);
+                            invoice.Terms.PaymentIsDue = EnumUtil.GetValue<TermsPaymentType>(upload_field.Value);
                             break;
                     }
                 }
@@ -472,24 +470,24 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 
             var result = new List<SalesLineItem>();
 
-            foreach (var item_field in ordered_line_items)
+            foreach (var field_set in ordered_line_items)
             {
-                if (item_field.IsIgnored)
+                if (field_set.IsIgnored)
                 {
                     context.LogDebugMessage(LogLevel.Debug,
-                        "Skipping '" + item_field.Name + "', field set is ignored");
+                        "Skipping '" + field_set.Name + "', field set is ignored");
                     continue;
                 }
 
                 // Only sets created from the Line Item template carry the expected field names;
                 // other sets are logged as warnings and left out.
-                if (item_field.Definition.TemplateName == LINE_ITEM_TEMPLATE_NAME)
+                if (field_set.Definition.TemplateName == LINE_ITEM_TEMPLATE_NAME)
                 {
-                    context.LogDebugMessage(LogLevel.Debug, "Reading line item '" + item_field.Name + "'");
+                    context.LogDebugMessage(LogLevel.Debug, "Reading line item '" + field_set.Name + "'");
 
                     var item = new SalesLineItem();
 
-                    foreach (var upload_field in item_field.Fields)
+                    foreach (var upload_field in field_set.Fields)
                     {
                         // Empty values are skipped, so a line with no filled fields is still
                         // added, with default values.
@@ -555,7 +553,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 else
                 {
                     context.LogDebugMessage(LogLevel.Warn,
-                        "Skipping '" + item_field.Name + "', field set must derive from template 'Line Item'");
+                        "Skipping '" + field_set.Name + "', field set must derive from template 'Line Item'");
                 }
             }
 

@@ -48,7 +48,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 		public SearchProviderBase(Connector connector, string search_type_name)
 		{
 			Connector = connector;
-			this.SearchTypeName = search_type_name;
+			SearchTypeName = search_type_name;
 		}
 
 		/// <summary>
@@ -193,14 +193,14 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 
 				// Each comma-separated name may be a path using '/' for nested properties. Names
 				// are used exactly as typed, so spaces around commas stay part of the name.
-				IEnumerable<NodeProperty> search_node_properties = search_settings[DISPLAY_FIELDS].Value.NonNull().Split(',').Select(property_name => NodePropertyFromPropertyName(entity_type, property_name));
-				IEnumerable<NodeProperty> result_node_properties = search_settings[OUTPUT_FIELDS].Value.NonNull().Split(',').Select(property_name => NodePropertyFromPropertyName(entity_type, property_name));
+				IEnumerable<NodeProperty> display_node_properties = search_settings[DISPLAY_FIELDS].Value.NonNull().Split(',').Select(property_name => NodePropertyFromPropertyName(entity_type, property_name));
+				IEnumerable<NodeProperty> output_node_properties = search_settings[OUTPUT_FIELDS].Value.NonNull().Split(',').Select(property_name => NodePropertyFromPropertyName(entity_type, property_name));
 
 				// Display and output fields are merged and duplicates by Id are dropped, first
 				// seen wins, so each node property key is added only once. Display fields come
 				// first, so the first display field names the node.
-				List<NodeProperty> distinct_properties = search_node_properties
-					.Concat(result_node_properties)
+				List<NodeProperty> distinct_properties = display_node_properties
+					.Concat(output_node_properties)
 					.GroupBy(node_property => node_property.Id)
 					.Select(group => group.First())
 					.ToList();
@@ -208,10 +208,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
 				context.LogDebugMessage(LogLevel.All, $"Search returned {search_results.NonNull().Count()} result(s)");
 				// Sorting by Name puts nodes with a null name first, since those names come from
 				// failed or missing values.
-				List<SearchNode> search_nodes = search_results.NonNull().Select(search_result => SearchNodeFromSearchResult(context, search_result, distinct_properties)).OrderBy(search_result => search_result.Name).ToList();
+				List<SearchNode> search_nodes = search_results.NonNull().Select(search_result => SearchNodeFromSearchResult(context, search_result, distinct_properties)).OrderBy(search_node => search_node.Name).ToList();
 				// Only the display properties are described to the caller; the output-only ones
 				// still travel in each node's Properties.
-				return new SearchNodesResult(StatusCodes.Good, search_node_properties, search_nodes);
+				return new SearchNodesResult(StatusCodes.Good, display_node_properties, search_nodes);
 			}
 			catch (Exception ex)
 			{

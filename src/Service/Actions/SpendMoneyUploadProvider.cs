@@ -58,7 +58,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
             upload_field_set.AddField(HeaderFieldNames.ChequePrinted, "", false, UploadFieldTypes.StringTypes);
             upload_field_set.AddField(HeaderFieldNames.Contact, "", false, UploadFieldTypes.StringTypes);
             // Date has a maximum length of 255 characters.
-            upload_field_set.AddField(HeaderFieldNames.Date, "", false, UploadFieldTypes.DateTypes, "Date", 0, 255, valueRequired: Sdk.Service.Actions.Upload.ValueRequiredTypes.NotEmpty);
+            upload_field_set.AddField(HeaderFieldNames.Date, "", false, UploadFieldTypes.DateTypes, "Date", 0, UploadFieldTypes.STRING_MAX_LENGTH_255, valueRequired: Sdk.Service.Actions.Upload.ValueRequiredTypes.NotEmpty);
             upload_field_set.AddField(HeaderFieldNames.DeliveryStatus, "", false, UploadFieldTypes.StringTypes);
             upload_field_set.AddField(HeaderFieldNames.IsTaxInclusive, "", false, UploadFieldTypes.StringTypes);
             upload_field_set.AddField(HeaderFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, valueRequired: Sdk.Service.Actions.Upload.ValueRequiredTypes.NotEmpty);
@@ -77,7 +77,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
             line.AddField(LineFieldNames.Account, "", false, UploadFieldTypes.StringTypes, "String", 0, 0);
             // Amount is the only line field with a decimal type; every other line field is a
             // string that is resolved or copied.
-            line.AddField(LineFieldNames.Amount, "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, 255);
+            line.AddField(LineFieldNames.Amount, "", false, UploadFieldTypes.DecimalTypes, "Decimal", 0, UploadFieldTypes.STRING_MAX_LENGTH_255);
             line.AddField(LineFieldNames.Job, "", false, UploadFieldTypes.StringTypes);
             line.AddField(LineFieldNames.Memo, "", false, UploadFieldTypes.StringTypes, valueRequired: Sdk.Service.Actions.Upload.ValueRequiredTypes.NotEmpty);
             line.AddField(LineFieldNames.TaxCode, "", false, UploadFieldTypes.StringTypes, valueRequired: Sdk.Service.Actions.Upload.ValueRequiredTypes.NotEmpty);
@@ -207,7 +207,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Service.Actions
                 }
 
                 // Line processing depends on the same API client that the header lookups used.
-                context.LogDebugMessage(LogLevel.Debug, $"Processing line fields");
+                context.LogDebugMessage(LogLevel.Debug, "Processing line fields");
 
                 // create the list of transaction lines
                 List<SpendMoneyTxnLine> lines = new List<SpendMoneyTxnLine>();

@@ -23,9 +23,9 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
         /// </summary>
         public LineUploadField(ITargetField field)
         {
-            SplitName(field.Name, out int lineNumber, out string lineField);
-            this.LineNo = lineNumber;
-            this.Name = lineField;
+            SplitName(field.Name, out int line_number, out string line_field);
+            this.LineNo = line_number;
+            this.Name = line_field;
             this.Value = field.Value;
         }
 
@@ -37,7 +37,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 
         public static bool IsLineField(ITargetField field)
         {
-            return LineUploadField.IsLineField(field.Name);
+            return IsLineField(field.Name);
         }
 
         public static bool IsLineField(string field_name)
@@ -51,10 +51,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
         /// </summary>
         public static void SplitName(string field_name, out int line_number, out string line_field)
         {
-            Match m = _lineFieldNameRegex.Match(field_name);
-            string line = m.Groups["line"]?.Value;
+            Match match = _lineFieldNameRegex.Match(field_name);
+            string line = match.Groups["line"]?.Value;
             line_number = StringConverter.ForceConvertToInteger(line, 1);
-            line_field = m.Groups["name"].Value;
+            line_field = match.Groups["name"].Value;
         }
     }
 }

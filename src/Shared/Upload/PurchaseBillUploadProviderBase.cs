@@ -39,7 +39,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
             /// </summary>
             public static string[] All => new[]
             {
-                PurchaseBillTypes.Service,
+                Service,
                 Item,
                 Professional,
                 Miscellaneous
@@ -119,7 +119,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
         /// not confirmed with OK, and Fail after logging if any step throws. field_value is left
         /// unchanged unless the result is Ok.
         /// </summary>
-        protected static ActionResult BrowseHeaderStaticFieldValue(IContext context, Library.ApiClient connection, string field_name, ref string field_value)
+        protected static ActionResult BrowseHeaderStaticFieldValue(IContext context, ApiClient connection, string field_name, ref string field_value)
 		{
 			try
 			{
@@ -127,10 +127,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
                 switch (field_name)
 				{
 					case HeaderFieldNames.Category:
-						using (Forms.CategorySearch_Form form = new Forms.CategorySearch_Form())
+						using (CategorySearch_Form form = new CategorySearch_Form())
 						{
 							Category selected_item = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for category lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for category lookup");
 							// The lambda runs each time the dialog searches, so each query and
 							// refresh goes to the server with the typed text. An exception that
 							// escapes is logged once by the catch below.
@@ -143,10 +143,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 					break;
 
 					case HeaderFieldNames.Supplier:
-						using (Forms.SupplierSearch_Form form = new Forms.SupplierSearch_Form())
+						using (SupplierSearch_Form form = new SupplierSearch_Form())
 						{
 							Supplier selected_supplier = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for supplier lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for supplier lookup");
 							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Supplier", (query, refresh) => connection.GetSuppliers(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_supplier) == DialogResult.OK)
 							{
 								field_value = selected_supplier.UID.ToString();
@@ -161,7 +161,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						using (PurchaseOrderSearch_Form form = new PurchaseOrderSearch_Form())
 						{
 							MYOB.AccountRight.SDK.Contracts.Version2.Purchase.PurchaseOrder selected_purchase_order = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for purchase order lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for purchase order lookup");
 							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Purchase Order", (query, refresh) => connection.GetPurchaseOrders(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_purchase_order) == DialogResult.OK)
 							{
 								// Purchase orders are stored by their Number, not their UID as the
@@ -174,10 +174,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						break;
 
 					case HeaderFieldNames.FreightTaxCode:
-						using (Forms.TaxCodeSearch_Form form = new Forms.TaxCodeSearch_Form())
+						using (TaxCodeSearch_Form form = new TaxCodeSearch_Form())
 						{
 							TaxCode selected_item = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for tax code lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for tax code lookup");
 							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Tax Code", (query, refresh) => connection.GetTaxCodes(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
@@ -188,10 +188,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 					// This break sits inside the using block and the case still ends there, so
 					// flow matches the other cases.
 					case HeaderFieldNames.ForeignCurrency:
-						using (Forms.CurrencySearch_Form form = new Forms.CurrencySearch_Form())
+						using (CurrencySearch_Form form = new CurrencySearch_Form())
 						{
 							Currency selected_item = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for currency lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for currency lookup");
 							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Currency", (query, refresh) => connection.GetCurrencies(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
@@ -208,7 +208,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 			{
 				context.LogException(LogLevel.Error, ex, false);
 				// The message text reaches the user; the full exception goes only to the log.
-				context.LogUserErrorMessage("BrowseHeaderStaticFieldValue Ex: " + ex.Message, Array.Empty<object>());
+				context.LogUserErrorMessage("BrowseHeaderStaticFieldValue Ex: " + ex.Message);
 				return ActionResult.Fail;
 			}
 		}
@@ -226,10 +226,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 				{
 					#region Lookup
 					case LineFieldNames.Account:
-						using (Forms.AccountSearch_Form form = new Forms.AccountSearch_Form())
+						using (AccountSearch_Form form = new AccountSearch_Form())
 						{
 							Account selected_item = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for account lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for account lookup");
 							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Account", (query, refresh) => connection.GetAccounts(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
@@ -239,10 +239,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						break;
 
 					case LineFieldNames.InventoryItem:
-						using (Forms.ItemSearch_Form form = new Forms.ItemSearch_Form())
+						using (ItemSearch_Form form = new ItemSearch_Form())
 						{
 							MYOB.AccountRight.SDK.Contracts.Version2.Inventory.Item selected_item = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for inventory item lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for inventory item lookup");
 							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Inventory Item", (query, refresh) => connection.GetItems(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
@@ -252,10 +252,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						break;
 
 					case LineFieldNames.Job:
-						using (Forms.JobSearch_Form form = new Forms.JobSearch_Form())
+						using (JobSearch_Form form = new JobSearch_Form())
 						{
 							MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger.Job selected_item = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for job lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for job lookup");
 							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Job", (query, refresh) => connection.GetJobs(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
@@ -265,10 +265,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 						break;
 
 					case LineFieldNames.TaxCode:
-						using (Forms.TaxCodeSearch_Form form = new Forms.TaxCodeSearch_Form())
+						using (TaxCodeSearch_Form form = new TaxCodeSearch_Form())
 						{
 							TaxCode selected_item = null;
-							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for tax code lookup", Array.Empty<object>());
+							context.LogDebugMessage(LogLevel.Debug, "Displaying search form for tax code lookup");
 							if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Tax Code", (query, refresh) => connection.GetTaxCodes(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 							{
 								field_value = selected_item.UID.ToString();
@@ -284,7 +284,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 			catch (Exception ex)
 			{
 				context.LogException(LogLevel.Error, ex, false);
-				context.LogUserErrorMessage("BrowseLineItemStaticFieldValue Ex: " + ex.Message, Array.Empty<object>());
+				context.LogUserErrorMessage("BrowseLineItemStaticFieldValue Ex: " + ex.Message);
 				return ActionResult.Fail;
 			}
 		}
@@ -298,10 +298,10 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 			{
 				if (field_name == PaymentFieldNames.Account)
 				{
-					using (Forms.AccountSearch_Form form = new Forms.AccountSearch_Form())
+					using (AccountSearch_Form form = new AccountSearch_Form())
 					{
 						Account selected_item = null;
-						context.LogDebugMessage(LogLevel.Debug, "Displaying search form for account lookup", Array.Empty<object>());
+						context.LogDebugMessage(LogLevel.Debug, "Displaying search form for account lookup");
 						if (form.ShowDialog(context, null, context.OwnerWindow, "Search for Account", (query, refresh) => connection.GetAccounts(query.Text, false, refresh), false, connection.ServerAllowsToLowerMethod, null, out selected_item) == DialogResult.OK)
 						{
 							field_value = selected_item.UID.ToString();
@@ -315,7 +315,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Shared.Upload
 			catch (Exception ex)
 			{
 				context.LogException(LogLevel.Error, ex, false);
-				context.LogUserErrorMessage("BrowsePaymentStaticFieldValue Ex: " + ex.Message, Array.Empty<object>());
+				context.LogUserErrorMessage("BrowsePaymentStaticFieldValue Ex: " + ex.Message);
 				return ActionResult.Fail;
 			}
 		}
