@@ -1,4 +1,4 @@
-// The start: a console host that loads a connector, registers its actions and runs the steps of a request file.
+// Example host: a console host that loads a connector, registers its actions and runs the steps of a request file.
 using System;
 using System.Collections.Generic;
 using System.IO;

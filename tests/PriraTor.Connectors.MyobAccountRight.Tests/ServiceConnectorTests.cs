@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using MYOB.AccountRight.SDK.Service;
 using PriraTor.Connectors.Sdk.OAuth;
 using PriraTor.Connectors.Sdk.Service;
 using PriraTor.Connectors.Sdk.Service.Authorisation;
@@ -9,8 +10,6 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 {
 	public class ServiceConnectorTests
 	{
-		private const string CLOUD_URL = "https://api.myob.com/accountright";
-
 		[Fact]
 		public void CheckUserAuthOnPremiseSendsThePasswordAndAWrongOneIsAnErrorWithTheServersMessage()
 		{
@@ -30,7 +29,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		[Fact]
 		public async Task CheckUserAuthOnTheCloudTakesTheOAuthTokenAndThePasswordAndWithoutATokenAsksForInteractiveAuthorisation()
 		{
-			var rig = new ServiceRig("ServiceURL", CLOUD_URL, "DeveloperKey", "developer-key", "RedirectUri", "http://localhost/callback", "CompanyFile", TestHost.KESTREL, "Password", "kestrel");
+			var rig = new ServiceRig("ServiceURL", AccountRightServer.CLOUD_URL, "DeveloperKey", "developer-key", "RedirectUri", "http://localhost/callback", "CompanyFile", TestHost.KESTREL, "Password", "kestrel");
 
 			var without = rig.Connector.CheckUserAuth(rig.Context, rig.Connection, rig.Authorisation);
 			var token = await OAuthUtil.ShowLoginWindowAndGetAccessTokenAsync(rig.Context, new OAuthClient { ClientId = "developer-key" }, null, null, null);
@@ -47,7 +46,7 @@ namespace PriraTor.Connectors.MyobAccountRight.Tests
 		public void InteractiveAuthorisationParametersAskForAPasswordOnPremiseAndOAuthOnTheCloud()
 		{
 			var on_premise = new ServiceRig();
-			var cloud = new ServiceRig("ServiceURL", CLOUD_URL, "DeveloperKey", "developer-key", "DeveloperSecret", "secret", "RedirectUri", "http://localhost/callback", "AuthorisationType", "Authorization Code");
+			var cloud = new ServiceRig("ServiceURL", AccountRightServer.CLOUD_URL, "DeveloperKey", "developer-key", "DeveloperSecret", "secret", "RedirectUri", "http://localhost/callback", "AuthorisationType", "Authorization Code");
 			var password = new InteractiveAuthorisationParameters();
 			var oauth = new InteractiveAuthorisationParameters();
 
